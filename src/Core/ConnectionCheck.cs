@@ -46,7 +46,7 @@ public static class ConnectionCheck
                                                  : Localization.T("Another program is using the party port.");
             // Fix text and the Port fix are offered only when a free port was found.
             var fix = f.NextFreePort > 0 ? " " + Localization.T("Fix moves the party to port ") + f.NextFreePort + Localization.T("; friends then need your new code.") : "";
-            Add("port", holder + fix, found, f.NextFreePort > 0 ? CheckFix.Port : CheckFix.None);
+            Add("port", holder + fix, found, f.NextFreePort > 0 ? CheckFix.NextPort : CheckFix.None);
         }
 
         if (f.Internet == false)
@@ -224,7 +224,7 @@ public static class ConnectionCheck
         {
             string? publicAddr = null;
             bool natFound = true;
-            try { publicAddr = await PartyCodes.PublicAddressAsync(stun: stun).ConfigureAwait(false); }
+            try { publicAddr = await PartyCodes.PublicAddressAsync("", stun).ConfigureAwait(false); }
             catch (Exception ex) when (ex is not OutOfMemoryException) { natFound = false; }
             // Internet is null when the lookup threw, false when it returned no address, and true
             // otherwise. Detect reports only false, so a failed lookup adds no problem.

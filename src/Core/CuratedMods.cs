@@ -835,7 +835,7 @@ public static partial class CuratedMods
         WorldCodeResult? decoded = WorldCode.Decode(made.Code);
         // The code must decode as valid, with a canonical form equal to both the manifest's and
         // the world's code.
-        if (decoded is not { Kind: WorldCodeKind.Valid, Canonical: { } code } || code != made.Code || code != world.Code)
+        if (decoded is not { Kind: WorldCodeKind.Ok, Canonical: { } code } || code != made.Code || code != world.Code)
             return null;
         if (!made.InputHash.StartsWith(world.Hash, StringComparison.Ordinal))
             return null;
@@ -998,7 +998,7 @@ public static partial class CuratedMods
         bool patchesDiffer = patches != null && local.PatchesHash is { } mine &&
                              !string.Equals(patches, mine, StringComparison.OrdinalIgnoreCase);
         JoinChoice advice = ModsAdvice(ModsPart(hostLabel), local, offered);
-        advice.PatchesDiffer = patchesDiffer;
+        advice = advice with { PatchesDiffer = patchesDiffer };
         return advice;
     }
 
@@ -1018,7 +1018,7 @@ public static partial class CuratedMods
                 return new JoinChoice(JoinKind.WorldNewer, null, null, null, false, null, null);
             // A code that doesn't decode to the same lowercase canonical form is handled as an
             // unknown modded label.
-            if (decoded is not { Kind: WorldCodeKind.Valid, Canonical: { } code } || code.ToLowerInvariant() != world.Code)
+            if (decoded is not { Kind: WorldCodeKind.Ok, Canonical: { } code } || code.ToLowerInvariant() != world.Code)
                 return new JoinChoice(JoinKind.Modded, null, null, null, false, null, null);
 
             if (local.Mode == "world" && local.World == Randomizer.FolderName(code, world.Check) &&
@@ -1059,7 +1059,7 @@ public static partial class CuratedMods
                 return new JoinChoice(JoinKind.Join, null, null, null, false, null, null);
             bool canHave = string.Equals(local.NocturneVersion, nocturne, StringComparison.OrdinalIgnoreCase) ||
                            offered?.Contains(nocturne, StringComparer.OrdinalIgnoreCase) == true;
-            return new JoinChoice(canHave ? JoinKind.UseNocturne : JoinKind.NocturneNotAvailable, nocturne, null, null, false, null, null);
+            return new JoinChoice(canHave ? JoinKind.GetNocturne : JoinKind.NocturneNotAvailable, nocturne, null, null, false, null, null);
         }
 
         if (label.StartsWith("mods:", StringComparison.Ordinal) && local.ModsHash is { } modsHash)

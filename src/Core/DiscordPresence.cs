@@ -15,7 +15,7 @@ public static class DiscordPresence
 {
     public static Choice[] Names => new[]
         {
-            new Choice("My own Discord app", "own"),
+            new Choice("My own Discord app", "custom"),
         };
     public static readonly Choice[] Pictures = new[]
     {

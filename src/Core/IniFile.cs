@@ -132,7 +132,7 @@ public sealed class IniFile
             if (!written.Contains(key) && value is not null)
                 output.Add($"{key}={value}");
         // On a failed write, _lines and _changed are left as they were, keeping the edits pending.
-        if (!SettingsFile.Write(Paths.IniPath, string.Join("\n", output) + "\n"))
+        if (!SettingsFile.Write(Paths.IniPath, string.Join("\n", output) + "\n", json: false))
             return;
         _lines = output;
         _changed.Clear();

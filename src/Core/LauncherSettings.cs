@@ -281,7 +281,7 @@ public sealed class LauncherSettings
         }
 
         SettingsFile.Write(SettingsPath,
-            _data.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), keepBackup: true);
+            _data.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), json: true);
     }
 
     // --- typed accessors -------------------------------------------------

@@ -157,7 +157,7 @@ public static class NightwatchVpn
     {
         bool pinMismatch = false;
         // The policy errors are ignored, so trust rests on the pin alone. The flag lets a pin
-        // rejection surface as Blocked instead of Unreachable.
+        // rejection surface as PinMismatch instead of Unreachable.
         bool Pin(HttpRequestMessage _, X509Certificate2? cert, X509Chain? __, SslPolicyErrors ___)
         {
             if (PinMatches(cert, endpoint.Pin)) return true;
@@ -174,7 +174,7 @@ public static class NightwatchVpn
             sent = await client.PostAsync(new Uri(endpoint.BaseUrl + path),
                 new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
         }
-        catch (HttpRequestException) { throw new VpnException(pinMismatch ? VpnFailure.Blocked : VpnFailure.Unreachable); }
+        catch (HttpRequestException) { throw new VpnException(pinMismatch ? VpnFailure.PinMismatch : VpnFailure.Unreachable); }
         catch (TaskCanceledException) { throw new VpnException(VpnFailure.Unreachable); }
         using var response = sent;
         // This is read before the status is checked, so error replies also update the skew. It is
@@ -197,7 +197,7 @@ public static class NightwatchVpn
         // 429 is tested before the general status check so it yields a retry time rather than
         // Refused.
         if (response.StatusCode == HttpStatusCode.TooManyRequests)
-            throw new VpnException(VpnFailure.SignUpLimit, SignUpRetrySeconds(retry, reply));
+            throw new VpnException(VpnFailure.RateLimited, SignUpRetrySeconds(retry, reply));
         if (!response.IsSuccessStatusCode) throw new VpnException(VpnFailure.Refused);
         try
         {
@@ -421,7 +421,7 @@ public static class NightwatchVpn
             // Blocks the caller on the helper while GuiLock is held. Any result other than Success
             // is thrown.
             var result = LinuxVpn.RunAsync("up", 90).GetAwaiter().GetResult();
-            if (result != LinuxVpnResult.Success) throw new VpnException(result);
+            if (result != LinuxVpnResult.Ok) throw new VpnException(result);
         }
     }
 

@@ -45,7 +45,7 @@ public static class Paths
             catch (AbandonedMutexException) { held = true; }   // left behind by a launcher that was killed inside the move
 
             // An existing new folder always wins, even if the old one is still there.
-            if (Directory.Exists(newDir)) return (newDir, Directory.Exists(oldDir) ? ConfigMove.StaleOldDirectory : ConfigMove.None);
+            if (Directory.Exists(newDir)) return (newDir, Directory.Exists(oldDir) ? ConfigMove.OldKept : ConfigMove.None);
             if (!Directory.Exists(oldDir)) return (newDir, ConfigMove.None);       // a first run, not a move
 
             if (!held || !mayMove) return (oldDir, ConfigMove.Failed);             // never move out from under another launcher

@@ -117,6 +117,8 @@ public static class Randomizer
         s.Set("mod_profile", s.Str(ReturnKey) is "standard" or "nocturne"
             ? s.Str(ReturnKey)
             : "my");
+        // "my" reads as My mods only while mods_enabled is on, as the mods page sets it.
+        if (s.Str("mod_profile") == "my") s.Set("mods_enabled", true);
     }
 
     /// <summary>The world's manifest, or null when it is missing or incomplete.</summary>
@@ -334,7 +336,7 @@ public static class Randomizer
     /// true, the way the page has them: off beats fixed.</summary>
     public static (Options options, bool hidden) FromCode(WorldCodeResult code)
     {
-        if (code is not { Kind: WorldCodeKind.Known, Options: { } o })
+        if (code is not { Kind: WorldCodeKind.Ok, Options: { } o })
             throw new ArgumentException("not a valid code", nameof(code));
 
         // Option values must be boxed longs: unboxing a boxed int as long throws

@@ -134,7 +134,7 @@ public static class SaveImport
                 var n = Path.GetFileName(child);
                 if (n.Equals("dvdroot_ps4", StringComparison.OrdinalIgnoreCase)
                     || n.Equals("launcher-backups", StringComparison.OrdinalIgnoreCase)
-                    || n.Equals("save-backups", StringComparison.OrdinalIgnoreCase))
+                    || n.Equals("save_backups", StringComparison.OrdinalIgnoreCase))
                     continue;
                 Walk(child, left - 1);
             }

@@ -107,9 +107,9 @@ public sealed class SessionStats
     /// <summary>Playing time, with frame-time notes when the game wrote them.</summary>
     public string Summary => Duration(Length)
         + (HasFrameStats
-            ? Localization.F($" · {AverageFps:0} FPS average (lowest {LowestFps:0}) · worst frame {WorstFrameMs:0} ms · "
+            ? Localization.F($" · {AverageFps:0} FPS average (lowest {LowestFps:0}) · worst frame {WorstFrameMs:0} ms · ")
                 + (Stutters == 1 ? Localization.T("1 stutter") : Localization.F($"{Stutters} stutters"))
-                + (LoadingStutters > 0 ? Localization.F($" (+{LoadingStutters} while loading)") : ""))
+                + (LoadingStutters > 0 ? Localization.F($" (+{LoadingStutters} while loading)") : "")
             : " · turn on Frame statistics (Settings) for FPS and stutters")
         + (RamEndMiB > 0 ? Localization.F($" · RAM {RamStartMiB / 1024.0:0.0} → {RamEndMiB / 1024.0:0.0} GB") : "");
 

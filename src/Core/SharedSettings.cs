@@ -35,7 +35,7 @@ public static class SharedSettings
         _ when key.StartsWith("cheat_", StringComparison.Ordinal) => Part.Cheats,
         _ when key.StartsWith("bind.", StringComparison.Ordinal)
                || key.StartsWith("mouse_", StringComparison.Ordinal)
-               || key.StartsWith("pad_", StringComparison.Ordinal)
+               || key.StartsWith("pad_", StringComparison.Ordinal) || key.StartsWith("pad.", StringComparison.Ordinal)
                || key == "pc_controls" => Part.Controls,
         _ => Part.Settings,
     };
@@ -55,7 +55,7 @@ public static class SharedSettings
     // Whole families of settings, including the upscaler's own and the input bindings.
     private static readonly string[] IniPrefixes = [
         "graphics_", "camera_", "effect_", "reactive_", "fsr4_",
-        "cheat_", "bind.", "mouse_", "pad_",
+        "cheat_", "bind.", "mouse_", "pad_", "pad.",
     ];
 
     // The launcher settings that decide how a frame is presented travel too, because that is

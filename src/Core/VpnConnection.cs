@@ -8,7 +8,7 @@ public sealed class VpnConnection
     public static readonly TimeSpan ConnectLimit = TimeSpan.FromSeconds(60);
     public static readonly TimeSpan DisconnectLimit = TimeSpan.FromSeconds(15);
 
-    public VpnPhase Phase { get; private set; } = VpnPhase.Disconnected;
+    public VpnPhase Phase { get; private set; } = VpnPhase.Off;
     public bool TimedOut { get; private set; }
     private DateTime _deadline;
 
@@ -22,7 +22,7 @@ public sealed class VpnConnection
     {
         // Settles straight to the observed tunnel state with no deadline, clearing any earlier
         // timeout.
-        Phase = tunnelUp ? VpnPhase.Connected : VpnPhase.Disconnected;
+        Phase = tunnelUp ? VpnPhase.On : VpnPhase.Off;
         TimedOut = false;
     }
 
@@ -45,11 +45,11 @@ public sealed class VpnConnection
             _ => true,
         };
         // Past the deadline the phase still follows the real tunnel state, with TimedOut set. A
-        // connect begun at t with the tunnel still down at t+60 s ends Disconnected and timed out.
+        // connect begun at t with the tunnel still down at t+60 s ends Off and timed out.
         if (done || now >= _deadline)
         {
             TimedOut = !done;
-            Phase = tunnelUp ? VpnPhase.Connected : VpnPhase.Disconnected;
+            Phase = tunnelUp ? VpnPhase.On : VpnPhase.Off;
         }
         return Phase;
     }

@@ -9,8 +9,8 @@ namespace BloodborneLauncher.Core;
 /// </summary>
 public sealed record WorldSpoiler(
     IReadOnlyDictionary<string, string> Areas, IReadOnlyDictionary<string, string> Models,
-    IReadOnlyList<Enemy> Enemies, IReadOnlyList<Boss> Bosses, IReadOnlyList<Trade> Treasure,
-    IReadOnlyList<Trade> Shops, IReadOnlyList<Trade> Drops, IReadOnlyList<Trade> Starters, string? Error)
+    IReadOnlyList<WorldSpoiler.Enemy> Enemies, IReadOnlyList<WorldSpoiler.Boss> Bosses, IReadOnlyList<WorldSpoiler.Trade> Treasure,
+    IReadOnlyList<WorldSpoiler.Trade> Shops, IReadOnlyList<WorldSpoiler.Trade> Drops, IReadOnlyList<WorldSpoiler.Trade> Starters, string? Error)
 {
     public const string FileName = "randomizer_spoiler.json";
 

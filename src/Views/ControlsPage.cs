@@ -81,7 +81,7 @@ public sealed class ControlsPage : LauncherPage
         SliderRow(SegoeFluentIcons.Put, Localization.T("Mouse sensitivity"),
             Localization.T("5 is the default; below 0 for high-DPI mice (each step 20% slower)"), -10, 20, 1,
             () => ParseDouble(Ini.Get("mouse_sensitivity", "5"), 5), v => Ini.Set("mouse_sensitivity", ((int)v).ToString()),
-            format: "0", host: mouse);
+            format: "0", into: mouse);
         IniToggle(SegoeFluentIcons.Switch, Localization.T("Invert horizontal"), null, "mouse_invert_x", mouse);
         IniToggle(SegoeFluentIcons.ChevronDown, Localization.T("Invert vertical"), null, "mouse_invert_y", mouse);
         IniToggle(SegoeFluentIcons.Refresh, Localization.T("Camera auto-rotation"),
@@ -124,14 +124,14 @@ public sealed class ControlsPage : LauncherPage
         ComboRow(SegoeFluentIcons.Emoji, Localization.T("Controller icons"),
             Localization.T("The controller's buttons in the game's menus and prompts. Automatic shows PlayStation buttons with a PlayStation controller ") +
             Localization.T("and Xbox buttons (A, B, X, Y, LB, RT…) with any other; rebound buttons show as bound. Also in-game under System › PC Controls"),
-            Choices.PadIcons, () => Ini.Get("pad_icons", "auto"), v => Ini.Set("pad_icons", v), fillWidth: 280);
+            Choices.PadIcons, () => Ini.Get("pad_icons", "auto"), v => Ini.Set("pad_icons", v), width: 280);
         ComboRow(SegoeFluentIcons.KeyboardStandard, Localization.T("Button prompts"),
             Localization.T("The button icons in the game's menus and prompts. Automatic shows your keys while the keyboard or mouse is in use, and the controller's buttons with a controller; also in-game under System › PC Controls"),
-            Choices.ButtonPrompts, () => Ini.Get("button_prompts", "auto"), v => Ini.Set("button_prompts", v), fillWidth: 280);
+            Choices.ButtonPrompts, () => Ini.Get("button_prompts", "auto"), v => Ini.Set("button_prompts", v), width: 280);
         // Swapping the sticks here saves doing it in the game's own settings on
         // every controller and character: the right stick moves and the left looks.
         IniToggle(SegoeFluentIcons.Switch, Localization.T("Swap sticks"),
-            Localization.T("Move with the right stick and look with the left"), "pad_swap_sticks", onChange: Rebuild);
+            Localization.T("Move with the right stick and look with the left"), "pad_swap_sticks", changed: Rebuild);
         IniToggle(SegoeFluentIcons.MoveMirrored, Localization.T("Invert camera left / right"),
             Localization.T("The camera stick's horizontal direction"), "pad_invert_look_x");
         IniToggle(SegoeFluentIcons.ChevronUpDown, Localization.T("Invert camera up / down"),
@@ -927,7 +927,7 @@ public sealed class ControlsPage : LauncherPage
             match?.Author ?? S.Str("profile_author"),
             match?.Description ?? "",
             ControlProfiles.Current(Ini),
-            PadMap: PadMap.Current(Ini));
+            Pad: PadMap.Current(Ini));
     }
 
     private void SaveProfile()
@@ -956,7 +956,7 @@ public sealed class ControlsPage : LauncherPage
         // Saved with the bindings exactly as they stand, without touching the game's
         // own keys file: a save must not move what the game does.
         var profile = new ControlProfiles.Profile(name, answers[1].Trim(), answers[2].Trim(),
-            ControlProfiles.Current(Ini), PadMap: PadMap.Current(Ini));
+            ControlProfiles.Current(Ini), Pad: PadMap.Current(Ini));
         try
         {
             ControlProfiles.Save(profile);

@@ -148,7 +148,7 @@ public sealed class DisplayPage : LauncherPage
                 if (v == "custom") commit();
                 else Ini.Set("output_res", v);
             },
-            fixedContentWidth: 280);
+            width: 280);
 
         foreach (var box in new[] { widthBox, heightBox })
         {

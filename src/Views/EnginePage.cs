@@ -48,14 +48,14 @@ namespace BloodborneLauncher.Views
                         // An empty port_dir lets ResolvePort find the engine folder on its own.
                         // Resolve runs before the save and the display, so both use the new
                         // folder.
-                        Ws.S.Set("port_dir", "");
+                        Ws.Settings.Set("port_dir", "");
                         Ws.ResolvePort();
                         Ws.SaveSoon();
                         ShowPort();
                     })), out _portHint));
 
             SettingCombo(Wpf.Ui.Controls.SymbolRegular.Games16, Localization.T("Start the game with"), null,
-                Choices.LaunchMethods, "launch_method", methodChanged: () => { ShowMethod(); Ws.SaveSoon(); });
+                Choices.LaunchMethods, "launch_method", changed: () => { ShowMethod(); Ws.SaveSoon(); });
             TextRow(Wpf.Ui.Controls.SymbolRegular.Code16, Localization.T("Command"),
                 Localization.T("A program to run instead of Bloodborne.exe --run, with the settings as environment variables"), "C:\\path\\to\\game.exe",
                 () => S.Str("custom_command"), v => S.Set("custom_command", v), _customRows);
@@ -69,7 +69,7 @@ namespace BloodborneLauncher.Views
                 Localization.T("New is the current engine. Legacy runs it the way 0.9.33 did: try it if the game crashes or draws something wrong"),
                 EnginePreset.Choices,
                 () => EnginePreset.Current(S),
-                v => EnginePreset.Apply(S, v), valueChanged: SyncFeatures);
+                v => EnginePreset.Apply(S, v), changed: SyncFeatures);
             var exp = Advanced(Localization.T("Experimental engine features"));
             ToggleRow(Wpf.Ui.Controls.SymbolRegular.ImageStack20, Localization.T("Background save writes (experimental)"),
                 Localization.T("May reduce the freezes of a few seconds some guests see when the game saves. Closing a save file "
@@ -430,7 +430,7 @@ namespace BloodborneLauncher.Views
                 case SwitchKind.Toggle:
                     var toggle = ToggleRow(icon, item.Title, hint,
                         () => EngineSwitches.Get(S, item) == item.On,
-                        v => EngineSwitches.Set(S, item, v ? item.On : item.Off), valueChanged: ShowChanged);
+                        v => EngineSwitches.Set(S, item, v ? item.On : item.Off), changed: ShowChanged);
                     // The toggle shows on only when the switch's default value is its "on" value.
                     _resets.Add(() => toggle.IsChecked = item.Default == item.On);
                     break;
@@ -442,7 +442,7 @@ namespace BloodborneLauncher.Views
                     var slider = SliderRow(icon, item.Title, hint, item.Min, item.Max, item.Step,
                         () => EngineSwitches.NumberOf(S, item),
                         v => { EngineSwitches.Set(S, item, EngineSwitches.Format(item, v)); ShowChanged(); }, shown,
-                        width: item.Unit.Length > 0 ? 86 : 52);
+                        valueWidth: item.Unit.Length > 0 ? 86 : 52);
                     // The slider moves back to the switch's default number.
                     _resets.Add(() => slider.Value = EngineSwitches.DefaultNumber(item));
                     break;
@@ -456,7 +456,7 @@ namespace BloodborneLauncher.Views
 
                 default: // Choice
                     var control = ComboRow(icon, item.Title, hint, item.Options,
-                        () => EngineSwitches.Get(S, item), v => EngineSwitches.Set(S, item, v), valueChanged: ShowChanged);
+                        () => EngineSwitches.Get(S, item), v => EngineSwitches.Set(S, item, v), changed: ShowChanged);
                     _resets.Add(() =>
                     {
                         // The index is looked up in the switch's own option list. Each of the
@@ -476,12 +476,12 @@ namespace BloodborneLauncher.Views
             if (_changedHint is null) return;
             var changed = EngineSwitches.Changed(S).ToList();
             // An extra variable with the same name wins over the switch: say so here.
-            var extra = GameEnvironment.ExtraVariables(S).Select(e => e.Name).ToHashSet(StringComparer.Ordinal);
-            var beaten = changed.Where(c => extra.Contains(c.Name)).Select(c => c.Name).ToList();
+            var extra = GameEnvironment.ExtraVariables(S).Select(e => e.Key).ToHashSet(StringComparer.Ordinal);
+            var beaten = changed.Where(c => extra.Contains(c.Env)).Select(c => c.Env).ToList();
             var text = changed.Count == 0
                 ? Localization.T("None: the engine runs with its own defaults")
                 : Localization.F($"{changed.Count} passed to the game: ")
-                    + string.Join(", ", changed.Select(c => c.Name + "=" + c.Value));
+                    + string.Join(", ", changed.Select(c => c.Env + "=" + c.Value));
             if (beaten.Count > 0) text += Localization.F($"\nExtra variables also set {string.Join(", ", beaten)}: their value is used");
             SetHint(_changedHint, text);
         }

@@ -42,14 +42,14 @@ public sealed class GraphicsPage : LauncherPage
         if ((Ini.Get("upscaler") is "fsr3" or "fsr4") || (!dlssOk && Ini.Get("upscaler") == "fsr411")) Ini.Set("upscaler", "fsr");
         IniCombo(SymbolRegular.WandSparkles24, T("Method"), null,
             dlssOk ? Choices.Upscalers : Choices.Upscalers.Where(c => c.Value != "fsr411").ToArray(), "upscaler",
-            onChange: UpdateUpscaler);
+            changed: UpdateUpscaler);
         var children = Body.Children;
         // Each row helper appends its SettingRow to Body.Children, so [^1] is the row just added
         // and its Tag is its hint TextBlock. Read it straight after the call, before any other row
         // is added.
         _upscalerHint = (TextBlock)((SettingRow)children[^1]).Tag!;
         IniCombo(SymbolRegular.Channel24, T("Quality preset"), T("How far below the output resolution the game renders"), Choices.Presets,
-            "preset", onChange: UpdateUpscaler);
+            "preset", changed: UpdateUpscaler);
         children = Body.Children;
         _presetCard = (SettingRow)children[^1];
         SliderRow(SymbolRegular.SlideText24, T("Render scale (Custom preset)"),
@@ -91,7 +91,7 @@ public sealed class GraphicsPage : LauncherPage
         // refreshes the frame generation hint.
         SettingCombo(SymbolRegular.Gauge24, T("Frame rate"),
             T("Nightwatch Co-op runs the game at the rate you pick and keeps its timing right there, also when a scene runs slower. 30 FPS is the game's own"),
-            Choices.FpsModes, "fps_mode", onChange: UpdateUpscaler);
+            Choices.FpsModes, "fps_mode", changed: UpdateUpscaler);
         IniToggle(SymbolRegular.Timer24, T("Live FPS clock"),
             T("The game steps by each frame's measured time (Halvard's clock, from Quennel's 0.7.8) instead of the fixed frame-rate code: cloth, animation and moving platforms follow real time. On by default; not used at 30 FPS. The target can be changed in game (Insert menu, Live FPS)"),
             "live_fps");
@@ -99,7 +99,7 @@ public sealed class GraphicsPage : LauncherPage
         Group(T("Frame generation"));
         IniCombo(SymbolRegular.FastForward24, T("Method"),
             T("Extra frames between the game's own: smoother motion, a little more input lag. Needs an upscaler. Off by default"),
-            Choices.FrameGeneration, "frame_gen", onChange: UpdateUpscaler);
+            Choices.FrameGeneration, "frame_gen", changed: UpdateUpscaler);
         children = Body.Children;
         _frameGenHint = (TextBlock)((SettingRow)children[^1]).Tag!;
         IniCombo(SymbolRegular.ArrowStepIn24, T("DLSS generated frames"),
@@ -126,7 +126,7 @@ public sealed class GraphicsPage : LauncherPage
         var picture = new StackPanel();
         IniToggle(SymbolRegular.Color24, T("Picture tuning"),
             T("Turns the settings below on, live. Also in the game's System menu (PC Graphics, PC Effects, PC Colour) and the Insert menu"), "graphics_controls");
-        IniToggle(SymbolRegular.Sun24, T("Vignette"), null, "graphics_vignette", picture, defaultOn: true);
+        IniToggle(SymbolRegular.Sun24, T("Vignette"), null, "graphics_vignette", picture, on: true);
         Body.Children.Add(picture);
         var adjust = Advanced(T("Picture adjustments"));
         IniSlider(SymbolRegular.DarkTheme24, T("Ambient occlusion strength"), 0, 3, "graphics_ao_strength", adjust);
@@ -159,7 +159,7 @@ public sealed class GraphicsPage : LauncherPage
         foreach (var e in Choices.Effects.Take(10))
         {
             var toggle = IniToggle(EffectIcon(e.Key), e.Title, e.Hint,
-                e.Key, onChange: e.Key == "effect_motion_blur" ? UpdateUpscaler : null, defaultOn: e.Default);
+                e.Key, changed: e.Key == "effect_motion_blur" ? UpdateUpscaler : null, on: e.Default);
             // The motion blur toggle calls UpdateUpscaler on change because its hint depends on
             // the upscaler, the output size and this flag.
             if (e.Key == "effect_motion_blur") _motionBlurHint = ((SettingRow)Body.Children[^1]).Hint;
@@ -172,7 +172,7 @@ public sealed class GraphicsPage : LauncherPage
         Body.Children.Add(Text(T("Optional lighting passes; all off by default. They need an upscaler on"), "Faint"));
         foreach (var e in Choices.Effects.Skip(10))
         {
-            IniToggle(SymbolRegular.Lightbulb24, e.Title, e.Hint, e.Key, defaultOn: e.Default);
+            IniToggle(SymbolRegular.Lightbulb24, e.Title, e.Hint, e.Key, on: e.Default);
             // The quality combo and the smooth normals toggle follow the GTAO toggle directly, so
             // they appear right under it.
             if (e.Key == "effect_gtao")
@@ -191,7 +191,7 @@ public sealed class GraphicsPage : LauncherPage
         ComboRow(SymbolRegular.Lightbulb24, T("Lamp fog falloff"),
             T("Classic is the original lamp fog. Inverse-square gives a bright, tight glow at each flame that falls off fast, and costs more GPU time than classic. Needs Fog around lamps."),
             Choices.PointFogFalloff, () => Ini.Get("graphics_point_fog_falloff", "0"), v => Ini.Set("graphics_point_fog_falloff", v),
-            width: 280, onChange: UpdateGlowSize);
+            width: 280, changed: UpdateGlowSize);
         SliderRow(SymbolRegular.Lightbulb24, T("Lamp fog glow size"), T("Used by the inverse-square falloff"), 0.03, 0.2, 0.01,
             () => ParseDouble(Ini.Get("graphics_point_fog_glow_size", Fmt(0.08)), 0.08), v => Ini.Set("graphics_point_fog_glow_size", Fmt(v)), "0.00");
         children = Body.Children;

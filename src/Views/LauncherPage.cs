@@ -439,7 +439,7 @@ public abstract class LauncherPage : System.Windows.Controls.Page
             // Changed is subscribed after the initial Select, so the stored value is not written
             // back through commit when the row is built. The same order holds for the switch and
             // combo below.
-            seg.Select(Choices.IndexOf(choices, get()), silent: false);
+            seg.Select(Choices.IndexOf(choices, get()), notify: true);
             sync(seg.SelectedIndex);
             seg.Changed += commit;
             card.Tag = note;
@@ -451,7 +451,7 @@ public abstract class LauncherPage : System.Windows.Controls.Page
         {
             var card = Add(Card(icon, title, hint, switches, out note, wide: false), into);
             card.Choices = options;
-            switches.Select(Choices.IndexOf(choices, get()), silent: false);
+            switches.Select(Choices.IndexOf(choices, get()), notify: true);
             sync(switches.SelectedIndex);
             switches.Changed += commit;
             card.Tag = note;

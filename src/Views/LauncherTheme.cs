@@ -5,8 +5,6 @@ using System.Windows.Media;
 using BloodborneLauncher.Core;
 using Wpf.Ui.Appearance;
 
-using Localization = BloodborneLauncher.Core.Localization;
-
 namespace BloodborneLauncher.Views;
 
 /// <summary>

@@ -344,7 +344,7 @@ public sealed class ModsPage : LauncherPage
                 // A download is picked only when nothing is installed, or a known version differs
                 // from the newest. Other installed kinds are left as they are.
                 ModVersion? download = wanted is not null
-                                       && (state.Kind == InstalledKind.Missing
+                                       && (state.Kind == InstalledKind.None
                                            || state.Kind == InstalledKind.Known && state.Version != wanted.Version)
                     ? wanted : null;
                 // An update with nothing to download says why, when the
@@ -353,7 +353,7 @@ public sealed class ModsPage : LauncherPage
                     return Localization.F($"The Nocturne download could not be reached: {unreachable}");
                 // A switch to Nocturne with nothing installed and nothing to
                 // download says what went wrong instead.
-                if (mode == "nocturne" && state.Kind == InstalledKind.Missing && download is null)
+                if (mode == "nocturne" && state.Kind == InstalledKind.None && download is null)
                     return unreachable is not null
                         ? Localization.F($"Nocturne is not installed and its download could not be reached: {unreachable}")
                         : Localization.T("Nocturne is not installed and no download is set up.");
@@ -361,12 +361,12 @@ public sealed class ModsPage : LauncherPage
                 {
                     int megabytes = (int)Math.Ceiling(download.Size / 1_000_000d);
                     bool yes = asked || Prompt.Confirm(Localization.T("Nocturne"),
-                        state.Kind == InstalledKind.Missing
+                        state.Kind == InstalledKind.None
                             ? Localization.F($"Nocturne {download.Version} is downloaded once ({megabytes} MB) and kept in your mods folder. Continue?") + Needs(download)
                             : Localization.F($"Nocturne {download.Version} is available ({megabytes} MB). It replaces your installed version. Continue?") + Needs(download), Localization.T("Download"));
                     // Declining with nothing installed abandons the switch. Declining an update
                     // keeps the installed version and goes on.
-                    if (!yes && state.Kind == InstalledKind.Missing)
+                    if (!yes && state.Kind == InstalledKind.None)
                         return "";
                     if (yes)
                         await CuratedMods.InstallAsync(download, dir, progress, CancellationToken.None);

@@ -728,7 +728,7 @@ public sealed class PlayPage : LauncherPage
 
         var answer = Prompt.Ask(Localization.T("New player profile"),
             Localization.T("Its own save files and trophies. The game starts a new character the first time."),
-            Prompt.Field(Localization.T("Name"), "", Localization.T("e.g. Alex")));
+            new Prompt.Field(Localization.T("Name"), "", Localization.T("e.g. Alex")));
         if (answer is null) return;
 
         // Validate returns the name to use, or null with a reason in why. The returned name, not
@@ -751,10 +751,10 @@ public sealed class PlayPage : LauncherPage
         }
         if (GameBlocksProfiles()) return;
 
-        var answer = Prompt.Ask(Localization.T("Rename profile"), null, Prompt.Field(Localization.T("Name"), current));
+        var answer = Prompt.Ask(Localization.T("Rename profile"), null, new Prompt.Field(Localization.T("Name"), current));
         if (answer is null) return;
 
-        var valid = PlayerProfiles.Validate(S, answer[0], out var why, exceptCurrent: current);
+        var valid = PlayerProfiles.Validate(S, answer[0], out var why, renaming: current);
         if (valid is null) { Prompt.Tell(Localization.T("Rename profile"), why); return; }
 
         // If the folder cannot be renamed, nothing else changes: trophies keep their folder and

@@ -63,7 +63,7 @@ public sealed class RandomizerPage : LauncherPage
     /// <summary>True for the Play world tab, false for Create world.</summary>
     private void ShowTab(bool play)
     {
-        _tabs.Select(play ? 0 : 1, raise: false);
+        _tabs.Select(play ? 0 : 1, notify: false);
         _play.Visibility = play ? Visibility.Visible : Visibility.Collapsed;
         _create.Visibility = play ? Visibility.Collapsed : Visibility.Visible;
         Scroller.ScrollToTop();
@@ -233,7 +233,7 @@ public sealed class RandomizerPage : LauncherPage
         }
 
         _pasted = result;
-        _o = Randomizer.FromCode(result).Options;
+        _o = Randomizer.FromCode(result).options;
         Sync();
     }
 
@@ -432,9 +432,9 @@ public sealed class RandomizerPage : LauncherPage
         SettingRow card = Card(SymbolRegular.GlobeDesk24, named?.Name ?? world.Code, null, buttons, out TextBlock info);
         SetHint(info, details.Trim());
         SetHint(card.Warning, warning);
-        if (inUse) card.TitleLine.Children.Add(Badge(Localization.T("In use"), magenta: false));
-        if (stale) card.TitleLine.Children.Add(Badge(Localization.T("Other mods now"), magenta: true));
-        if (builtOn is not null && !stamped) card.TitleLine.Children.Add(Badge(Localization.T("Friends can't join"), magenta: true));
+        if (inUse) card.TitleLine.Children.Add(Badge(Localization.T("In use"), warning: false));
+        if (stale) card.TitleLine.Children.Add(Badge(Localization.T("Other mods now"), warning: true));
+        if (builtOn is not null && !stamped) card.TitleLine.Children.Add(Badge(Localization.T("Friends can't join"), warning: true));
         return card;
     }
 

@@ -12,7 +12,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using BloodborneLauncher.Core;
 using WinText = System.Windows.Controls.TextBox;
-using BloodborneLauncher.Core.SaveEditor;
+using static BloodborneLauncher.Core.SaveEditor;
 
 namespace BloodborneLauncher.Views;
 

@@ -1,5 +1,5 @@
 using BloodborneLauncher.Core;
-using BloodborneLauncher.Core.SaveEditor;
+using static BloodborneLauncher.Core.SaveEditor;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;

@@ -1471,10 +1471,10 @@ public sealed class SaveEditorWindow : Window
                 var newest = manifest?.Newest;
                 // Downloads only when a newest version is known and Nocturne is missing, or is a
                 // known install of a different version.
-                var download = newest != null && (installed.Kind == Core.InstalledKind.NotInstalled
+                var download = newest != null && (installed.Kind == Core.InstalledKind.None
                     || installed.Kind == Core.InstalledKind.Known && installed.Version != newest.Version)
                     ? newest : null;
-                if (download == null && installed.Kind == Core.InstalledKind.NotInstalled)
+                if (download == null && installed.Kind == Core.InstalledKind.None)
                     throw new InvalidOperationException(unreachable != null
                         ? Core.Localization.F($"Nocturne is not installed and its download could not be reached: {unreachable}")
                         : Core.Localization.T("Nocturne is not installed and no download is set up."));
@@ -1482,16 +1482,16 @@ public sealed class SaveEditorWindow : Window
                 {
                     // Decimal megabytes, rounded up. For example, 12,300,000 bytes shows as 13 MB.
                     int megabytes = (int)Math.Ceiling(download.Size / 1_000_000.0);
-                    bool accepted = Prompt.Confirm(Core.Localization.T("Nocturne"), installed.Kind == Core.InstalledKind.NotInstalled
+                    bool accepted = Prompt.Confirm(Core.Localization.T("Nocturne"), installed.Kind == Core.InstalledKind.None
                         ? Core.Localization.F($"Nocturne {download.Version} is downloaded once ({megabytes} MB) and kept in your mods folder. Continue?")
                         : Core.Localization.F($"Nocturne {download.Version} is available ({megabytes} MB). It replaces your installed version. Continue?"),
                         Core.Localization.T("Download"));
                     // Declining an update keeps the installed copy. Declining a first install
                     // fails.
-                    if (!accepted && installed.Kind == Core.InstalledKind.NotInstalled)
+                    if (!accepted && installed.Kind == Core.InstalledKind.None)
                         throw new InvalidOperationException(Core.Localization.T("Nocturne was not downloaded."));
                     if (accepted) try
-                    { await Core.CuratedMods.InstallAsync(download, modsDir); }
+                    { await Core.CuratedMods.InstallAsync(download, modsDir, null, CancellationToken.None); }
                     catch (Exception ex)
                     { throw new InvalidOperationException(Core.Localization.F($"Nocturne could not be set up: {ex.Message}")); }
                 }

@@ -83,7 +83,7 @@ public sealed partial class SeamlessPage : LauncherPage
     private bool _syncingVpn;
     private readonly TextBox _searchBox;
     private IReadOnlyList<NetAdapter> _adapters = [];
-    private Route _route = Route.Unknown;
+    private Route _route = Route.None;
     private bool _adaptersBusy;
     private int _ticks;
     private TextBlock? _presetHint;
@@ -261,7 +261,7 @@ public sealed partial class SeamlessPage : LauncherPage
         // Already hosting: selecting again would change nothing.
         if (S.Str("party_mode") == "host") return;
         // _mode is built as either a Segmented control or a ComboBox; both take index 1 here.
-        if (_mode is Segmented seg) seg.Select(1);
+        if (_mode is Segmented seg) seg.Select(1, notify: true);
         else if (_mode is ComboBox combo) combo.SelectedIndex = 1;
     }
 
@@ -916,7 +916,7 @@ public sealed partial class SeamlessPage : LauncherPage
             // usable while it is open.
             if (e.Failure == VpnFailure.Host)
             {
-                _vpn.Abort(wasUp: false);
+                _vpn.Abort(tunnelUp: false);
                 UpdateVpn();
                 TellHostSetup(e.Host, "up");
             }
@@ -928,8 +928,8 @@ public sealed partial class SeamlessPage : LauncherPage
         }
         // Ends the phase using the last adapter read. Ownership is released only when nothing is
         // left running.
-        _vpn.Abort(wasUp: VpnLobby.TunnelIp(_adapters) is not null);
-        if (_vpn.Phase == VpnPhase.Idle) NightwatchVpn.ReleaseOwnership();
+        _vpn.Abort(tunnelUp: VpnLobby.TunnelIp(_adapters) is not null);
+        if (_vpn.Phase == VpnPhase.Off) NightwatchVpn.ReleaseOwnership();
         RefreshRoute();
         UpdateVpn();
     }
@@ -958,7 +958,7 @@ public sealed partial class SeamlessPage : LauncherPage
             if (connecting) await Task.Run(() => NightwatchVpn.Disconnect(gui));
         }
         // Once idle, the ownership claim goes back for other windows.
-        if (_vpn.Phase == VpnPhase.Idle) NightwatchVpn.ReleaseOwnership();
+        if (_vpn.Phase == VpnPhase.Off) NightwatchVpn.ReleaseOwnership();
         RefreshRoute();
         UpdateVpn();
     }

@@ -85,7 +85,7 @@ public sealed class SpoilerWindow : Window
             var tabs = new Segmented(_tabs.Select(t =>
                 new Choice($"{t.Title} · {t.Lines.Count}", t.Title)).ToList());
             // Nothing is raised here because the first Fill runs at the end of the constructor.
-            tabs.Select(0, raise: false);
+            tabs.Select(0, notify: false);
             tabs.Changed += index => { _tab = index; Fill(); };
             tabs.Margin = new Thickness(0, 0, 0, 10);
             bar.Children.Add(tabs);
