@@ -134,7 +134,7 @@ namespace BloodborneLauncher.Core
 
         /// Names the VPN by the address's first octet: 26.* Radmin, 25.* Hamachi,
         /// 100.* Tailscale, anything else "VPN".
-        private static string VpnKind(string ip) =>
+        internal static string VpnKind(string ip) =>
             ip.StartsWith("26.") ? "Radmin"
             : ip.StartsWith("25.") ? "Hamachi"
             : ip.StartsWith("100.") ? "Tailscale"

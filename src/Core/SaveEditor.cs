@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using BloodborneLauncher.Comms;
 
 namespace BloodborneLauncher.Core;
 

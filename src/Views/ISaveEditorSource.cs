@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using BloodborneLauncher.Core.WorldSaves;
+using static BloodborneLauncher.Core.WorldSaves;
 
 namespace BloodborneLauncher.Views;
 
