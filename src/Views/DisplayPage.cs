@@ -10,6 +10,51 @@ namespace BloodborneLauncher.Views;
 
 public sealed class DisplayPage : LauncherPage
 {
+    public DisplayPage() : base(Localization.T("Display"),
+        Localization.T("The monitor, resolution and HDR output, and what shows over the game."))
+    {
+        Group(Localization.T("Screen"));
+        _monitor = new ComboBox { Width = 280, VerticalAlignment = VerticalAlignment.Center };
+        ComboSearch.Attach(_monitor);
+        _monitor.SelectionChanged += MonitorSelectionChanged;
+        Add(Card(SymbolRegular.Desktop24, Localization.T("Monitor"), Localization.T("Where the game opens"), _monitor, out _));
+        SettingToggle(SymbolRegular.ResizeLarge24, Localization.T("Fullscreen"), null, "fullscreen");
+        SettingToggle(SymbolRegular.WindowMultiple16, Localization.T("Borderless fullscreen"),
+            Localization.T("A window the size of the screen: other windows and notifications can show over the game"),
+            "borderless_fullscreen");
+        OutputResolutionRows();
+        IniToggle(SymbolRegular.ResizeLarge24, Localization.T("Widescreen"),
+            Localization.T("The camera and UI follow outputs wider or narrower than 16:9"), "widescreen");
+        SettingCombo(SymbolRegular.Flash24, Localization.T("Presentation"), Localization.T("How finished frames reach the screen"),
+            Choices.PresentModes, "present_mode");
+        IniCombo(SymbolRegular.Gauge24, Localization.T("Live resolution"), null, Choices.LiveResolution, "live_resolution");
+
+        Group("HDR");
+        // Native+ takes the tone mapper; the other modes take the boost.
+        ComboRow(SymbolRegular.BrightnessHigh24, Localization.T("HDR mode"), null, Choices.HdrMode,
+            HdrMode, v => Ini.Set("hdr_mode", v), changed: RefreshNativePlusRows);
+        ComboRow(SymbolRegular.Color24, Localization.T("Tone mapper"), null, Choices.HdrToneMapper,
+            () => Choices.HdrToneMapperValue(Ini.Get("hdr_tone_mapper", "5")), v => Ini.Set("hdr_tone_mapper", v));
+        _hdrToneMapperRow = (SettingRow)Body.Children[^1];
+        IniCombo(SymbolRegular.Sparkle24, Localization.T("Highlight boost"), null, Choices.HdrBoost, "hdr_boost");
+        _hdrBoostRow = (SettingRow)Body.Children[^1];
+        IniCombo(SymbolRegular.Sun24, Localization.T("Paper white"), Localization.T("How bright the game's plain white is"),
+            Choices.HdrPaperWhite, "hdr_paper_white");
+        IniCombo(SymbolRegular.WeatherSunny24, Localization.T("Peak brightness"), Localization.T("Your display's brightest highlight"),
+            Choices.HdrPeak, "hdr_peak");
+        IniCombo(SymbolRegular.BrightnessHigh24, Localization.T("Menu brightness"), null, Choices.HdrUiBrightness, "hdr_ui_brightness");
+        IniCombo(SymbolRegular.Color24, Localization.T("Menu colours"), null, Choices.HdrUiColor, "hdr_ui_color");
+        RefreshNativePlusRows();
+
+        Group(Localization.T("Over the game"));
+        SettingCombo(SymbolRegular.Keyboard16, Localization.T("Open the in-game menu with"), null, Choices.OverlayKeys, "overlay_keys");
+        SettingCombo(SymbolRegular.Translate24, Localization.T("Game language"), null, Choices.GameLanguages, "language");
+        IniToggle(SymbolRegular.Gauge24, Localization.T("Frame rate readout"), null, "show_fps", on: true);
+        IniSlider(SymbolRegular.SlideText24, Localization.T("Readout size"), 0.5, 3, "fps_scale");
+        IniSlider(SymbolRegular.SlideText24, Localization.T("Readout text opacity"), 0, 1, "fps_text_opacity");
+        IniSlider(SymbolRegular.SlideText24, Localization.T("Readout background opacity"), 0, 1, "fps_bg_opacity", fallback: 0.5);
+    }
+
     public override void OnShown()
     {
         RefreshMonitors();

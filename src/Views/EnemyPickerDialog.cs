@@ -29,6 +29,104 @@ internal sealed class EnemyPickerDialog : Window
     private sealed record Entry(EnemyCatalog.Enemy Enemy, CheckBox Box);
 
     /// <summary>
+    /// <paramref name="only"/> makes it the picker of the only enemies allowed; otherwise it picks
+    /// the ones left out.
+    /// </summary>
+    public EnemyPickerDialog(IReadOnlyList<int> picked, bool only = false)
+    {
+        _only = only;
+        Title = only ? T.T("Only these enemies") : T.T("Enemies left out");
+        Width = 760; Height = 640; MinWidth = 520; MinHeight = 420;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        SetResourceReference(BackgroundProperty, "DialogBackgroundBrush");
+        SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
+        SetResourceReference(FontFamilyProperty, "UiFont");
+        UseLayoutRounding = true;
+        SourceInitialized += Window_SourceInitialized;
+        Loaded += Window_Loaded;
+
+        // Models the catalog does not know get no box; Use_Click keeps them picked.
+        _outside = picked.Where(m => EnemyCatalog.All.All(e => e.Model != m)).Distinct().ToArray();
+        _areas = EnemyCatalog.All.SelectMany(e => e.Areas).Distinct().OrderBy(a => a, System.StringComparer.CurrentCulture).ToArray();
+
+        var head = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
+        DockPanel.SetDock(head, Dock.Top);
+        head.Children.Add(LauncherPage.Text(Title, "PageTitle"));
+        var about = LauncherPage.Text(only
+            ? T.T("Only the ticked enemies can turn up in the world. With none ticked, every enemy can.")
+            : T.T("The ticked enemies never turn up in the world."), "Muted");
+        about.TextWrapping = TextWrapping.Wrap;
+        head.Children.Add(about);
+        _search = new Wpf.Ui.Controls.TextBox
+        {
+            PlaceholderText = T.T("Search names, codes and areas"), PlaceholderEnabled = true,
+            Width = 260, Margin = new Thickness(0, 12, 8, 0),
+        };
+        // Index 3 shows only the ticked boxes, as Filter reads it.
+        _kind = new ComboBox
+        {
+            Width = 150, Margin = new Thickness(0, 12, 8, 0),
+            Items = { T.T("Every kind"), T.T("Regular"), T.T("Difficult"), T.T("Ticked") }, SelectedIndex = 0,
+        };
+        _area = new ComboBox { Width = 220, Margin = new Thickness(0, 12, 0, 0) };
+        _area.Items.Add(T.T("Every area"));
+        foreach (var area in _areas)
+            _area.Items.Add(area);
+        _area.SelectedIndex = 0;
+        head.Children.Add(LauncherPage.Row(_search, _kind, _area));
+
+        var chips = new WrapPanel();
+        _entries = EnemyCatalog.All.Select(e => new Entry(e, new CheckBox
+        {
+            Content = e.Name, IsChecked = picked.Contains(e.Model),
+            ToolTip = e.Code + " · " + string.Join(", ", e.Areas), Margin = new Thickness(0, 2, 14, 2),
+        })).ToList();
+        foreach (var (_, box) in _entries)
+        {
+            box.Click += OnlyOnes_Click;
+            chips.Children.Add(box);
+        }
+        _empty = LauncherPage.Text(T.T("No enemy matches."), "Muted");
+        _empty.Visibility = Visibility.Collapsed;
+
+        var foot = new DockPanel { Margin = new Thickness(0, 14, 0, 0), LastChildFill = false };
+        DockPanel.SetDock(foot, Dock.Bottom);
+        _count = LauncherPage.Text("", "Muted");
+        _count.VerticalAlignment = VerticalAlignment.Center;
+        foot.Children.Add(_count);
+        var use = new Wpf.Ui.Controls.Button
+        {
+            Content = T.T("Use"), Appearance = Wpf.Ui.Controls.ControlAppearance.Primary, MinWidth = 90, IsDefault = true,
+        };
+        use.Click += Use_Click;
+        var cancel = new Wpf.Ui.Controls.Button { Content = T.T("Cancel"), MinWidth = 80, Margin = new Thickness(0, 0, 8, 0), IsCancel = true };
+        var clear = new Wpf.Ui.Controls.Button { Content = T.T("Untick all"), Margin = new Thickness(0, 0, 8, 0) };
+        // The count is taken again once the boxes are cleared.
+        clear.Click += ClearBoxes_Click;
+        clear.Click += AllBoxes_Click;
+        foreach (var button in new[] { use, cancel, clear })
+        {
+            DockPanel.SetDock(button, Dock.Right);
+            foot.Children.Add(button);
+        }
+
+        var root = new DockPanel { Margin = new Thickness(22) };
+        root.Children.Add(head);
+        root.Children.Add(foot);
+        root.Children.Add(new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Content = new StackPanel { Children = { chips, _empty } },
+        });
+        Content = root;
+
+        _search.TextChanged += Search_Changed;
+        _kind.SelectionChanged += Kind_Changed;
+        _area.SelectionChanged += Area_Changed;
+        UpdateCount();
+    }
+
+    /// <summary>
     /// Shows only the boxes that match every search term, the chosen area
     /// and the chosen kind.
     /// </summary>

@@ -89,6 +89,72 @@ public sealed class ModsPage : LauncherPage
     int _modReads;
     int _patchReads;
 
+    public ModsPage() : base(Localization.T("Mods"),
+        Localization.T("Which mods load, in which order, merged into one if you like, and the patches to the game."))
+    {
+        _modeBox = new ComboBox { Width = 220, VerticalAlignment = VerticalAlignment.Center };
+        foreach ((string label, string id) in ModeChoices())
+            _modeBox.Items.Add(new ComboBoxItem { Content = label, Tag = id });
+        _modeBox.SelectionChanged += ModeChanged;
+        _modeRing = new ProgressRing { Width = 20, Height = 20, Margin = new(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
+        Add(Card(SymbolRegular.Games16, Localization.T("Load mods"), null, Row(_modeRing, _modeBox), out _modeHint));
+
+        Group(Localization.T("Mods"));
+        Add(Card(SymbolRegular.Folder24, Localization.T("Mods folder"), Localization.T("Each folder in it is one mod"),
+            Row(SmallButton(Localization.T("Browse"), SymbolRegular.FolderOpen24, PickModsFolder),
+                IconButton(SymbolRegular.ArrowClockwise24, Localization.T("Read the folder again"), RefreshModsClicked),
+                IconButton(SymbolRegular.Open24, Localization.T("Open in Explorer"), OpenModsFolder)),
+            out _modsHint));
+        _allBox = TickBox(Localization.T("Include every mod in the merge"));
+        _header = ListHeader();
+        Body.Children.Add(_header);
+        _modList = new StackPanel();
+        Body.Children.Add(_modList);
+        // A drag held at an edge of the page scrolls it at about 60 steps a second.
+        _dragScroll = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
+        _dragScroll.Tick += DragScrollTick;
+
+        _lines = new Paragraph();
+        // The merge rows exist only where the merger is installed; SyncMerge checks for them.
+        if (Merger.Supported)
+        {
+            Group(Localization.T("Merge"));
+            Body.Children.Add(Text(Localization.T("Tick two or more mods above to merge them into one new mod, in their load order."), "Faint"));
+            _nameBox = new TextBox
+            {
+                PlaceholderText = Localization.T("Name of the new mod"), PlaceholderEnabled = true,
+                Width = 240, VerticalAlignment = VerticalAlignment.Center,
+            };
+            _nameBox.TextChanged += NameChanged;
+            _merge = SmallButton(Localization.T("Merge"), SymbolRegular.ArrowAutofitWidth20, MergeClicked, ControlAppearance.Primary);
+            Add(Card(SymbolRegular.Archive24, Localization.T("New mod"), null, Row(_nameBox, _merge), out _mergeStatus));
+            Add(Card(SymbolRegular.WindowConsole20, Localization.T("Merge log"), Localization.T("What the last merge did, file by file"),
+                IconButton(SymbolRegular.Open24, Localization.T("Open the log file"), OpenLogClicked), out _));
+            _log = new RichTextBox
+            {
+                IsReadOnly = true, Height = 220, Margin = new(0, 8, 0, 0),
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                Document = new FlowDocument(_lines),
+            };
+            _log.SetResourceReference(FontFamilyProperty, "MonoFont");
+            Body.Children.Add(_log);
+            ShowPrevious();
+        }
+
+        Group(Localization.T("Patches"));
+        Add(Card(SymbolRegular.Folder24, Localization.T("Patches folder"), Localization.T("XML patches to the game, applied when it starts"),
+            Row(SmallButton(Localization.T("Browse"), SymbolRegular.FolderOpen24, PickPatchesFolder),
+                IconButton(SymbolRegular.ArrowClockwise24, Localization.T("Read the folder again"), RefreshPatchesClicked),
+                IconButton(SymbolRegular.Open24, Localization.T("Open in Explorer"), OpenPatchesFolder)),
+            out _patchesHint));
+        _patchList = new StackPanel();
+        Body.Children.Add(_patchList);
+
+        // A switch started on any page shows its steps here too.
+        SwitchChanged += ShowMode;
+        Loaded += PageLoaded;
+    }
+
     void ShowMode()
     {
         string mode = Switching ?? CuratedMods.Mode(S);

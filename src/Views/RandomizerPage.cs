@@ -40,6 +40,167 @@ public sealed class RandomizerPage : LauncherPage
     private bool _beast, _king, _moonTwo, _nocturne;
     private CancellationTokenSource? _stop;
 
+    public RandomizerPage() : base(Localization.T("Randomizer"),
+        Localization.T("A world of its own: enemies, bosses and items shuffled from a code that friends can make too."))
+    {
+        _o = Standard(NewSeed());
+        _rows = [];
+        _ticks = [];
+
+        _tabs = new Segmented([new(Localization.T("Play world"), "play"), new(Localization.T("Create world"), "create")])
+        {
+            HorizontalAlignment = HorizontalAlignment.Center, MinWidth = 260, Margin = new Thickness(0, 6, 0, 2),
+        };
+        _tabs.Changed += index => ShowTab(index == 0);
+        Body.Children.Add(_tabs);
+        _play = new PageTab { Open = () => ShowTab(true) };
+        _create = new PageTab { Open = () => ShowTab(false), Visibility = Visibility.Collapsed };
+        Body.Children.Add(_play);
+        Body.Children.Add(_create);
+
+        Group(Localization.T("Worlds"), _play);
+        _worlds = new StackPanel();
+        _play.Children.Add(_worlds);
+        _playStatus = Text("", "Muted");
+        _play.Children.Add(_playStatus);
+
+        Group(Localization.T("Mods to build on"), _create);
+        _modChoices = new StackPanel { Margin = new Thickness(14, 8, 14, 8) };
+        _create.Children.Add(_modChoices);
+
+        Group(Localization.T("World"), _create);
+        _codeBox = Box(Localization.T("Paste a world code"), 300, CodeTyped);
+        // Puts every option back the way the pasted code had it.
+        _backToPasted = SmallButton(Localization.T("Back to the pasted code"), SymbolRegular.ArrowUndo24, (_, _) =>
+        {
+            if (_pasted is null) return;
+            _o = FromCode(_pasted).options;
+            Sync();
+        });
+        Add(Card(SymbolRegular.GlobeDesk24, Localization.T("World code"),
+            Localization.T("Friends who make the same code on the same mods get the same world"),
+            Row(_codeBox, _backToPasted), out _codeNote), _create);
+        // Refresh puts the default name in as the placeholder.
+        _nameBox = Box("", 300, _ => { });
+        Add(Card(SymbolRegular.Edit24, Localization.T("World name"), Localization.T("Only on this PC; empty gives the next free name"),
+            _nameBox, out _), _create);
+
+        // Whole-number options, offered as lists: a value a pasted code holds is always one of them.
+        static Choice[] Numbers(IEnumerable<int> values, Func<int, string> label) =>
+            [.. values.Select(n => new Choice(label(n), n.ToString(System.Globalization.CultureInfo.InvariantCulture)))];
+        void Pick(Panel into, SymbolRegular icon, string title, string? hint, IReadOnlyList<Choice> choices,
+            Func<Options, string> get, Func<Options, string, Options> set, Func<bool>? editable = null) =>
+            Bind(ComboRow(icon, title, hint, choices, () => get(_o), v => Set(set(_o, v)), into, 280, Changed),
+                () => get(_o), editable);
+        static int Int(string v) => int.Parse(v, System.Globalization.CultureInfo.InvariantCulture);
+        static string Str(int n) => n.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        Choice[] percent = Numbers(Enumerable.Range(0, 21).Select(i => i * 5), n => Localization.F($"{n} %"));
+
+        Panel enemies = Section(Localization.T("Enemies"), open: true);
+        Pick(enemies, SymbolRegular.Person24, Localization.T("Enemies shuffled"), null, percent,
+            o => Str(o.Chance), (o, v) => o with { Chance = Int(v) });
+        Pick(enemies, SymbolRegular.Gauge24, Localization.T("Enemy strength"), null,
+            [new(Localization.T("Scaled to where they stand"), "slot"), new(Localization.T("Their own"), "off")],
+            o => o.Scaling, (o, v) => o with { Scaling = v });
+        Pick(enemies, SymbolRegular.Trophy24, Localization.T("Echoes and drops"), null,
+            [new(Localization.T("Of the enemy that stood there"), "slot"), new(Localization.T("Of the enemy that stands there now"), "replacement")],
+            o => o.Rewards, (o, v) => o with { Rewards = v });
+        Pick(enemies, SymbolRegular.ImageStack20, Localization.T("Enemy kinds per area"), null,
+            Numbers(Enumerable.Range(0, 41).Select(i => 100 + i * 5), n => n == 100 ? Localization.T("As many as the game has") : Localization.F($"{n} %")),
+            o => Str(o.Headroom), (o, v) => o with { Headroom = Int(v) });
+        Bool(enemies, SymbolRegular.Flash24, Localization.T("Difficult enemies"), null, o => o.DifficultEnemies, (o, v) => o with { DifficultEnemies = v });
+        Bool(enemies, SymbolRegular.LocationArrows24, Localization.T("Enemies away from home"), null, o => o.AwayFromHome, (o, v) => o with { AwayFromHome = v });
+        Bool(enemies, SymbolRegular.ArrowMove24, Localization.T("More randomness"), null, o => o.FreePoses, (o, v) => o with { FreePoses = v });
+        Bool(enemies, SymbolRegular.Cube24, Localization.T("Chalice dungeon enemies"), null, o => o.ChaliceEnemies, (o, v) => o with { ChaliceEnemies = v });
+        Bool(enemies, SymbolRegular.Lightbulb24, Localization.T("No Winter Lanterns"), null, o => o.NoWinterLanterns, (o, v) => o with { NoWinterLanterns = v });
+        Pick(enemies, SymbolRegular.MusicNote24, Localization.T("Bell maidens"), null,
+            [new(Localization.T("Off"), BellMaidenChoices[0]), new(Localization.T("Enemies"), BellMaidenChoices[1]),
+                new(Localization.T("Difficult enemies"), BellMaidenChoices[2])],
+            o => o.BellMaidens, (o, v) => o with { BellMaidens = v });
+        // The two enemy lists are picked in a dialog; their buttons follow the options like the rows.
+        void EnemyList(SymbolRegular icon, string title, string hint, Func<IReadOnlyList<int>> list, Action pick)
+        {
+            WpfButton button = SmallButton(ExcludeSummary(list()), SymbolRegular.Edit24, (_, _) => pick());
+            Add(Card(icon, title, hint, button, out _), enemies);
+            _rows.Add((button, () => button.Content = ExcludeSummary(list()), null));
+        }
+        EnemyList(SymbolRegular.DismissBadge24, Localization.T("Enemies left out"), Localization.T("They never appear in this world"),
+            () => _o.Exclude, PickExcluded);
+        EnemyList(SymbolRegular.CheckmarkCircle24, Localization.T("Only these enemies"), Localization.T("None chosen: every enemy can appear"),
+            () => _o.IncludeOnly ?? [], PickOnly);
+
+        Panel bosses = Section(Localization.T("Bosses"), open: false);
+        Func<bool> swapped = () => _o.Bosses;
+        Bool(bosses, SymbolRegular.Trophy24, Localization.T("Boss arenas"), Localization.T("Bosses change places"), o => o.Bosses, (o, v) => o with { Bosses = v });
+        Subheading(bosses, Localization.T("Mixed fights"));
+        Bool(bosses, SymbolRegular.Person24, Localization.T("Witch of Hemwick"), null, o => o.WitchMix, (o, v) => o with { WitchMix = v }, editable: swapped);
+        Bool(bosses, SymbolRegular.Person24, Localization.T("Shadows of Yharnam"), null, o => o.ShadowsMix, (o, v) => o with { ShadowsMix = v }, editable: swapped);
+        Bool(bosses, SymbolRegular.Person24, Localization.T("Celestial Emissary"), null, o => o.EmissaryMix, (o, v) => o with { EmissaryMix = v }, editable: swapped);
+        Bool(bosses, SymbolRegular.Person24, Localization.T("Living Failures"), null, o => o.FailuresMix, (o, v) => o with { FailuresMix = v }, editable: swapped);
+        Subheading(bosses, Localization.T("In the boss swaps"));
+        Bool(bosses, SymbolRegular.ArrowRepeatAll24, Localization.T("Second stage"), Localization.T("Gascoigne, Ludwig and the Orphan turn into another boss"),
+            o => o.SecondStage, (o, v) => o with { SecondStage = v }, editable: swapped);
+        Bool(bosses, SymbolRegular.Trophy24, Localization.T("Coiled Host"), Localization.T("Needs Nocturne v2.0.0 or later among the ticked mods"),
+            o => o.CoiledHost, (o, v) => o with { CoiledHost = v }, editable: swapped);
+        Bool(bosses, SymbolRegular.Trophy24, Localization.T("Scorched Beast"), Localization.T("Needs Nocturne v5.0.0 or later among the ticked mods"),
+            o => o.ScorchedBeast, (o, v) => o with { ScorchedBeast = v }, editable: swapped);
+        Bool(bosses, SymbolRegular.Trophy24, Localization.T("Moon Presence phase two"), Localization.T("Needs Nocturne v6.1.0 or later among the ticked mods"),
+            o => o.MoonPresenceTwo, (o, v) => o with { MoonPresenceTwo = v }, editable: swapped);
+        Bool(bosses, SymbolRegular.Trophy24, Localization.T("Cainhurst King"), Localization.T("Needs Nocturne v7.0.0 or later among the ticked mods"),
+            o => o.CainhurstKing, (o, v) => o with { CainhurstKing = v }, editable: swapped);
+        Bool(bosses, SymbolRegular.Cube24, Localization.T("Chalice bosses in the pool"), null, o => o.ChaliceBosses, (o, v) => o with { ChaliceBosses = v },
+            editable: () => _o.Bosses || _o.BossesAsEnemies);
+        Subheading(bosses, Localization.T("Chalice-strength"));
+        Bool(bosses, SymbolRegular.Flash24, Localization.T("Rom"), null, o => o.HardRom, (o, v) => o with { HardRom = v });
+        Bool(bosses, SymbolRegular.Flash24, Localization.T("Amygdala"), null, o => o.HardAmygdala, (o, v) => o with { HardAmygdala = v });
+        Bool(bosses, SymbolRegular.Flash24, Localization.T("Ebrietas"), null, o => o.HardEbrietas, (o, v) => o with { HardEbrietas = v });
+        Subheading(bosses, Localization.T("Bosses as enemies"));
+        Func<bool> asEnemies = () => _o.BossesAsEnemies;
+        Bool(bosses, SymbolRegular.Person24, Localization.T("Bosses as enemies"), null, o => o.BossesAsEnemies, (o, v) => o with { BossesAsEnemies = v });
+        Pick(bosses, SymbolRegular.Gauge24, Localization.T("Areas with one"), null, percent,
+            o => Str(o.BossEnemyChance), (o, v) => o with { BossEnemyChance = Int(v) }, asEnemies);
+        Pick(bosses, SymbolRegular.PinMultiple24, Localization.T("At most per area"), null, Numbers(Enumerable.Range(1, 5), Str),
+            o => Str(o.BossEnemyMax), (o, v) => o with { BossEnemyMax = Int(v) }, asEnemies);
+        Bool(bosses, SymbolRegular.ResizeLarge24, Localization.T("Huge bosses as enemies"), null, o => o.HugeBossesAsEnemies,
+            (o, v) => o with { HugeBossesAsEnemies = v }, editable: asEnemies);
+        Pick(bosses, SymbolRegular.Flash24, Localization.T("Boss HP as an enemy"), null, Numbers([8, 10, 12, 14, 16], n => Localization.F($"{n}x")),
+            o => Str(o.BossEnemyHp), (o, v) => o with { BossEnemyHp = Int(v) }, asEnemies);
+
+        Panel items = Section(Localization.T("Items"), open: false);
+        Bool(items, SymbolRegular.Archive24, Localization.T("Treasure"), null, o => o.Treasure, (o, v) => o with { Treasure = v });
+        Bool(items, SymbolRegular.Archive24, Localization.T("Treasure by type"), null, o => o.TreasureByType, (o, v) => o with { TreasureByType = v },
+            editable: () => _o.Treasure);
+        Bool(items, SymbolRegular.Library24, Localization.T("Shops"), null, o => o.Shops, (o, v) => o with { Shops = v });
+        Bool(items, SymbolRegular.Sparkle24, Localization.T("Drops"), null, o => o.Drops, (o, v) => o with { Drops = v });
+        Bool(items, SymbolRegular.Cube24, Localization.T("Chalice materials"), null, o => o.ChaliceMaterials, (o, v) => o with { ChaliceMaterials = v });
+        Bool(items, SymbolRegular.Sparkle24, Localization.T("Blood gems"), null, o => o.GemRoulette, (o, v) => o with { GemRoulette = v });
+        Bool(items, SymbolRegular.WarningBadge20, Localization.T("Cursed blood gems too"), null, o => o.CursedGems, (o, v) => o with { CursedGems = v },
+            editable: () => _o.GemRoulette);
+        Bool(items, SymbolRegular.PersonAccounts24, Localization.T("Random summons"), null, o => o.ShadowsSummons, (o, v) => o with { ShadowsSummons = v });
+        Bool(items, SymbolRegular.Person24, Localization.T("Starting armor"), null, o => o.StarterArmor, (o, v) => o with { StarterArmor = v });
+        Bool(items, SymbolRegular.Wrench16, Localization.T("Starting weapons"), null, o => o.Starters, (o, v) => o with { Starters = v });
+        Pick(items, SymbolRegular.Wrench16, Localization.T("Melee weapons offered"), null, Numbers(Enumerable.Range(1, 5), Str),
+            o => Str(o.StarterMelee), (o, v) => o with { StarterMelee = Int(v) }, () => _o.Starters);
+        Pick(items, SymbolRegular.Wrench16, Localization.T("Firearms offered"), null, Numbers(Enumerable.Range(1, 3), Str),
+            o => Str(o.StarterGuns), (o, v) => o with { StarterGuns = Int(v) }, () => _o.Starters);
+
+        _generate = SmallButton(Localization.T("Make world"), SymbolRegular.Play24, async (_, _) => await GenerateNow(), ControlAppearance.Primary);
+        _cancel = SmallButton(Localization.T("Stop"), SymbolRegular.Stop24, (_, _) => _stop?.Cancel());
+        _cancel.Visibility = Visibility.Collapsed;
+        // The generator reports its share done from 0 to 1.
+        _bar = new System.Windows.Controls.ProgressBar
+        {
+            Maximum = 1, Height = 4, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed,
+        };
+        _generateRow = Card(SymbolRegular.Play24, Localization.T("Make this world"),
+            Localization.T("On the ticked mods; it goes into use at once, with saves of its own"),
+            new StackPanel { Children = { Row(_cancel, _generate), _bar } }, out _status);
+        Add(_generateRow, _create);
+
+        // The code box first shows a code once the page is up; OnShown may have drawn a new seed by then.
+        Loaded += (_, _) => Sync();
+    }
+
     public override void OnShown()
     {
         base.OnShown();

@@ -28,6 +28,92 @@ public sealed class SettingsPage : LauncherPage
     readonly StackPanel _picture;
     System.Windows.Controls.TextBlock? _pictureHint;
 
+    public SettingsPage() : base(Localization.T("Launcher"),
+        Localization.T("How the launcher looks, its language and version, the shader cache, and settings to share."))
+    {
+        Group(Localization.T("Appearance"));
+        // A look or backdrop change shows at once: the shell repaints from the settings.
+        void Repaint() { ShowAppearance(); MainWindow.Instance?.ApplyBackdrop(); }
+        ComboRow(SymbolRegular.PaintBrush24, Localization.T("Theme"), null, LauncherTheme.Themes,
+            () => S.Str("ui_theme"), v => S.Set("ui_theme", v), changed: Repaint);
+        _themeColour = new StackPanel();
+        // Only a colour that parses repaints, so a half-typed one leaves the look as it was.
+        TextRow(SymbolRegular.Color24, Localization.T("Colour"), Localization.T("#RRGGBB, as in any colour picker"),
+            LauncherTheme.DefaultCustomColour, () => S.Str("ui_theme_colour"),
+            v => { S.Set("ui_theme_colour", v); if (LauncherTheme.ParseColour(v) != null) MainWindow.Instance?.ApplyBackdrop(); },
+            _themeColour, 120);
+        Body.Children.Add(_themeColour);
+        ComboRow(SymbolRegular.Image24, Localization.T("Background"), null,
+            [new(Localization.T("The game's artwork"), "game"), new(Localization.T("Your own picture"), "custom")],
+            () => S.Str("ui_background"), v => S.Set("ui_background", v), changed: Repaint);
+        _picture = new StackPanel();
+        Add(Card(SymbolRegular.ImageMultiple24, Localization.T("Background picture"), null,
+            SmallButton(Localization.T("Choose…"), SymbolRegular.FolderOpen24, (_, _) => ChoosePicture()),
+            out _pictureHint), _picture);
+        Body.Children.Add(_picture);
+        ShowAppearance();
+
+        ComboRow(SymbolRegular.Translate24, Localization.T("Interface language"), Localization.T("The launcher's own language"),
+            Localization.Languages.Select(l => new Choice(l.Name, l.Code)).ToArray(),
+            () => S.Str("ui_language"), v => S.Set("ui_language", v),
+            // The texts are read at start: the new language shows after a restart.
+            changed: () =>
+            {
+                if (Prompt.Confirm(Localization.T("Interface language"),
+                        Localization.T("The launcher restarts to show the new language."), Localization.T("Restart")))
+                    Restart();
+            });
+
+        Group(Localization.T("Updates"));
+        _updateNow = SmallButton(Localization.T("Update"), SymbolRegular.ArrowDownload24,
+            async (_, _) => { if (Ws.Update is { } update) await MainWindow.Instance.InstallVersionAsync(update); },
+            ControlAppearance.Primary);
+        Add(Card(SymbolRegular.ArrowSync16, Localization.T("Launcher updates"), null,
+            Row(_updateNow, SmallButton(Localization.T("Check now"), SymbolRegular.ArrowClockwise24,
+                async (_, _) => await Ws.CheckForUpdatesAsync(quiet: false))),
+            out _updateHint));
+        _versions = new System.Windows.Controls.ComboBox { Width = 240, VerticalAlignment = VerticalAlignment.Center };
+        _installVersion = SmallButton(Localization.T("Install"), SymbolRegular.ArrowDownload24,
+            async (_, _) => await InstallChosenVersionAsync());
+        // Install is on only while a listed release is chosen.
+        _versions.SelectionChanged += (_, _) =>
+            _installVersion.IsEnabled = _versions.SelectedItem is System.Windows.Controls.ComboBoxItem { Tag: Updater.Release };
+        Add(Card(SymbolRegular.Archive24, Localization.T("Version"),
+            Localization.T("Any published version, an older one too"),
+            Row(_versions, _installVersion, IconButton(SymbolRegular.ArrowClockwise24, Localization.T("Load the list again"),
+                (_, _) => _ = LoadVersionsAsync(force: true))),
+            out _versionHint));
+        UpdateUpdates();
+        Ws.UpdateStateChanged += UpdateUpdates;
+
+        Group(Localization.T("Shader cache"));
+        Add(Card(SymbolRegular.DatabaseLightning16, Localization.T("Shader cache"),
+            Localization.T("The compiled shaders the game keeps. A catalog from another player spares the first stutters"),
+            Row(SmallButton(Localization.T("Clear"), SymbolRegular.Delete24, (_, _) => ClearShaderCache()),
+                SmallButton(Localization.T("Export…"), SymbolRegular.Save24, (_, _) => ExportShaderCache()),
+                SmallButton(Localization.T("Add…"), SymbolRegular.FolderOpen24, (_, _) => ImportShaderCache())),
+            out _));
+
+        Group(Localization.T("Share settings"));
+        Add(Card(SymbolRegular.Copy24, Localization.T("Share your settings"),
+            Localization.T("Graphics, engine, controls and cheats, as a code to paste or a file"),
+            Row(SmallButton(Localization.T("Copy code"), SymbolRegular.Copy24, (_, _) => CopySettingsCode()),
+                SmallButton(Localization.T("Save settings file"), SymbolRegular.Save24, (_, _) => SaveSettingsFile())),
+            out _));
+        Add(Card(SymbolRegular.ArrowDownload24, Localization.T("Import settings"),
+            Localization.T("Someone else's settings; you see the changes first, and yours are saved before"),
+            Row(SmallButton(Localization.T("Paste code"), SymbolRegular.Copy24, (_, _) => ImportSettingsCode()),
+                SmallButton(Localization.T("Open file"), SymbolRegular.FolderOpen24, (_, _) => ImportSettingsFile())),
+            out _));
+
+        Group(Localization.T("Rebuild"));
+        // Rebuilding needs the sources next to this copy; without them the row only tells the version.
+        var rebuild = Row(SmallButton(Localization.T("Rebuild"), SymbolRegular.Wrench16, (_, _) => Rebuild(force: false)),
+            SmallButton(Localization.T("Rebuild everything"), SymbolRegular.ArrowRepeatAll24, (_, _) => Rebuild(force: true)));
+        rebuild.Visibility = Paths.SourceRoot != null ? Visibility.Visible : Visibility.Collapsed;
+        Add(Card(SymbolRegular.Wrench16, Localization.T("Launcher build"), null, rebuild, out _buildHint));
+    }
+
     public override void OnShown()
     {
         Refresh();
