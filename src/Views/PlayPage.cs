@@ -264,6 +264,8 @@ public sealed class PlayPage : LauncherPage
         Add(Card(SymbolRegular.ShieldDismiss24, Localization.T("Save backups"),
             Localization.F($"Before every start and every {SaveBackups.PlayEvery.TotalMinutes:0} minutes while playing, when this profile's saves changed. The newest {10} and {6} from play are kept"),
             Row(_restoreButton,
+                // The editor's window takes the main window as its owner itself.
+                SmallButton(Localization.T("Save editor"), SymbolRegular.Edit24, (_, _) => new SaveEditorWindow(S).Show()),
                 IconButton(SymbolRegular.Open24, Localization.T("Open the backups folder"),
                     (_, _) =>
                     {

@@ -152,6 +152,67 @@ public sealed partial class SeamlessPage
     private void UseWorldAndJoin(FoundParty party, JoinChoice advice, TextBlock? hint) =>
         UseWorldAndJoin(party.Info.Name, party.Mods, advice, hint, () => JoinParty(party), () => _partySignature = "\0");
 
+    /// <summary>Builds the host's randomized world when it isn't here yet, switches the game to it
+    /// and joins; one build at a time.</summary>
+    private async void UseWorldAndJoin(string name, string mods, JoinChoice advice, TextBlock? hint, Action join, Action redraw)
+    {
+        if (Ws.Game.Running)
+        {
+            Prompt.Tell(Localization.T("Join ") + name, Localization.T("Restart the game to join ") + name + ".");
+            return;
+        }
+        if (_worldBuilding) return;
+        if (!Prompt.Confirm(Localization.T("Randomized world"),
+                string.Format(Localization.T("{0} plays a randomized world. It is built now, which can take a few minutes, and your game switches to it (your other mods are paused; My mods brings them back). Continue?"), name),
+                Localization.T("Build world and join")))
+            return;
+        _worldBuilding = true;
+        var dir = GameEnvironment.ModsDir(S);
+        var manifest = _rowManifest;
+        // Each step shows on the world build's bar and on the row's hint line.
+        void Step(double fraction, string text)
+        {
+            ShowWorldBuild(fraction, text);
+            if (hint is not null) SetHint(hint, text);
+        }
+        // The host's Nocturne is downloaded first when the world is built on it.
+        Task Build(JoinChoice choice, Action<double, string> step) => CuratedMods.UseWorldAsync(S, dir, choice, manifest,
+            new Progress<double>(f => step(f, string.Format(Localization.T("Downloading Nocturne {0}: {1}%"), choice.Version, (int)(f * 100)))),
+            hostLabel: mods, buildProgress: step);
+        Task Join()
+        {
+            Ws.SaveSoon();
+            _worldBuild.Visibility = Visibility.Collapsed;
+            // The row's advice changes now that the world is in place, so the list is redrawn.
+            redraw();
+            join();
+            return Task.CompletedTask;
+        }
+        try
+        {
+            // WorldRejoin marks this host as tried, so the automatic retry after a refused join
+            // does not build its world again. A press for a host tried before builds once more.
+            if (!await WorldRejoin.RunAsync(mods, advice, () => Task.CompletedTask, Build, Join, Step))
+            {
+                Step(0, Localization.T("Building the host's world…"));
+                await Build(advice, Step);
+                await Join();
+            }
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or InvalidOperationException or HttpRequestException
+            or OperationCanceledException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        {
+            _worldBuild.Visibility = Visibility.Collapsed;
+            Prompt.Tell(Localization.T("Randomized world"), Localization.F($"The world could not be built: {error.Message}"));
+            // The mods folder may have changed (a Nocturne download), so the row is drawn again.
+            redraw();
+        }
+        finally
+        {
+            _worldBuilding = false;
+        }
+    }
+
     /// <summary>Shows the world build's progress bar and current step.</summary>
     private void ShowWorldBuild(double fraction, string text)
     {

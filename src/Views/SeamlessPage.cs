@@ -143,6 +143,303 @@ public sealed partial class SeamlessPage : LauncherPage
     {
     }
 
+    /// <summary>Builds the page, one tab each: the party (the mode, the host's and the guest's
+    /// panes with their VPN bar and connection check), the host's rules, the player's own
+    /// settings and the party saves. <paramref name="previewPublic"/> pins the host type, to
+    /// preview the public or the private hosting panes.</summary>
+    public SeamlessPage(bool? previewPublic)
+        : base(Localization.T("Co-op"), Localization.T("Host or join a party, and set its rules."))
+    {
+        _previewPublic = previewPublic;
+        _byMode = [];
+        _vpn = new VpnConnection();
+
+        _tabPages = Enumerable.Range(0, 4).Select(i => new PageTab { Open = () => ShowTab(i, false) }).ToArray();
+        _tabs = new Segmented(new Choice[]
+        {
+            new(Localization.T("Party"), "party"), new(Localization.T("Host rules"), "rules"),
+            new(Localization.T("Your settings"), "own"), new(Localization.T("Saves"), "saves"),
+        }) { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 14, 0, 0) };
+        _tabs.Changed += i => ShowTab(i, true);
+        Body.Children.Add(_tabs);
+        foreach (var tab in _tabPages) Body.Children.Add(tab);
+
+        // ---- Tab 0: the mode, then the host's or the guest's pane. ----
+        Target = _tabPages[0];
+        var party = Section(Localization.T("Co-op"), _ => true);
+        _mode = ComboRow((SymbolRegular)0xF5A9, Localization.T("Party mode"),
+            Localization.T("Off plays alone. Host opens your world to a party; Join goes into another hunter's world."),
+            [new(Localization.T("Off"), ""), new(Localization.T("Host"), "host"), new(Localization.T("Join"), "join")],
+            () => S.Str("party_mode"), v => S.Set("party_mode", v), party,
+            changed: () => { DefaultHostType(); ShowMode(); RunCheck(); }, buttons: true);
+        Add(Card((SymbolRegular)0xF5A9, Localization.T("Mods"), null,
+            SmallButton(Localization.T("Workshop"), SymbolRegular.AppFolder24, (_, _) => OpenModsPage()), out _gameModeHint), party);
+        TextRow((SymbolRegular)0xF5A9, Localization.T("Your name"),
+            Localization.T("What the other hunters see: 1–16 letters, numbers, underscores or hyphens."), "Hunter",
+            () => S.Str("party_name"), v => S.Set("party_name", v), Rows(InParty, party));
+
+        var host = Section(Localization.T("Host"), Hosting);
+        _hostChecks = new StackPanel();
+        host.Children.Add(_hostChecks);
+        Choice[] types = [new(Localization.T("Nightwatch Online"), "1"), new(Localization.T("UPnP/VPN/LAN"), "0")];
+        _hostMode = new Segmented(types);
+        _hostMode.Select(IsPublic ? 0 : 1, notify: false);
+        _hostMode.Changed += i => ChangeHostMode(types[i].Value);
+        var hostType = Add(Card((SymbolRegular)0xF45B, Localization.T("Party type"),
+            Localization.T("Nightwatch Online: players on the Nightwatch VPN find your party in its lobby. UPnP/VPN/LAN: friends join with your invite code."),
+            _hostMode, out _, wide: true), host);
+        // Without the Nightwatch VPN there is nothing to choose, except in a preview.
+        if (NightwatchVpn.Shipped is null && _previewPublic is null) hostType.Visibility = Visibility.Collapsed;
+        _hostVpnBar = VpnBar();
+        host.Children.Add(_hostVpnBar);
+        _hostPassword = PasswordRow(host, () => S.PartyPassword, v => S.PartyPassword = v,
+            Localization.T("Every guest types the same password. Empty: anyone who sees your party can join."), Localization.T("Party password"));
+        _hostSize = PartySizeRow(host, Localization.T("Players in the party, you included."));
+        var listed = new ToggleSwitch { IsChecked = Ini.Get("party_discovery", "1") == "1", VerticalAlignment = VerticalAlignment.Center };
+        listed.Click += (_, _) =>
+        {
+            // CoopHostMode ties the lobby listing and the open party to this switch.
+            ApplyHostMode(IsPublic, listed.IsChecked == true);
+            Ws.SaveSoon();
+            UpdateInvite();
+        };
+        _onlineCodeButton = SmallButton(Localization.T("Copy online code"), SymbolRegular.Copy24, (_, _) => Copy(_onlineCode));
+        _onlineCodeButton.Margin = new Thickness(0, 0, 12, 0);
+        Add(Card((SymbolRegular)0xF45B, Localization.T("Show my party in the lobby browser"),
+            Localization.T("Off: your party is not listed, and players join with your code."), Row(_onlineCodeButton, listed), out _), host);
+        _privateCodes = new StackPanel();
+        host.Children.Add(_privateCodes);
+        _internetButton = SmallButton(Localization.T("Copy internet code"), SymbolRegular.Copy24, (_, _) => Copy(_internetCode));
+        _lanButton = SmallButton(Localization.T("Copy LAN code"), SymbolRegular.Copy24, (_, _) => Copy(_lanCode));
+        Add(Card((SymbolRegular)0xF5A9, Localization.T("Invite codes"),
+            Localization.T("The internet code for friends elsewhere, the LAN code for friends on your network or VPN."),
+            Row(_internetButton, _lanButton), out _inviteHint), _privateCodes);
+
+        var advanced = Fold(Localization.T("Advanced"), Hosting);
+        _vpnPick = new ComboBox { Width = 280, VerticalAlignment = VerticalAlignment.Center };
+        _vpnPick.SelectionChanged += (_, _) =>
+        {
+            // The label is stored as the preference UpdateRoute matches; its own refills are skipped.
+            if (_syncingVpn || _vpnPick.SelectedItem is not string label) return;
+            Ini.Set("party_vpn", label);
+            Ws.SaveSoon();
+            UpdateRoute();
+            RunCheck();
+        };
+        _vpnPickRow = Add(Card((SymbolRegular)0xF45B, Localization.T("VPN your friends are in"),
+            Localization.T("Several VPNs are up; the party uses this one."), _vpnPick, out _), advanced);
+        TextRow((SymbolRegular)0xF6AA, Localization.T("Party port"), Localization.T("After a change, friends need your new code."), "9307",
+            () => S.Str("party_port"), v => S.Set("party_port", v), advanced, 120);
+        TextRow((SymbolRegular)0xF45B, Localization.T("Public address"),
+            Localization.T("Empty: looked up. Set it when friends reach you at another address, such as a forwarded port."), "",
+            () => S.Str("party_public_addr"), v => S.Set("party_public_addr", v), advanced);
+        TextRow((SymbolRegular)0xF45B, Localization.T("STUN server"), Localization.T("Looks up your public address; off skips the lookup."), "",
+            () => S.Str("party_stun"), v => S.Set("party_stun", v), advanced);
+        ToggleRow((SymbolRegular)0xF45B, Localization.T("UPnP"), Localization.T("Asks your router to open the party port."),
+            () => SeamlessSettings.Flag(S, "party_upnp"), v => S.Set("party_upnp", v), advanced);
+
+        // The check panel moves between the host's and the guest's pane (ShowMode).
+        _checkBanner = CheckBanner();
+        _checkPanel = new StackPanel { Children = { _checkBanner } };
+        Add(Card((SymbolRegular)0xF8C1, Localization.T("Network diagnostic"),
+            Localization.T("Checks the connection and writes a report without names or addresses, to share when asking for help."),
+            SmallButton(Localization.T("Run"), (SymbolRegular)0xF8C1, (_, _) => CheckConnection()), out _), _checkPanel);
+
+        var join = Section(Localization.T("Join"), Joining);
+        _joinChecks = new StackPanel();
+        join.Children.Add(_joinChecks);
+        _worldBuildText = Text("", "Faint");
+        _worldBuildBar = new ProgressBar { Maximum = 1, Height = 4, Margin = new Thickness(0, 6, 0, 0) };
+        _worldBuild = new StackPanel
+        {
+            Margin = new Thickness(14, 8, 14, 4),
+            Visibility = Visibility.Collapsed,
+            Children = { _worldBuildText, _worldBuildBar },
+        };
+        join.Children.Add(_worldBuild);
+        join.Children.Add(VpnBar());
+        _searchBox = new TextBox { PlaceholderText = Localization.T("Search by name"), PlaceholderEnabled = true, Width = 220, Margin = new Thickness(0, 0, 12, 0) };
+        _searchBox.TextChanged += (_, _) => { RefreshLobby(); RefreshParties(); };
+        var filters = WrapRow(_searchBox,
+            LobbyFilter(Localization.T("Hide full"), "lobby_hide_full"),
+            LobbyFilter(Localization.T("Hide other versions"), "lobby_hide_wrong_build"),
+            LobbyFilter(Localization.T("Only without a password"), "lobby_no_password"),
+            SmallButton(Localization.T("Refresh"), SymbolRegular.ArrowClockwise24, (_, _) => RefreshLists()));
+        filters.Margin = new Thickness(14, 8, 14, 4);
+        _lobbyCount = Text("", "Faint");
+        _lobbyHint = Text("", "Faint");
+        _lobbyHint.TextWrapping = TextWrapping.Wrap;
+        _lobbyList = new StackPanel();
+        _lobbyScroll = new ScrollViewer { MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _lobbyList };
+        foreach (var element in new UIElement[] { filters, _lobbyCount, _lobbyHint, _lobbyScroll }) join.Children.Add(element);
+
+        var nearby = Section(Localization.T("Parties on your networks"), Joining);
+        _partiesHint = Text("", "Faint");
+        _partiesHint.TextWrapping = TextWrapping.Wrap;
+        _partyList = new StackPanel();
+        nearby.Children.Add(_partiesHint);
+        nearby.Children.Add(_partyList);
+
+        var byCode = Section(Localization.T("Join by code or address"), Joining);
+        _codeBox = TextRow((SymbolRegular)0xF4E5, Localization.T("Host's code or address"),
+            Localization.T("The invite code the host sent, or an address such as 192.168.1.20:9307."), "BBP3-…",
+            () => S.Str("party_code"), v => S.Set("party_code", v), byCode);
+        _joinPassword = PasswordRow(byCode, () => S.JoinPassword(S.Str("party_code")),
+            v => S.SetJoinPassword(S.Str("party_code"), v), Localization.T("Remembered for this host."), Localization.T("Host's password"));
+        var go = SmallButton(Localization.T("Join"), (SymbolRegular)0xF4E5, async (_, _) => await StartJoin(), ControlAppearance.Primary);
+        go.HorizontalAlignment = HorizontalAlignment.Right;
+        go.Margin = new Thickness(14, 8, 14, 10);
+        byCode.Children.Add(go);
+
+        // ---- Tab 1: the host's rules, starting with the setup wizard's. ----
+        Target = _tabPages[1];
+        var presets = Section(Localization.T("Presets"), Hosting);
+        Add(Card((SymbolRegular)0xF5A9, Localization.T("Setup wizard"), null,
+            Row(SmallButton(Localization.T("Setup wizard"), SymbolRegular.WandSparkles24, (_, _) => CoopWizard.Open()),
+                SmallButton(Localization.T("Back to recommended"), SymbolRegular.ArrowReset24, (_, _) => BackToRecommended())),
+            out _presetHint), presets);
+        IniNumbers(presets,
+            ("party_boss_hp", Localization.T("Boss health (%)"), 150),
+            ("party_boss_damage", Localization.T("Boss damage (%)"), 10),
+            ("party_boss_poise", Localization.T("Boss poise (%)"), 0),
+            ("party_enemy_hp", Localization.T("Enemy health (%)"), 50),
+            ("party_enemy_damage", Localization.T("Enemy damage (%)"), 0),
+            ("party_enemy_poise", Localization.T("Enemy poise (%)"), 0));
+        IniToggles(presets,
+            ("party_phantom_hp", Localization.T("Guest health cut"), false),
+            ("party_level_sync", Localization.T("Level sync"), true),
+            ("party_boss_drops", Localization.T("Boss drops for guests"), true),
+            ("party_travel_vote", Localization.T("Travel by vote"), false));
+        var rot = IniToggles(presets, ("party_rot", Localization.T("Rot on death"), false))[0];
+        IniToggles(Under(rot, presets),
+            ("party_rot_cleanse_boss", Localization.T("A boss's death cleanses rot"), true),
+            ("party_rot_cleanse_killer", Localization.T("Killing your killer cleanses rot"), true),
+            ("party_rot_cleanse_echoes", Localization.T("Retrieved echoes cleanse rot"), true),
+            ("party_rot_extra", Localization.T("Stamina rot"), false));
+
+        var rules = Section(Localization.T("Host rules"), Hosting);
+        var gather = IniToggles(rules, ("party_gather", Localization.T("Gather the party"), true))[0];
+        IniToggles(Under(gather, rules), ("party_guest_gather", Localization.T("Guests gather too"), true));
+        IniToggles(rules,
+            ("party_layer_travel", Localization.T("Dungeon lamps take the party"), true),
+            ("party_open_world", Localization.T("Remove multiplayer barriers"), true),
+            ("party_open_any_level", Localization.T("Any level joins an open game"), false),
+            ("party_skip_prologue", Localization.T("Skip the prologue"), false),
+            ("party_guest_respawn", Localization.T("Guest respawn"), true),
+            ("party_guest_revive_inplace", Localization.T("Guests get up in place"), true),
+            ("party_guest_refill", Localization.T("Refill guest supplies"), true),
+            ("party_chalice_rejoin", Localization.T("Stay in Chalice Dungeons"), true),
+            ("party_kill_record", Localization.T("Party kills stay dead"), true),
+            ("party_boss_share", Localization.T("Bosses turn on every hunter"), true),
+            ("party_any_kidnap", Localization.T("Snatchers take the whole party"), true),
+            ("party_npc_mirror", Localization.T("Gone NPCs are gone for guests"), true),
+            ("party_npc_fights", Localization.T("Hostile NPCs for everyone"), true),
+            ("party_covenant_per_player", Localization.T("Own covenant quests"), true),
+            ("party_story_mirror", Localization.T("Cutscenes for every player"), true));
+        var lamps = IniToggles(rules, ("party_share_lamps", Localization.T("Shared lamps"), true))[0];
+        IniToggles(Under(lamps, rules), ("party_guests_bring_lamps", Localization.T("Guests bring their lamps"), true));
+        var fire = IniToggles(rules, ("party_friendly_fire", Localization.T("Friendly fire"), false))[0];
+        IniToggles(Under(fire, rules), ("party_pvp_full_hp", Localization.T("Full health in PvP"), true));
+
+        // ---- Tab 2: what each player sets for their own game. ----
+        Target = _tabPages[2];
+        var start = Section(Localization.T("Game start"), InParty);
+        StartupRows(start);
+        foreach (var (key, _, label) in SeamlessSettings.Switches)
+            ToggleRow((SymbolRegular)0xF606, label, PartyInfo(key), () => SeamlessSettings.Flag(S, key), v => S.Set(key, v), start);
+        IniToggles(start,
+            ("party_grant_bells", Localization.T("Grant co-op bells"), true),
+            ("party_story", Localization.T("Shared story and endings"), true));
+        var progress = IniToggles(start, ("party_progress", Localization.T("Shared progression"), true))[0];
+        IniToggles(Under(progress, start), ("party_progress_npc", Localization.T("Shared NPC quest choices"), true));
+
+        var own = Section(Localization.T("In the game"), InParty);
+        IniToggles(own,
+            ("party_hud", Localization.T("Party HUD"), true),
+            ("party_name_tags", Localization.T("Name plates"), true),
+            ("party_through_walls", Localization.T("Companions on the map"), true),
+            ("party_glow_off", Localization.T("No phantom glow"), true),
+            ("party_pings", Localization.T("Pings"), true),
+            ("party_map_marks", Localization.T("Shared map marks"), true),
+            ("party_look_sync", Localization.T("Live appearance"), true),
+            ("party_hide_bad_names", Localization.T("Hide hateful names"), true),
+            ("party_conn_warnings", Localization.T("Connection warnings"), true),
+            ("party_splitscreen", Localization.T("Splitscreen"), false));
+        ComboRow((SymbolRegular)0xF5A9, Localization.T("Above companions"), PartyInfo("party_overhead"),
+            [
+                new(Localization.T("Nothing"), "off"), new(Localization.T("Name"), "name"),
+                new(Localization.T("Name and level"), "level"), new(Localization.T("Name and health"), "health"),
+                new(Localization.T("Name and deaths"), "deaths"), new(Localization.T("Name and ping"), "ping"),
+            ],
+            () => Ini.Get("party_overhead", "name"), v => Ini.Set("party_overhead", v), own);
+        ComboRow((SymbolRegular)0xF5A9, Localization.T("Party messages"), PartyInfo("party_messages"),
+            [new(Localization.T("All"), "all"), new(Localization.T("Only errors"), "errors"), new(Localization.T("None"), "none")],
+            () => Ini.Get("party_messages", "all"), v => Ini.Set("party_messages", v), own);
+        var toasts = IniToggles(own, ("party_toasts", Localization.T("Join, leave and travel notices"), true))[0];
+        IniToggles(Under(toasts, own), ("party_item_notices", Localization.T("Shared item notices"), true));
+        var chat = IniToggles(own, ("party_chat", Localization.T("Party chat"), true))[0];
+        IniToggles(Under(chat, own), ("party_chat_receive", Localization.T("Show the others' lines"), true));
+        var talk = IniToggles(own, ("party_npc_talk", Localization.T("Companions' NPC conversations"), true))[0];
+        IniNumbers(Under(talk, own), ("party_npc_talk_range", Localization.T("Conversation range"), 20));
+        var keys = IniToggles(own, ("party_key_view", Localization.T("Own key items as a guest"), true))[0];
+        IniToggles(Under(keys, own), ("party_key_items_summoned", Localization.T("Keys at once as a guest"), true));
+        IniToggles(own,
+            ("party_give_items", Localization.T("Give items"), true),
+            ("party_give_gear", Localization.T("Give weapons and armor"), true),
+            ("party_parallel_follow", Localization.T("Load with the host"), true),
+            ("party_load_beside", Localization.T("Arrive beside the host"), true),
+            ("party_quick_rejoin", Localization.T("Quick rejoin"), true),
+            ("party_settled_drop", Localization.T("Smooth arrival"), true),
+            ("party_nw_direct", Localization.T("Direct link over the Nightwatch VPN"), false),
+            ("party_guest_altar", Localization.T("Ritual Altar as a guest"), true),
+            ("party_glyph_list", Localization.T("Party glyph list"), true));
+        var glyphs = IniToggles(own, ("chalice_glyphdb", Localization.T("Community Chalice glyphs"), true))[0];
+        IniToggles(Under(glyphs, own), ("chalice_glyph_browser", Localization.T("Chalice Glyph Browser"), true));
+
+        // ---- Tab 3: the party saves. ----
+        Target = _tabPages[3];
+        var saves = Section(Localization.T("Party saves"), InParty);
+        Add(Card(SymbolRegular.ArrowDownload24, Localization.T("Import saves"),
+            Localization.T("From another install, a folder or a file, into this profile's single-player or party saves."),
+            SmallButton(Localization.T("Import…"), SymbolRegular.FolderOpen24, (_, _) => ImportSaves()), out _), saves);
+        Add(Card(SymbolRegular.Copy24, Localization.T("Copy party character to offline"),
+            Localization.T("Into the same single-player slot; your party save is not changed."),
+            SmallButton(Localization.T("Copy…"), SymbolRegular.Copy24, async (_, _) => await CopyPartyToOffline()), out _), saves);
+        Add(Card(SymbolRegular.CheckmarkCircle24, Localization.T("Check party saves"), null,
+            SmallButton(Localization.T("Check"), SymbolRegular.CheckmarkCircle24, async (_, _) => await SaveAction("check")), out _), saves);
+        Target = Body;
+
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _timer.Tick += (_, _) =>
+        {
+            // The lists redraw only when what they show changed; the adapters and the public
+            // address are read again every fifth tick.
+            RefreshLobby();
+            RefreshParties();
+            if (++_ticks % 5 != 0) return;
+            RefreshRoute();
+            RefreshPublic();
+        };
+        // The timer, the listeners and the mods switch are followed only while the page is
+        // loaded. StartListener reads IsLoaded, which is already false in Unloaded.
+        Loaded += (_, _) =>
+        {
+            _timer.Start();
+            ModsPage.SwitchChanged += ShowGameMode;
+            StartListener();
+            RefreshRoute();
+            RunCheck();
+        };
+        Unloaded += (_, _) =>
+        {
+            _timer.Stop();
+            ModsPage.SwitchChanged -= ShowGameMode;
+            StartListener();
+        };
+        DefaultHostType();
+        ShowMode();
+    }
+
     /// <summary>Says which mods the game runs with: none, Nocturne, a randomized world or the
     /// player's own. A later call wins over an earlier one still reading the mods folder.</summary>
     private async void ShowGameMode()
