@@ -51,8 +51,10 @@ public sealed class VpnEnrolmentService : IAsyncDisposable
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, o => o.UseHttps(_tls)));
         _app = builder.Build();
-        _app.MapPost("/v1/enroll", Enrol);
-        _app.MapPost("/v1/renew", Renew);
+        // Mapped as request delegates that run the answer: a handler taking only the context would
+        // otherwise be taken for one itself and its answer dropped.
+        _app.MapPost("/v1/enroll", async context => await (await Enrol(context)).ExecuteAsync(context));
+        _app.MapPost("/v1/renew", async context => await (await Renew(context)).ExecuteAsync(context));
         _app.StartAsync().GetAwaiter().GetResult();
         Port = port;
     }

@@ -106,7 +106,7 @@ public class CoopServerTests
         var build = PartyDiscovery.BuildPrefix("1.4.0") + "release";
         var parties = new List<LobbyParty>();
         for (int i = 0; i < 10; i++)
-            parties.Add(new LobbyParty($"hunter{i:00}", IPAddress.Parse("10.8.0." + (10 + i)), 9307, i % 4, 4, build));
+            parties.Add(new LobbyParty($"hunter{i:00}", IPAddress.Parse("10.8.0." + (10 + i)), 9307, i % 4, 3, build));
         parties.Add(new LobbyParty("oldbuild", IPAddress.Parse("10.8.0.40"), 9307, 1, 4, "nightwatch-coop-1.3.0-x"));
         parties.Add(new LobbyParty("locked", IPAddress.Parse("10.8.0.41"), 9307, 1, 4, build, Password: true,
             Mods: "nocturne@2.1", Rules: true, RuleFlags: 8, Insight: 1));
