@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the seamless port's party save tool, party_save_tool.py in the seamless scripts folder.
 
-SeamlessSession runs it with the port's Python as `party_save_tool.py <verb> [argument] --user <user folder>`
-and shows what it prints. Saves are the JSON hunters the save editor stand-in keeps: party ones under
+SeamlessSession runs it with the port's Python as `party_save_tool.py <verb> --user <user folder> [argument]`
+and shows what it prints; list and copy come under the `offline` verb, as its offline tool sends them. Saves are the JSON hunters the save editor stand-in keeps: party ones under
 <user>/savedata_party/1/<title>/SPRJ0005/userdata000N, single-player ones under savedata/.
   list         JSON [{"slot", "name", "level", "replaces"}]: the party hunters, and the single-player
                hunter in the same slot each would replace (null for an empty slot).
@@ -24,6 +24,8 @@ if "--user" in args:
     user = args[at + 1]
     del args[at:at + 2]
 verb, rest = (args + [""])[0], args[1:]
+if verb == "offline":
+    verb, rest = (rest + [""])[0], rest[1:]
 
 
 def folder(kind, title=None):
@@ -75,4 +77,4 @@ elif verb == "check":
     print(f"{len(party)} party saves, {bad} unreadable")
     sys.exit(1 if bad else 0)
 else:
-    sys.exit(f"unknown verb {verb!r}: list, copy <slot> or check")
+    sys.exit(f"unknown verb {verb!r}: offline list, offline copy <slot> or check")
