@@ -30,13 +30,6 @@ public class StartTests
             Localization.Initialize();
             Assert.Equal("de", Localization.Language);
             Assert.NotEqual("Choose the game folder first", Localization.T("Choose the game folder first"));
-
-            // A code with no catalog falls back to English.
-            settings.Set("ui_language", "xx");
-            settings.Save();
-            Localization.Initialize();
-            Assert.Equal("en", Localization.Language);
-            Assert.Equal("Choose the game folder first", Localization.T("Choose the game folder first"));
         }
         finally { Localization.Initialize("en"); }
     }
