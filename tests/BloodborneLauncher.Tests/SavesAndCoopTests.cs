@@ -97,7 +97,7 @@ public class SavesAndCoopTests
     }
 
     [Fact]
-    public async Task AVpnInstallIsSavedAndLoaded_AndAnExpiredOneIsNotUsedWhenItCannotBeRenewed()
+    public async Task AVpnInstallIsSavedAndLoaded_AndAnExpiredOneIsNotUsed_AfterTheWindowsOnlyKeyStore()
     {
         var dir = TestEnv.NewDir("vpn");
         // Nothing listens on this loopback port, so every renewal is unreachable.
