@@ -12,6 +12,21 @@ public static partial class GameEnvironment
     ];
 
     /// <summary>
+    /// The Display and Engine pages' settings, and the variable each one sets: on/off ones as "1"/"0",
+    /// choices as they are stored.
+    /// </summary>
+    private static readonly (string Key, string Env, bool OnOff)[] PageSettings =
+    [
+        ("display_device", "BB_DISPLAY_DEVICE", false), ("fullscreen", "BB_FULLSCREEN", true),
+        ("borderless_fullscreen", "BB_BORDERLESS_FULLSCREEN", true), ("present_mode", "BB_PRESENT_MODE", false),
+        ("overlay_keys", "BB_OVERLAY_KEYS", false), ("language", "BB_LANGUAGE", false),
+        ("legacy_shaders", "BB_LEGACY_SHADERS", true), ("fsr4_balanced", "BB_FSR4_BALANCED", true),
+        ("draw_pipe", "BB_DRAW_PIPE", false), ("readbacks", "BB_READBACKS", false), ("legacy_cpu", "BB_LEGACY_CPU", false),
+        ("sound_output", "BB_SOUND_OUTPUT", false), ("mute_unfocused", "BB_MUTE_UNFOCUSED", true),
+        ("audio_priority", "BB_AUDIO_PRIORITY", true),
+    ];
+
+    /// <summary>
     /// The environment the game starts with: the SDL hints, the launcher's settings, the engine switches
     /// changed from their defaults, and the extra variables last, so they win over all of these.
     /// <paramref name="launch"/> is true for the game being started now; false (the party-hash
@@ -28,6 +43,7 @@ public static partial class GameEnvironment
             if (key.StartsWith("exp_", StringComparison.Ordinal))
                 env[key == "exp_camera_easing" ? "BB_CAMERA_FIX" : "BB_" + key[4..].ToUpperInvariant()] = s.Bool(key) ? "1" : "0";
         foreach (var (key, name) in Diagnostics) env[name] = s.Bool(key) ? "1" : "0";
+        foreach (var (key, name, onOff) in PageSettings) env[name] = onOff ? s.Bool(key) ? "1" : "0" : s.Str(key);
         env["BB_FPS"] = Fps(s);
         env["BB_USER_DIR"] = UserDir(s);
         // An empty folder means none, as DlcDir gives when nothing is found.

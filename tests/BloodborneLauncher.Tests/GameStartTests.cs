@@ -26,13 +26,16 @@ public class GameStartTests
     {
         var (s, _) = Setup("""
             {"env:BB_SKIP_GAME_CHECK": "1", "env:BB_INTEL_TONEMAP_FIX": "1", "exp_camera_easing": true,
-             "extra_env": "BB_INTEL_TONEMAP_FIX=0 BB_FPS=45"}
+             "extra_env": "BB_INTEL_TONEMAP_FIX=0 BB_FPS=45", "present_mode": "Fifo", "mute_unfocused": true}
             """);
         var env = GameEnvironment.Build(s, true);
         Assert.Equal("1", env["BB_SKIP_GAME_CHECK"]);
         Assert.Equal("1", env["BB_CAMERA_FIX"]);
         Assert.Equal("0", env["BB_INTEL_TONEMAP_FIX"]);
         Assert.Equal("45", env["BB_FPS"]);
+        // A Display-page choice as stored, an Engine-page switch as "1".
+        Assert.Equal("Fifo", env["BB_PRESENT_MODE"]);
+        Assert.Equal("1", env["BB_MUTE_UNFOCUSED"]);
     }
 
     [Fact]
