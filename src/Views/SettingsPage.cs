@@ -27,6 +27,9 @@ public sealed class SettingsPage : LauncherPage
     readonly StackPanel _themeColour;
     readonly StackPanel _picture;
     System.Windows.Controls.TextBlock? _pictureHint;
+    readonly StackPanel _discord;
+    readonly System.Windows.Controls.TextBlock _discordHint;
+    readonly System.Windows.Controls.TextBlock _appIdHint;
 
     public SettingsPage() : base(Localization.T("Launcher"),
         Localization.T("How the launcher looks, its language and version, the shader cache, and settings to share."))
@@ -44,7 +47,8 @@ public sealed class SettingsPage : LauncherPage
             _themeColour, 120);
         Body.Children.Add(_themeColour);
         ComboRow(SymbolRegular.Image24, Localization.T("Background"), null,
-            [new(Localization.T("The game's artwork"), "game"), new(Localization.T("Your own picture"), "custom")],
+            [new(Localization.T("The game's artwork"), "game"), new(Localization.T("Your own picture"), "custom"),
+                new(Localization.T("None"), "none")],
             () => S.Str("ui_background"), v => S.Set("ui_background", v), changed: Repaint);
         _picture = new StackPanel();
         Add(Card(SymbolRegular.ImageMultiple24, Localization.T("Background picture"), null,
@@ -93,6 +97,65 @@ public sealed class SettingsPage : LauncherPage
                 SmallButton(Localization.T("Export…"), SymbolRegular.Save24, (_, _) => ExportShaderCache()),
                 SmallButton(Localization.T("Add…"), SymbolRegular.FolderOpen24, (_, _) => ImportShaderCache())),
             out _));
+
+        Group(Localization.T("Discord status"));
+        // A change shows at once: the presence follows the settings as at each start and stop.
+        void Discord()
+        {
+            ShowDiscord();
+            DiscordPresence.Update(S, Ws.Game.Running, Ws.Game.Running ? Ws.Game.StartedAt.ToUniversalTime() : null);
+        }
+        // The lines the status reads, filled in from an example game while none is live.
+        _discordHint = Text("", "Faint");
+        Body.Children.Add(_discordHint);
+        ComboRow(SymbolRegular.ChatMultiple24, Localization.T("Discord status"),
+            Localization.T("Shows the game on your Discord profile while it runs, through an app of your own made at discord.com/developers"),
+            Choices.DiscordStatus, () => S.Str("discord_status"), v => S.Set("discord_status", v), changed: Discord);
+        _discord = new StackPanel();
+        void Texts(params (string Key, SymbolRegular Icon, string Title, string Info, string Placeholder)[] rows)
+        {
+            foreach (var (key, icon, title, info, placeholder) in rows)
+                TextRow(icon, title, info, placeholder, () => S.Str(key), v => { S.Set(key, v); Discord(); }, _discord);
+        }
+        var optional = Localization.T("Optional");
+        Texts(("discord_app_id", SymbolRegular.AppGeneric24, Localization.T("Application ID"),
+                Localization.T("The Application ID of your app at discord.com/developers"), "123456789012345678"));
+        _appIdHint = ((SettingRow)_discord.Children[^1]).Hint;
+        var filled = Localization.T(" {area}, {boss}, {level}, {echoes}, {insight} and {version} are filled in");
+        Texts(("discord_app_name", SymbolRegular.Edit24, Localization.T("App name"),
+                Localization.T("Your app's name, as you gave it there"), optional),
+            ("discord_details", SymbolRegular.SlideText24, Localization.T("First line"),
+                Localization.T("Left empty: where you are, or Hunting together.") + filled, optional),
+            ("discord_state", SymbolRegular.SlideText24, Localization.T("Second line"),
+                Localization.T("Left empty: your level, Blood Echoes and Insight.") + filled, optional));
+        ComboRow(SymbolRegular.Image24, Localization.T("Picture"), Localization.T("The large picture beside the lines"),
+            DiscordPresence.Pictures.Select(c => c with { Label = Localization.T(c.Label) }).ToArray(),
+            () => S.Str("discord_picture"), v => S.Set("discord_picture", v), _discord, changed: Discord);
+        Texts(("discord_image_url", SymbolRegular.Open24, Localization.T("Picture link"),
+                Localization.T("An https link to the large picture, for Picture › Your own link"), "https://…"),
+            ("discord_image_text", SymbolRegular.SlideText24, Localization.T("Picture text"),
+                Localization.T("Shown over the large picture. Left empty: Nightwatch Co-op.") + filled, optional),
+            ("discord_badge_url", SymbolRegular.Open24, Localization.T("Badge link"),
+                Localization.T("An https link to the small picture at its corner"), "https://…"),
+            ("discord_badge_text", SymbolRegular.SlideText24, Localization.T("Badge text"),
+                Localization.T("Shown over the small picture.") + filled, optional));
+        foreach (var i in new[] { 1, 2 })
+            Texts(($"discord_button{i}_label", SymbolRegular.SlideText24, Localization.F($"Button {i}"),
+                    Localization.T("Its label, up to 32 characters; it shows only with a link"), optional),
+                ($"discord_button{i}_url", SymbolRegular.Open24, Localization.F($"Button {i} link"),
+                    Localization.T("An https link the button opens"), "https://…"));
+        foreach (var (key, icon, title, info) in new[]
+        {
+            ("discord_timer", SymbolRegular.Timer24, Localization.T("Time played"),
+                Localization.T("Discord counts the time since the game started")),
+            ("discord_game_place", SymbolRegular.LocationArrows24, Localization.T("Where you are"),
+                Localization.T("The area, or the boss you fight, when the game tells it")),
+            ("discord_game_stats", SymbolRegular.Gauge24, Localization.T("Your numbers"),
+                Localization.T("Your level, Blood Echoes and Insight, when the game tells them")),
+        })
+            SettingToggle(icon, title, info, key, _discord, Discord);
+        Body.Children.Add(_discord);
+        ShowDiscord();
 
         Group(Localization.T("Share settings"));
         Add(Card(SymbolRegular.Copy24, Localization.T("Share your settings"),
@@ -211,6 +274,18 @@ public sealed class SettingsPage : LauncherPage
         // missing case names the path.
         SetHint(_pictureHint, path.Length == 0 ? Localization.T("None chosen yet: the game artwork shows")
             : File.Exists(path) ? path : Localization.F($"{path} is missing: the game artwork shows"));
+    }
+
+    void ShowDiscord()
+    {
+        // The rows after the status matter only for the custom one, as the colour row for the
+        // custom theme.
+        _discord.Visibility = S.Str("discord_status") == "custom" ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        // Without a valid ID LookOf gives nothing, so nothing is sent.
+        SetHint(_appIdHint, DiscordPresence.IsAppId(S.Str("discord_app_id")) ? ""
+            : Localization.T("Not an application ID (15 to 22 digits): Discord is sent nothing"));
+        SetHint(_discordHint, DiscordPresence.LookOf(S, LiveGame.Example) is { } look
+            ? (look.Details + "\n" + look.State).Trim() : "");
     }
 
     void ChoosePicture()
