@@ -5,9 +5,10 @@
   convert  packs every file of the game folder into <out>/<path>.zst (zlib here: Python has no zstd, and
            only the engine reads these bytes) and writes <out>/bbzstd.manifest, one
            "F\t<path>\t<packed bytes>\t<sha256>\t<bytes>" line a file and "DONE" once all are in;
-           "packed N/M" is redrawn with \r as it goes.
-  verify   unpacks every file the manifest lists and compares it with the game's: "verified N files",
+           "Progress N/M" is redrawn with \r as it goes.
+  verify   unpacks every file the manifest lists and compares it with the game's: "Verified N files",
            or "MISMATCH <path>" and exit code 1.
+A game folder that does not exist is an error line and exit code 1.
 """
 import hashlib
 import os
@@ -17,6 +18,8 @@ import zlib
 args = sys.argv[1:]
 verb, game, out = args[0], args[args.index("--game") + 1], args[args.index("--out") + 1]
 manifest = os.path.join(out, "bbzstd.manifest")
+if not os.path.isdir(game):
+    sys.exit(f"ERROR: no game folder {game}")
 
 if verb == "convert":
     files = sorted(os.path.relpath(os.path.join(r, n), game) for r, _, names in os.walk(game) for n in names)
@@ -29,7 +32,7 @@ if verb == "convert":
             with open(os.path.join(out, rel + ".zst"), "wb") as f:
                 f.write(packed)
             m.write(f"F\t{rel.replace(os.sep, '/')}\t{len(packed)}\t{hashlib.sha256(data).hexdigest()}\t{len(data)}\n")
-            print(f"\rpacked {i}/{len(files)}", end="", flush=True)
+            print(f"\rProgress {i}/{len(files)}", end="", flush=True)
         m.write("DONE\n")
     print(f"\rpacked {len(files)} files into {out}", flush=True)
 elif verb == "verify":
@@ -42,6 +45,6 @@ elif verb == "verify":
                     print(f"MISMATCH {rel}", flush=True)
                     sys.exit(1)
             count += 1
-    print(f"verified {count} files", flush=True)
+    print(f"Verified {count} files", flush=True)
 else:
     sys.exit(f"unknown verb {verb}")

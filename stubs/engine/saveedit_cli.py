@@ -132,7 +132,9 @@ def apply(r):
 def backups(r):
     mark = f"-{r['kind']}-"
     root = os.path.join(USER, "save_backups")
-    names = sorted((n for n in os.listdir(root) if mark in n), reverse=True) if os.path.isdir(root) else []
+    # Newest first: by the stamp, then by the "-N" a second backup within its second gets.
+    names = sorted((n for n in os.listdir(root) if mark in n), key=lambda n: (n[:15], len(n.split(mark)[0]), n),
+                   reverse=True) if os.path.isdir(root) else []
     return [{"name": n, "path": os.path.join(root, n), "reason": n.split(mark, 1)[1]} for n in names]
 
 
@@ -146,6 +148,18 @@ def restore(r):
     return {"backup": made}
 
 
+def slots(r):
+    found = []
+    for n in range(10):
+        if os.path.exists(path(r["kind"], n)):
+            try:
+                found.append(dict(slot=n, **{k: character(load(r["kind"], n))[k] for k in ("name", "level", "echoes")}))
+            except (OSError, ValueError, AttributeError):
+                # A file there that is not a save: listed as unreadable, the others still open.
+                found.append({"slot": n, "name": "(unreadable)", "level": 0, "echoes": 0})
+    return found
+
+
 def gem_preview(r):
     edit = r["edit"]
     effects = edit.get("effects") or []
@@ -155,9 +169,7 @@ def gem_preview(r):
 
 
 COMMANDS = {
-    "slots": lambda r: [dict(slot=n, **{k: character(load(r["kind"], n))[k] for k in ("name", "level", "echoes")})
-                        for n in range(10) if os.path.exists(path(r["kind"], n))],
-    "show": show, "apply": apply, "backups": backups, "restore": restore, "gem_preview": gem_preview,
+    "slots": slots, "show": show, "apply": apply, "backups": backups, "restore": restore, "gem_preview": gem_preview,
     "catalog": lambda r: [{"category": c, "number": n, "name": name, "icon": "", "shape": shape}
                           for c, n, name, shape in CATALOG
                           if c == r["edit"]["category"] and r["edit"]["text"].lower() in name.lower()],

@@ -70,11 +70,16 @@ public class EngineJobTests
         File.WriteAllText(Path.Combine(mods, "Lanterns", "lantern.txt"), "1");
         var options = WorldCode.Defaults();
         options["boss_swap"] = 1L;
+        // The Snatcher, which this seed places otherwise, left out as the enemy picker names it.
+        var snatcher = EnemyCatalog.All.First(e => e.Name == "Snatcher");
+        options["exclude"] = new[] { (long)snatcher.Model };
         var code = WorldCode.Encode(123456u, options)!;
 
         var shares = new List<double>();
         var name = await Randomizer.Generate(s, code, ["Lanterns"], (share, _) => shares.Add(share));
         Assert.Equal(1, shares[^1]);
+        // The world is listed among the mods, as the Workshop and the Randomizer tab list them.
+        Assert.Contains(name, Mods.Discover(mods));
         Randomizer.Use(s, name);
         Assert.Equal(code, Randomizer.Active(s)?.Code);
         Assert.Equal(["Lanterns"], Randomizer.BuiltOn(Path.Combine(mods, name))!);
@@ -83,6 +88,7 @@ public class EngineJobTests
         Assert.Equal(5, spoiler.Bosses.Count);
         Assert.Empty(spoiler.Treasure);
         Assert.Contains(spoiler.Enemies, e => e.Map == "Cathedral Ward");
+        Assert.DoesNotContain(spoiler.Enemies, e => e.To == snatcher.Code);
 
         // A mistyped code fails its check in the generator, and its exit code says so.
         var typo = code[..^1] + (code[^1] == '0' ? '1' : '0');
@@ -198,14 +204,16 @@ public class EngineJobTests
         var s = EngineFolder.Settings(game);
 
         var lines = new List<string>();
-        Assert.Equal((0, "verified 3 files"), await ZstdFiles.Convert(game, ZstdFiles.Dir(s), lines.Add));
+        Assert.Equal((0, "Verified 3 files"), await ZstdFiles.Convert(game, ZstdFiles.Dir(s), lines.Add));
         // The packer redraws its count with \r; each redraw is a line of its own.
-        Assert.Contains("packed 2/3", lines);
+        Assert.Contains("Progress 2/3", lines);
         var bytes = Directory.GetFiles(game, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
         Assert.Equal((3, true, bytes), ZstdFiles.Summary(ZstdFiles.Dir(s)));
         s.Set("zstd_files", true);
         var env = new Dictionary<string, string>();
         ZstdFiles.AddEnvironment(s, env);
         Assert.Equal(ZstdFiles.Dir(s), env["BB_ZSTD_DIR"]);
+        // A game folder that is not there is a failure, not an empty pack.
+        Assert.NotEqual(0, (await ZstdFiles.Convert(game + "-gone", game + "-gone-zstd", lines.Add)).code);
     }
 }
