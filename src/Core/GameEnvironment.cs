@@ -339,7 +339,13 @@ public sealed class GameRunner
                             foreach (var line in SeamlessSession.RunSaveTool(party, "check").GetAwaiter().GetResult().Split('\n'))
                                 Emit($"Party save check: {line.TrimEnd()}");
                         }
-                        catch (Exception e) when (e is IOException or System.ComponentModel.Win32Exception or InvalidOperationException)
+                        catch (InvalidOperationException e)
+                        {
+                            // A check that found a damaged save gives its lines, as one that passed.
+                            foreach (var line in e.Message.Split('\n'))
+                                Emit($"Party save check: {line.TrimEnd()}");
+                        }
+                        catch (Exception e) when (e is IOException or System.ComponentModel.Win32Exception)
                         {
                             // The game has already ended, so reporting keeps to the log.
                             Emit("Party save check could not finish: " + e.Message);

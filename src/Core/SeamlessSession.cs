@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using System.Text.Json;
 
 namespace BloodborneLauncher.Core;
 
@@ -31,6 +32,25 @@ public static class SeamlessSession
     /// <summary>The file the party link reads commands from, one "command argument" line.</summary>
     private const string CommandFile = "party_command.txt";
 
+    /// <summary>The file the party link writes its <see cref="Status"/> to, as JSON.</summary>
+    public const string StatusFile = "party_status.json";
+
+    /// <summary>
+    /// The party link's status in a user folder. Null when there is none, when it can't be read, or when it
+    /// is older than this launch (with the two seconds of slack the host's mods file has).
+    /// </summary>
+    public static Status? ReadStatus(string userDir, DateTime notBeforeUtc)
+    {
+        var path = Path.Combine(userDir, StatusFile);
+        try
+        {
+            return File.Exists(path) && File.GetLastWriteTimeUtc(path) >= notBeforeUtc.AddSeconds(-2)
+                ? JsonSerializer.Deserialize<Status>(File.ReadAllText(path))
+                : null;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return null; }
+    }
+
     /// <summary>The save tool's offline commands (list, copy) on the current saves folder.</summary>
     public static Task<string> OfflineTool(LauncherSettings s, string command, string[] args) =>
         RunSaveTool(GameEnvironment.UserDir(s), "offline", [command, .. args]);
@@ -41,7 +61,8 @@ public static class SeamlessSession
 
     /// <summary>
     /// Runs party_save_tool.py with the seamless Python on a saves folder and hands back what it printed.
-    /// A failing run throws with its last error line.
+    /// A failing run throws with what it printed, such as the slots a check found damaged, or else with its
+    /// last error line.
     /// </summary>
     public static async Task<string> RunSaveTool(string userDir, string action, params string[] args)
     {
@@ -65,7 +86,8 @@ public static class SeamlessSession
         var errors = process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync();
         if (process.ExitCode != 0)
-            throw new InvalidOperationException((await errors).Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0)
+            throw new InvalidOperationException((await output).Trim() is { Length: > 0 } printed ? printed
+                : (await errors).Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0)
                 ?? Localization.T("The party save tool failed."));
         return (await output).Trim();
     }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Threading;
 using BloodborneLauncher.Views;
@@ -44,6 +45,7 @@ public sealed class Workspace
     private List<WindowsHdr.Display> _hdrBefore = [];
     private bool _iniWarned;
     private bool _stopping;
+    private bool _rejoining;
 
     public void Initialise()
     {
@@ -68,6 +70,8 @@ public sealed class Workspace
                 TrophiesChanged?.Invoke();
             }
             Announce(Trophies.Poll(!Game.Running));
+            // A guest's game is followed for a join the host refused over its mods.
+            if (Game.Running && WorldRejoin.LastJoin is not null && !_rejoining) _ = RejoinIfRefusedAsync();
         };
         _trophyTimer.Start();
 
@@ -466,6 +470,25 @@ public sealed class Workspace
         _stopping = true;
         await Game.StopAsync();
         GameStateChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// After a refused join: the host's world built and the join started again, through the workspace's own
+    /// stop and start, its steps in the log. One at a time.
+    /// </summary>
+    private async Task RejoinIfRefusedAsync()
+    {
+        _rejoining = true;
+        try
+        {
+            await WorldRejoin.RetryRefusedAsync(Settings, Ini, Game, StopGameAsync, () => StartGame(), line => Log(line, LogLevel.Step));
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException or InvalidOperationException or HttpRequestException
+            or OperationCanceledException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        {
+            Log(Localization.F($"The world could not be built: {e.Message}"), LogLevel.Warn);
+        }
+        finally { _rejoining = false; }
     }
 
     public void ClearOutput()

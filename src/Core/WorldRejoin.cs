@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -145,6 +146,55 @@ public static class WorldRejoin
         progress(1, Localization.T("Joining again…"));
         await joinAgain();
         return true;
+    }
+
+    /// <summary>
+    /// The automatic retry, while a guest's game runs: when the party link's status says the host refused
+    /// the join over its mods, the host's startup rules are adopted, then <see cref="RunAsync"/> stops the
+    /// game, builds the host's world and starts the last join again, each step reported.
+    /// </summary>
+    public static async Task<bool> RetryRefusedAsync(LauncherSettings s, IniFile ini, GameRunner game,
+        Func<Task> stopGame, Action startGame, Action<string> report)
+    {
+        string userDir = GameEnvironment.UserDir(s);
+        DateTime started = game.StartedAt.ToUniversalTime();
+        SeamlessSession.Status? status = SeamlessSession.ReadStatus(userDir, started);
+        if (LastJoin is not { } last || RefusedHostLabel(status, userDir, started) is not { } label) return false;
+        foreach (string key in SeamlessSettings.TakeHostStartupRules(s, ini, status!))
+            report(Localization.F($"Took the host's rule: {SeamlessSettings.StartupRuleLabel(key)}"));
+        string modsDir = GameEnvironment.ModsDir(s);
+        // The manifest is asked for only when the host's world is built on a Nocturne version.
+        ModManifest? manifest = null;
+        if (CuratedMods.NocturneOf(label) is not null)
+            try { manifest = await CuratedMods.FetchManifestAsync(); }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException or FormatException or InvalidDataException) { }
+        JoinChoice advice = CuratedMods.JoinAdvice(label, CuratedMods.Local(s, modsDir, manifest),
+            manifest?.Versions.Select(v => v.Version).ToList());
+        string host = HostName(status) is { Length: > 0 } name ? name : Localization.T("The host");
+        async Task Stop()
+        {
+            report(Localization.F($"{host} refused the join over their mods ({label}): the game stops."));
+            await stopGame();
+            // The game's exit is handled on its own thread; the new start waits for it.
+            while (game.Running) await Task.Delay(100);
+        }
+        Task Join()
+        {
+            // As a join from the Co-op page: the start reads these, and they are cleared whatever it does.
+            SeamlessSettings.PendingJoin = (last.Code, last.Password);
+            SeamlessSettings.PendingHostOptions = last.HostOptions;
+            try { startGame(); }
+            finally
+            {
+                SeamlessSettings.PendingJoin = null;
+                SeamlessSettings.PendingHostOptions = null;
+            }
+            return Task.CompletedTask;
+        }
+        string? said = null;
+        return await RunAsync(label, advice, Stop,
+            (choice, step) => CuratedMods.UseWorldAsync(s, modsDir, choice, manifest, null, hostLabel: label, buildProgress: step),
+            Join, (_, step) => { if (step != said) report(said = step); });
     }
 
     /// <summary>For tests: forget the one-attempt-per-host guard.</summary>

@@ -93,6 +93,7 @@ public sealed partial class SeamlessPage
         if (parties.Any(p => p.Mods.Length > 0))
         {
             RefreshRowManifest();
+            PartyHashes.Refresh(S, Ws.Game.Running);
             var modWorlds = parties.Any(p =>
                 CuratedMods.WorldOf(CuratedMods.ModsPart(p.Mods), out _)?.Item5?.Contains("m:") == true);
             local = CuratedMods.Local(S, GameEnvironment.ModsDir(S), manifest, modWorlds);

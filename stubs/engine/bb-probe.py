@@ -11,6 +11,10 @@ party hashes in party_mods.txt and party_patch_hash.txt beside itself ("hash <sh
 and the shader cache in <port>/user/cache (ShaderCacheShare). It ends with code 0 on SIGTERM.
 With --party-hashes it only prints "party-hashes mods <hash|none> patches <hash|none>" and ends.
 The mods and patches folders come from BB_MODS_DIR and BB_PATCHES_DIR.
+As a guest (BB_PARTY "join") with an "<address>:<port>" code it asks the host there to join: one JSON line
+{"name", "password", "mods"} out, one {"name", "joined", "mods", "detail"} back. It writes what the host
+answered as the party link's status, party_status.json in the user folder (SeamlessSession.Status), and the
+mods label of a refusal as party_host_mods.txt.
 """
 import glob
 import hashlib
@@ -18,6 +22,7 @@ import json
 import os
 import resource
 import signal
+import socket
 import sys
 import time
 
@@ -52,6 +57,28 @@ if "--party-hashes" in args:
 for name, value in (("party_mods.txt", mods), ("party_patch_hash.txt", patches)):
     with open(os.path.join(here, name), "w") as f:
         f.write(f"hash {value}\n")
+
+code = os.environ.get("BB_PARTY_CODE", "")
+if os.environ.get("BB_PARTY") == "join" and ":" in code:
+    address, _, party_port = code.rpartition(":")
+    me = os.environ.get("BB_PARTY_NAME", "")
+    try:
+        with socket.create_connection((address, int(party_port)), timeout=5) as link:
+            link.sendall((json.dumps({"name": me, "password": os.environ.get("BB_PARTY_PASSWORD", ""), "mods": mods}) + "\n").encode())
+            answer = json.loads(link.makefile(encoding="utf-8").readline())
+        joined, label = answer.get("joined") is True, answer.get("mods", "")
+        status = {"role": "guest", "state": "joined" if joined else "refused",
+                  "detail": "" if joined else f"{answer.get('detail', '')} (the host's mods: {label})",
+                  "members": [{"name": answer.get("name"), "local": False}, {"name": me, "local": True}]}
+        if not joined and label:
+            with open(os.path.join(user, "party_host_mods.txt"), "w") as f:
+                f.write(label + "\n")
+    except (OSError, ValueError) as e:
+        status = {"role": "guest", "state": "failed", "detail": f"could not reach the host: {e}"}
+    # Written beside and moved into place, so the launcher never reads half of it.
+    with open(os.path.join(user, "party_status.json.new"), "w") as f:
+        json.dump(status, f)
+    os.replace(os.path.join(user, "party_status.json.new"), os.path.join(user, "party_status.json"))
 
 stopped = False
 

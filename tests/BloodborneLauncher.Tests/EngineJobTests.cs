@@ -97,6 +97,67 @@ public class EngineJobTests
     }
 
     [Fact]
+    public async Task JoinRefusedOverTheHostsWorldBuildsItThroughTheStatusFileAndJoinsAgain()
+    {
+        EngineFolder.Make();
+        WorldRejoin.Reset();
+        Workspace.Current.Ini.Set("chalice_glyphdb", "0");
+        var s = EngineFolder.Settings(EngineFolder.Game());
+        var mods = GameEnvironment.ModsDir(s);
+        // The host plays a world made from the same game: its label, and the world gone from here.
+        var code = WorldCode.Encode(4242u, WorldCode.Defaults())!;
+        var made = await Randomizer.Generate(s, code, []);
+        var label = CuratedMods.WorldHostLabel(mods, made)!;
+        Directory.Delete(Path.Combine(mods, made), true);
+
+        // The host on loopback refuses the first join over its mods, with one of its startup rules, and takes the next.
+        using var host = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        host.Start();
+        var guestMods = new List<string>();
+        var answered = Task.Run(async () =>
+        {
+            foreach (var joined in new[] { false, true })
+            {
+                using var guest = await host.AcceptTcpClientAsync();
+                using var stream = guest.GetStream();
+                guestMods.Add((string)JsonNode.Parse(await new StreamReader(stream).ReadLineAsync() ?? "")!["mods"]!);
+                var answer = new JsonObject { ["name"] = "Gehrman", ["joined"] = joined, ["mods"] = label,
+                    ["detail"] = "Refused: set \"Guests use lamps\" like the host (host: off, yours: on)" };
+                await stream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(answer.ToJsonString() + "\n"));
+            }
+        });
+        s.Set("party_mode", "join");
+        s.Set("party_code", $"127.0.0.1:{((System.Net.IPEndPoint)host.LocalEndpoint).Port}");
+
+        var game = new GameRunner();
+        var probe = 0;
+        game.Output += line => { if (Regex.Match(line, @"started bb-probe \(pid (\d+)\)") is { Success: true } m) probe = int.Parse(m.Groups[1].Value); };
+        Assert.Null(game.Start(s));
+        // GameRunner.StopAsync lists the game's children with a Windows process snapshot: off Windows the game is
+        // stopped by SIGTERM, as StopAsync sends it there.
+        var terminate = typeof(GameRunner).GetMethod("Terminate", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Task Stop() { terminate.Invoke(null, [probe]); return Task.CompletedTask; }
+        var ini = new IniFile();
+        var steps = new List<string>();
+        var retried = false;
+        for (var waited = 0; waited < 100 && !retried; waited++)
+        {
+            await Task.Delay(100);
+            retried = await WorldRejoin.RetryRefusedAsync(s, ini, game, Stop, () => Assert.Null(game.Start(s)), steps.Add);
+        }
+        Assert.True(retried);
+        await answered.WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Equal(code, Randomizer.Active(s)?.Code);
+        Assert.Equal("0", ini.Get("party_guest_lamps", ""));
+        Assert.Contains("Joining again…", steps);
+        // The second join came from the game started again, with the host's world among its mods.
+        Assert.NotEqual(guestMods[0], guestMods[1]);
+        Assert.True(game.Running);
+        await Stop();
+    }
+
+    [Fact]
     public async Task TwoModsMergedByMergerReportTheirConflict()
     {
         EngineFolder.Make();
@@ -166,6 +227,12 @@ public class EngineJobTests
         Assert.Null(copied["party"]);
         var kept = Assert.Single(Directory.GetDirectories(Path.Combine(user, "save_backups")));
         Assert.Contains("Eileen", File.ReadAllText(Path.Combine(kept, "userdata0001")));
+
+        // A damaged party save fails the check, and what the player is shown names each slot.
+        File.WriteAllText(EngineFolder.SaveFile(user, "party", 2), "{ torn");
+        var check = await Assert.ThrowsAsync<InvalidOperationException>(() => SeamlessSession.SaveTool(s, "check", []));
+        Assert.Contains("slot 2: Djura ok", check.Message);
+        Assert.Contains("slot 3: unreadable", check.Message);
     }
 
     [Fact]
