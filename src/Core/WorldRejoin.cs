@@ -162,13 +162,17 @@ public static class WorldRejoin
         if (LastJoin is not { } last || RefusedHostLabel(status, userDir, started) is not { } label) return false;
         foreach (string key in SeamlessSettings.TakeHostStartupRules(s, ini, status!))
             report(Localization.F($"Took the host's rule: {SeamlessSettings.StartupRuleLabel(key)}"));
+        // A host tried already gets no build from Decide: the manifest and the local mods are not read again at
+        // each look at the status.
+        if (_tried == label) return false;
         string modsDir = GameEnvironment.ModsDir(s);
         // The manifest is asked for only when the host's world is built on a Nocturne version.
         ModManifest? manifest = null;
         if (CuratedMods.NocturneOf(label) is not null)
             try { manifest = await CuratedMods.FetchManifestAsync(); }
             catch (Exception e) when (e is HttpRequestException or TaskCanceledException or FormatException or InvalidDataException) { }
-        JoinChoice advice = CuratedMods.JoinAdvice(label, CuratedMods.Local(s, modsDir, manifest),
+        // Reading the local mods hashes folders, so it runs off the calling thread.
+        JoinChoice advice = CuratedMods.JoinAdvice(label, await Task.Run(() => CuratedMods.Local(s, modsDir, manifest)),
             manifest?.Versions.Select(v => v.Version).ToList());
         string host = HostName(status) is { Length: > 0 } name ? name : Localization.T("The host");
         async Task Stop()
