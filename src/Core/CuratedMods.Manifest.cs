@@ -7,8 +7,8 @@ public static partial class CuratedMods
 {
     /// <summary>
     /// The manifest's JSON: name, page and latest (all optional) and its versions, each with version, url,
-    /// sha256, size, content and an optional requires. Null when it lists no version; a missing or
-    /// malformed field throws FormatException, the failure the manifest's readers catch.
+    /// sha256, content and an optional size and requires. Null when it lists no version; a missing or
+    /// malformed required field throws FormatException, the failure the manifest's readers catch.
     /// </summary>
     public static ModManifest? ParseManifest(string json)
     {
@@ -26,7 +26,8 @@ public static partial class CuratedMods
                     RequiredString(v?["version"], "version"),
                     RequiredString(v?["url"], "url"),
                     RequiredSha256(v?["sha256"], "sha256"),
-                    // An unknown size is 0: the download then reports no progress.
+                    // An unknown size is 0: the download then reports progress only when the server
+                    // gives a length, and only its checksum is checked.
                     OptionalLong(v?["size"]) ?? 0,
                     RequiredSha256(v?["content"], "content"),
                     Optional(v?["requires"])));

@@ -582,9 +582,9 @@ public static partial class CuratedMods
 
     private static void Verify(ModVersion entry, string zip)
     {
-        // Size is checked first so a truncated file fails without being hashed. ToHexString is
-        // upper case, hence the case-insensitive compare.
-        if (new FileInfo(zip).Length != entry.Size)
+        // A known size is checked first so a truncated file fails without being hashed. ToHexString
+        // is upper case, hence the case-insensitive compare.
+        if (entry.Size > 0 && new FileInfo(zip).Length != entry.Size)
             throw new InvalidDataException(Localization.T("The download is not the expected size: it is damaged or incomplete."));
         using FileStream fs = File.OpenRead(zip);
         if (!string.Equals(Convert.ToHexString(SHA256.HashData(fs)), entry.Sha256, StringComparison.OrdinalIgnoreCase))

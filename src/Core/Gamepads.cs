@@ -69,15 +69,18 @@ public static class Gamepads
     private static extern void HidD_GetHidGuid(out Guid guid);
 
     [DllImport("hid.dll")]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool HidD_GetPreparsedData(SafeFileHandle device, out IntPtr data);
 
     [DllImport("hid.dll")]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool HidD_FreePreparsedData(IntPtr data);
 
     [DllImport("hid.dll")]
     private static extern int HidP_GetCaps(IntPtr data, [Out] short[] caps);
 
     [DllImport("hid.dll")]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool HidD_GetProductString(SafeFileHandle device, [Out] byte[] buffer, int length);
 
     [DllImport("setupapi.dll", CharSet = CharSet.Unicode)]

@@ -153,7 +153,7 @@ public static class LinuxVpn
             var until = DateTime.UtcNow.AddSeconds(waitSeconds);
             while (DateTime.UtcNow < until)
             {
-                await Task.Delay(250);
+                await Task.Delay(250).ConfigureAwait(false);
                 try
                 {
                     if (File.Exists(status) && new FileInfo(status).Length > 0)

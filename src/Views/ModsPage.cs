@@ -719,9 +719,9 @@ public sealed class ModsPage : LauncherPage
 
             var order = new TextBlock { Text = (at + 1).ToString(System.Globalization.CultureInfo.CurrentCulture), Width = OrderWidth,
                 TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            string clash = ClashText(mod);
+            string hint = string.Join("\n", new[] { ManifestText(mod), ClashText(mod) }.Where(t => t.Length > 0));
             var row1 = Row(grip, order, toggle);
-            var card = Card(SymbolRegular.Archive24, mod.Name, clash.Length > 0 ? clash : null,
+            var card = Card(SymbolRegular.Archive24, mod.Name, hint.Length > 0 ? hint : null,
                 row1, out _);
             if (!mod.Enabled)
                 card.Opacity = 0.5;

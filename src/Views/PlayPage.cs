@@ -266,6 +266,7 @@ public sealed class PlayPage : LauncherPage
             Row(_restoreButton,
                 // The editor's window takes the main window as its owner itself.
                 SmallButton(Localization.T("Save editor"), SymbolRegular.Edit24, (_, _) => new SaveEditorWindow(S).Show()),
+                SmallButton(Localization.T("Import saves"), SymbolRegular.ArrowDownload24, (_, _) => SeamlessPage.ImportSaves()),
                 IconButton(SymbolRegular.Open24, Localization.T("Open the backups folder"),
                     (_, _) =>
                     {

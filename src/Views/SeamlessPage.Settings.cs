@@ -282,8 +282,8 @@ public sealed partial class SeamlessPage
     }
 
     /// <summary>Copies saves from another install, a folder or a file into this profile's
-    /// single-player or party saves, or both.</summary>
-    private void ImportSaves()
+    /// single-player or party saves, or both. The Play page runs it too.</summary>
+    internal static void ImportSaves()
     {
         var title = Localization.T("Import saves");
         // The game holds the save files open, so nothing is imported while it runs.

@@ -13,9 +13,9 @@ internal static class TestEnv
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "appdata"));
-        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+        // Both folders must exist: .NET gives "" for ApplicationData when XDG_CONFIG_HOME is missing.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "appdata")).FullName);
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Root, "home")).FullName);
     }
 
     /// <summary>A new empty folder under the temp root.</summary>
