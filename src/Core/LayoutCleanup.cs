@@ -161,6 +161,9 @@ public static class LayoutCleanup
                 }
             }
         };
+        // The window stays open until every leftover was tried.
+        bool done = false;
+        window.Closing += (_, e) => e.Cancel = !done;
         // Removals run on the thread pool one at a time. Each await resumes on the UI thread, so
         // the bar and the failed list are only touched there.
         window.Loaded += async (_, _) =>
@@ -183,6 +186,7 @@ public static class LayoutCleanup
             }
 
             // Closing ends ShowDialog below, so Run returns only after every leftover was tried.
+            done = true;
             window.Close();
         };
 
