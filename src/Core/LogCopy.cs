@@ -185,9 +185,11 @@ namespace BloodborneLauncher.Core
             {
                 string safe = Path.Combine(drop, Path.GetFileName(log));
                 // An unreadable log still yields an empty attachment.
-                File.WriteAllText(safe, Redact(Read(log) ?? "", Workspace.Current.Settings));
+                try { File.WriteAllText(safe, Redact(Read(log) ?? "", Workspace.Current.Settings)); }
+                catch (IOException) { continue; /* still in use */ }
                 files.Add(safe);
             }
+            if (files.Count == 0) return 0;
             return SetClipboard(() => System.Windows.Clipboard.SetFileDropList(files)) ? files.Count : null;
         }
 
