@@ -100,8 +100,11 @@ public static class SaveBackups
                                               + (beforeRestore ? BeforeRestore : ""));
         if (Directory.Exists(dest)) return null;   // two creates in the same second — first wins
 
-        Copy(data, Path.Combine(dest, "savedata"));
-        File.WriteAllText(Path.Combine(dest, FingerprintFile), current);
+        string work = dest + ".copying";
+        if (Directory.Exists(work)) Directory.Delete(work, true);
+        Copy(data, Path.Combine(work, "savedata"));
+        File.WriteAllText(Path.Combine(work, FingerprintFile), current);
+        Directory.Move(work, dest);
         Prune(s);
         return dest;
     }
@@ -256,15 +259,14 @@ public static class SaveBackups
         if (!Directory.EnumerateFiles(src, "*", SearchOption.AllDirectories).Any())
             throw new IOException(Localization.T("This backup is empty, so your saves were left as they are."));
 
-        // Rule 3: the current saves are snapshotted before they are replaced.
-        Create(s, beforeRestore: true);
-
         string dest = SaveData(s);
         string staged = dest + ".restoring";
         // A ".restoring" folder left by an interrupted earlier restore is cleared first.
         if (Directory.Exists(staged)) Directory.Delete(staged, true);
 
         Copy(src, staged);
+        // Rule 3: the current saves are snapshotted before they are replaced.
+        Create(s, beforeRestore: true);
         // The staged copy is complete before the current saves are deleted, so a failed copy
         // leaves them untouched.
         if (Directory.Exists(dest)) Directory.Delete(dest, true);

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BloodborneLauncher.Tests;
 
-/// <summary>Randomized worlds' saves, the party's route and VPN install, and a guest taking the host's rules.</summary>
+/// <summary>Randomized worlds' saves, save backups, the party's route and VPN install, and a guest taking the host's rules.</summary>
 public class SavesAndCoopTests
 {
     /// <summary>Settings whose saves and mods live in a folder of their own, with a generated world in use.</summary>
@@ -78,6 +78,24 @@ public class SavesAndCoopTests
         WorldSaves.Delete(profile, world);
         Assert.False(Directory.Exists(own) || Directory.Exists(legacy));
         Assert.Null(WorldSaves.Find(profile, world.Code, world.Hash));
+    }
+
+    [Fact]
+    public void TheOldestOfTenBackupsIsRestored_AndTheSavesItReplacedAreKept()
+    {
+        var root = TestEnv.NewDir("backups");
+        var s = new LauncherSettings(Path.Combine(root, "settings.json"));
+        s.Set("user_dir", Path.Combine(root, "user"));
+        for (int day = 1; day <= SaveBackups.Keep; day++)
+            Play(Path.Combine(SaveBackups.Folder(s), $"2026-01-{day:00}_12-00-00"), "day " + day);
+        Play(GameEnvironment.UserDir(s), "now");
+
+        var oldest = SaveBackups.List(s)[^1];
+        SaveBackups.Restore(s, oldest);
+        Assert.Equal("day 1", File.ReadAllText(Path.Combine(SaveBackups.SaveData(s), "userdata0000")));
+        var undo = SaveBackups.List(s)[0];
+        Assert.True(undo.MadeBeforeRestore);
+        Assert.Equal("now", File.ReadAllText(Path.Combine(undo.Dir, "savedata", "userdata0000")));
     }
 
     [Fact]
