@@ -446,7 +446,7 @@ public abstract class LauncherPage : System.Windows.Controls.Page
             return seg;
         }
 
-        var switches = !buttons ? ChoiceSwitch.For(choices) : null;
+        var switches = !buttons && enabled == null ? ChoiceSwitch.For(choices) : null;
         if (switches != null)
         {
             var card = Add(Card(icon, title, hint, switches, out note, wide: false), into);
@@ -459,7 +459,7 @@ public abstract class LauncherPage : System.Windows.Controls.Page
         }
 
         var box = new ComboBox { Width = width, VerticalAlignment = VerticalAlignment.Center };
-        foreach (var choice in choices) box.Items.Add(new ComboBoxItem { Content = choice.Label, Tag = choice.Value });
+        foreach (var choice in choices) box.Items.Add(new ComboBoxItem { Content = choice.Label, Tag = choice.Value, IsEnabled = enabled?.Invoke(choice) ?? true });
         ComboSearch.Attach(box);
         var row = Add(Card(icon, title, hint, box, out note, wide: false), into);
         row.Choices = options;
