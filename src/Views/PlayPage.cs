@@ -239,6 +239,7 @@ public sealed class PlayPage : LauncherPage
         _resetUser = IconButton(SymbolRegular.ArrowReset24, Localization.T("Back to the default folder"),
             (_, _) =>
             {
+                if (GameBlocksProfiles()) return;
                 S.Set("user_dir", "");
                 Ws.SaveSoon();
                 Refresh();
