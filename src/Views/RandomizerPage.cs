@@ -837,14 +837,12 @@ public sealed class RandomizerPage : LauncherPage
                     SetHint(_status, $"{step} {(int)(fraction * 100)} %");
                 }, _stop.Token);
 
-            // The new world goes into use straight away, with its mods applied.
-            Randomizer.Use(S, made);
-            CuratedMods.Apply(S, GameEnvironment.ModsDir(S));
-            Ws.SaveSoon();
+            // The new world goes into use straight away, with its mods applied, unless the game is running.
+            bool used = ChangeMode(() => Randomizer.Use(S, made));
 
             NameBuilt(made, worldName);
             SetHint(_status, null);
-            SetHint(_playStatus, done(made));
+            if (used) SetHint(_playStatus, done(made));
             // Marks the new world's card to be flashed by the Refresh below.
             _made = made;
             ShowTab(true);
