@@ -118,15 +118,15 @@ public static class WorldSaves
     }
 
     /// <summary>
-    /// The profile's worlds that have saves: the named ones, and with <paramref name="joinedOnly"/> also those
+    /// The profile's worlds that have saves: the named ones, and with <paramref name="withJoined"/> also those
     /// only joined (saves but no name here), which go by their code.
     /// </summary>
-    public static List<Entry> List(string profile, bool joinedOnly)
+    public static List<Entry> List(string profile, bool withJoined)
     {
         var names = Names(profile);
         var list = names.Select(n => new Entry(n.Name, Path.Combine(profile, n.Folder), false)).Where(e => Directory.Exists(e.Folder)).ToList();
         var root = Path.GetDirectoryName(NamesFile(profile))!;
-        if (joinedOnly && Directory.Exists(root))
+        if (withJoined && Directory.Exists(root))
             foreach (var folder in Directory.GetDirectories(root))
                 if (WorldOf(folder) is { } world && !names.Any(n => Is(n, world.Code, world.Hash)))
                     list.Add(new Entry(world.Code, folder, true));

@@ -1422,7 +1422,7 @@ public sealed class SaveEditorWindow : Window
             return await Task.Run<IReadOnlyList<Core.WorldSaves.Entry>>(() =>
             {
                 if (!running) Core.WorldSaves.MigrateAll([profile]);
-                return Core.WorldSaves.List(profile, joinedOnly: true);
+                return Core.WorldSaves.List(profile, withJoined: true);
             });
         }
 

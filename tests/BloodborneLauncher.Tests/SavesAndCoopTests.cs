@@ -73,7 +73,7 @@ public class SavesAndCoopTests
         WorldSaves.SetName(profile, world, "Moon", modsDir, folderApplicable: true);
         var own = GameEnvironment.UserDir(s);
         Assert.NotEqual(legacy, own);
-        Assert.Equal([new WorldSaves.Entry("Moon", own, false)], WorldSaves.List(profile, joinedOnly: true));
+        Assert.Equal([new WorldSaves.Entry("Moon", own, false)], WorldSaves.List(profile, withJoined: true));
 
         WorldSaves.Delete(profile, world);
         Assert.False(Directory.Exists(own) || Directory.Exists(legacy));
