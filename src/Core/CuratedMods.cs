@@ -830,7 +830,7 @@ public static partial class CuratedMods
         if (world == null || WorldLoad(modsDir, folderName) == null)
             return null;
         Randomizer.WorldManifest? made = Randomizer.ReadManifest(Path.Combine(modsDir, folderName));
-        if (made == null || made.Generator != 2)
+        if (made == null || made.Generator != Randomizer.GeneratorMajor)
             return null;
         WorldCodeResult? decoded = WorldCode.Decode(made.Code);
         // The code must decode as valid, with a canonical form equal to both the manifest's and
@@ -1011,7 +1011,7 @@ public static partial class CuratedMods
         if (WorldOf(label, out bool malformed) is { } world)
         {
             // A newer generator is answered before decoding, as its code may not decode here.
-            if (world.Generator > 2)
+            if (world.Generator > Randomizer.GeneratorMajor)
                 return new JoinChoice(JoinKind.WorldNewer, null, null, null, false, null, null);
             WorldCodeResult decoded = WorldCode.Decode(world.Code);
             if (decoded.Kind == WorldCodeKind.Newer)
@@ -1024,7 +1024,7 @@ public static partial class CuratedMods
             if (local.Mode == "world" && local.World == Randomizer.FolderName(code, world.Check) &&
                 local.WorldGenerator == world.Generator && BaseMatches(local.WorldBase, world.Base))
                 return new JoinChoice(JoinKind.Join, world.Nocturne, code, world.Check, false, world.Base, null);
-            if (world.Generator < 2)
+            if (world.Generator < Randomizer.GeneratorMajor)
                 return new JoinChoice(JoinKind.WorldOlder, world.Nocturne, code, world.Check, false, world.Base, null);
             if (!local.CanBuildWorlds)
                 return new JoinChoice(JoinKind.WorldNotAvailable, world.Nocturne, code, world.Check, false, world.Base, null);
@@ -1171,7 +1171,7 @@ public static partial class CuratedMods
             }
 
             Randomizer.WorldManifest? made = Randomizer.ReadManifest(Path.Combine(modsDir, name));
-            if (made == null || made.Generator != 2)
+            if (made == null || made.Generator != Randomizer.GeneratorMajor)
             {
                 DropBuilt();
                 throw new InvalidDataException(Localization.T("This package's randomizer does not match the launcher. Reinstall Nightwatch Co-op."));
@@ -1255,7 +1255,7 @@ public static partial class CuratedMods
     {
         Randomizer.WorldManifest? made = Randomizer.ReadManifest(Path.Combine(modsDir, Randomizer.FolderName(code, check)));
         // The stored input hash must start with the check and the base must still match.
-        return made != null && made.Generator == 2 && made.Code == code &&
+        return made != null && made.Generator == Randomizer.GeneratorMajor && made.Code == code &&
                made.InputHash.StartsWith(check, StringComparison.Ordinal) &&
                BaseMatches(SafeBaseKeys(modsDir, made.Mods), basePart);
     }

@@ -31,11 +31,11 @@ public static class FirewallFix
         if (launcher is not null) lines.Add(UnblockLine(launcher));
         lines.Add(Rule("party (TCP)", "TCP", port, exe));
         lines.Add(Rule("party (UDP)", "UDP", port, exe));
-        lines.Add(Rule("party discovery (UDP)", "UDP", 9308, exe));
+        lines.Add(Rule("party discovery (UDP)", "UDP", PartyDiscovery.Port, exe));
         if (launcher is not null)
         {
             // The launcher only gets the discovery port, not the party port.
-            lines.Add(Rule("party discovery, launcher (UDP)", "UDP", 9308, launcher));
+            lines.Add(Rule("party discovery, launcher (UDP)", "UDP", PartyDiscovery.Port, launcher));
         }
         return string.Join("\n", lines);
     }

@@ -162,10 +162,10 @@ public static class GameSetup
         // Order decides here. A 1.09 update beside the game wins first, and a game folder already
         // at 1.09 passes even when the update beside it is another version. Versions compare as
         // exact strings, so "1.09" would not match "01.09".
-        if (r.UpdateDir is not null && r.UpdateVersion == "01.09")
+        if (r.UpdateDir is not null && r.UpdateVersion == GameCheck.SupportedVersion)
             Add(Health.Good, Localization.F(
                 $"Version 1.09, from the update beside the game ({Path.GetFileName(r.UpdateDir)}). The engine lays it over the game at every start, so it can stay as it is."));
-        else if (r.Version == "01.09")
+        else if (r.Version == GameCheck.SupportedVersion)
             Add(Health.Good, Localization.T("Version 1.09: the update is already in the game folder."));
         else if (r.UpdateDir is not null)
             Add(Health.Bad, Localization.F(
@@ -195,7 +195,7 @@ public static class GameSetup
         // unreadable still fails below, since its version "?" is not "01.09".
         if (updateTitle != "?" && title != "?" && updateTitle != title)
             return Localization.F($"That update is for {updateTitle}, but the game is {title}. An update only fits the edition it was made for.");
-        if (updateVersion != "01.09")
+        if (updateVersion != GameCheck.SupportedVersion)
             return Localization.F($"That folder is version {Shown(updateVersion)}, not 1.09.");
         return null;
     }
@@ -554,7 +554,7 @@ public static class GameSetup
     {
         var sfo = GameCheck.ReadSfo(Path.Combine(game, "sce_sys", "param.sfo"));
         var score = sfo.GetValueOrDefault("TITLE_ID", "") == "CUSA03173" ? 2 : 0;
-        if (sfo.GetValueOrDefault("APP_VER", "") == "01.09" || GameCheck.UpdateFolder(game) is not null)
+        if (sfo.GetValueOrDefault("APP_VER", "") == GameCheck.SupportedVersion || GameCheck.UpdateFolder(game) is not null)
             score++;
         return score;
     }

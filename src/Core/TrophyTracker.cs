@@ -63,7 +63,7 @@ public sealed class TrophyTracker
     /// Every base-game trophy except the platinum itself, ids 1 to 33. DLC trophies never count
     /// toward it.
     /// </summary>
-    static readonly int[] PlatinumNeeds = All.Where(t => !t.Dlc && t.Id != 0).Select(t => t.Id).ToArray();
+    static readonly int[] PlatinumNeeds = All.Where(t => !t.Dlc && t.Id != PlatinumId).Select(t => t.Id).ToArray();
 
     static readonly Regex UnlockLine = new(@"Runtime: trophy (\d+) unlocked", RegexOptions.Compiled);
     static readonly Regex SaveLine = new(@"Runtime: trophy (\d+) earned in this save", RegexOptions.Compiled);
@@ -255,7 +255,7 @@ public sealed class TrophyTracker
             var saves = SaveLine.Matches(text).Select(m => int.Parse(m.Groups[1].Value)).ToList();
             // Trophies the save already holds are recorded silently. Only a platinum they complete
             // is reported.
-            if (saves.Count > 0) fresh.AddRange(Record(saves, when).Where(id => id == 0));
+            if (saves.Count > 0) fresh.AddRange(Record(saves, when).Where(id => id == PlatinumId));
 
             var unlocks = UnlockLine.Matches(text).Select(m => int.Parse(m.Groups[1].Value)).ToList();
             if (unlocks.Count > 0) fresh.AddRange(Record(unlocks, when));
@@ -285,12 +285,12 @@ public sealed class TrophyTracker
     List<int> AwardPlatinum()
     {
         // The platinum is granted once, and only when every base-game trophy is held.
-        if (Unlocked.ContainsKey(0) || !PlatinumNeeds.All(Unlocked.ContainsKey)) return new();
+        if (Unlocked.ContainsKey(PlatinumId) || !PlatinumNeeds.All(Unlocked.ContainsKey)) return new();
         // It takes the time of the last required unlock, e.g. times 100 to 900 give 900.
         long when = PlatinumNeeds.Max(id => Unlocked[id]);
-        Unlocked[0] = when;
-        Append(0, when);
-        return new() { 0 };
+        Unlocked[PlatinumId] = when;
+        Append(PlatinumId, when);
+        return new() { PlatinumId };
     }
 
     void Append(int id, long when)

@@ -64,7 +64,7 @@ public sealed class Workspace
             string dir = GameEnvironment.UserDir(Settings);
             // Compared without case because Windows paths differ only in letter case; a profile
             // switch re-points the tracker and refreshes the views.
-            if (!string.Equals(Trophies.LogPath, Path.Combine(dir, "trophies.log"), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Trophies.LogPath, Path.Combine(dir, TrophyTracker.LogName), StringComparison.OrdinalIgnoreCase))
             {
                 Trophies.SetUserDir(dir);
                 TrophiesChanged?.Invoke();
@@ -237,11 +237,11 @@ public sealed class Workspace
             return;
         // Nonzero ids only go to the log; only id 0 is announced below, and unknown ids are
         // skipped.
-        var named = ids.Where(id => id != 0 && TrophyTracker.ById.ContainsKey(id))
+        var named = ids.Where(id => id != TrophyTracker.PlatinumId && TrophyTracker.ById.ContainsKey(id))
             .Select(id => TrophyTracker.ById[id].Name).ToList();
         if (named.Count > 0)
             Log(Localization.F($"Trophies already earned in this save: {string.Join(", ", named)}"), LogLevel.Good);
-        Announce(ids.Where(id => id == 0).ToList());
+        Announce(ids.Where(id => id == TrophyTracker.PlatinumId).ToList());
         TrophiesChanged?.Invoke();
     }
 
@@ -398,7 +398,7 @@ public sealed class Workspace
                 try
                 {
                     if (SaveBackups.Create(settings, false) != null)
-                        Log(Localization.F($"Saves backed up before playing (the newest {10} are kept)."), LogLevel.Step);
+                        Log(Localization.F($"Saves backed up before playing (the newest {SaveBackups.Keep} are kept)."), LogLevel.Step);
                 }
                 catch (Exception ex)
                 {
@@ -451,7 +451,7 @@ public sealed class Workspace
             try
             {
                 if (SaveBackups.CreateDuringPlay(settings) != null)
-                    Log(Localization.F($"Saves backed up while playing (the newest {6} of these are kept)."), LogLevel.Step);
+                    Log(Localization.F($"Saves backed up while playing (the newest {SaveBackups.PlayKeep} of these are kept)."), LogLevel.Step);
             }
             catch (Exception ex)
             {
