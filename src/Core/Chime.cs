@@ -28,9 +28,9 @@ public static class Chime
         {
             if (customFile.Length > 0 && File.Exists(customFile))
             {
-                double custom = Math.Clamp(volumePercent, 0, 100) / 100.0;
-                byte[]? scaled = Scaled(customFile, custom);
-                if (scaled == null) { PlayMedia(customFile, custom); return; }
+                double volume = Math.Clamp(volumePercent, 0, 100) / 100.0;
+                byte[]? scaled = Scaled(customFile, volume);
+                if (scaled == null) { PlayMedia(customFile, volume); return; }
                 (scaled != null ? new SoundPlayer(new MemoryStream(scaled)) : new SoundPlayer(customFile)).Play();
             }
             else new SoundPlayer(new MemoryStream(Wave(Math.Clamp(volumePercent, 0, 100) / 100.0))).Play();

@@ -223,12 +223,12 @@ public static class ConnectionCheck
         if (stun is not ("off" or "0"))
         {
             string? publicAddr = null;
-            bool natFound = true;
+            bool lookupDone = true;
             try { publicAddr = await PartyCodes.PublicAddressAsync("", stun).ConfigureAwait(false); }
-            catch (Exception ex) when (ex is not OutOfMemoryException) { natFound = false; }
+            catch (Exception ex) when (ex is not OutOfMemoryException) { lookupDone = false; }
             // Internet is null when the lookup threw, false when it returned no address, and true
             // otherwise. Detect reports only false, so a failed lookup adds no problem.
-            facts = facts with { Internet = natFound ? publicAddr != null : null };
+            facts = facts with { Internet = lookupDone ? publicAddr != null : null };
         }
 
         return facts;

@@ -108,11 +108,11 @@ public static class ControlProfiles
 
     private static string SafeFileName(string name)
     {
-        var leftover = Path.GetInvalidFileNameChars();
+        var invalid = Path.GetInvalidFileNameChars();
         // Characters that are invalid in file names become "_", and trailing dots are dropped
         // because Windows drops them anyway. Two names that clean to the same string share one
         // file.
-        var safe = new string(name.Select(c => leftover.Contains(c) ? '_' : c).ToArray()).Trim().TrimEnd('.');
+        var safe = new string(name.Select(c => invalid.Contains(c) ? '_' : c).ToArray()).Trim().TrimEnd('.');
         // A name made only of invalid or dropped characters is saved as "profile.json".
         return safe.Length > 0 ? safe[..Math.Min(safe.Length, 60)] : "profile";
     }
@@ -229,16 +229,16 @@ public static class ControlProfiles
             }
             // One key and one mouse input is a whole binding; a third name cannot reach
             // the reader, which stores two slots an input.
-            var kind = keys.FirstOrDefault(n => !InputMap.IsMouse(n));
+            var key = keys.FirstOrDefault(n => !InputMap.IsMouse(n));
             var mouse = keys.FirstOrDefault(InputMap.IsMouse);
             // The count exceeds what is kept only when something is dropped: "A, B, Mouse1" gives
             // three keys, of which "A" and "Mouse1" are kept, so the note is added.
-            if (keys.Count > (kind != null ? 1 : 0) + (mouse != null ? 1 : 0))
+            if (keys.Count > (key != null ? 1 : 0) + (mouse != null ? 1 : 0))
                 notes.Add(Localization.F($"{info.Label}: kept one key and one mouse input."));
 
             // The key always comes before the mouse input, whatever order the file gave. An input
             // whose keys were all dropped is still recorded, with an empty list.
-            keys = new[] { kind, mouse }.Where(n => n != null).Select(n => n!).ToList();
+            keys = new[] { key, mouse }.Where(n => n != null).Select(n => n!).ToList();
             values[info.Name] = InputMap.Join(keys);
         }
 
@@ -313,33 +313,33 @@ public static class ControlProfiles
         var host = uri.Host.ToLowerInvariant();
         // Trailing slashes are trimmed so "/abc/" matches the same patterns as "/abc". Using only
         // the path drops any query string from rewritten links.
-        var parts = uri.AbsolutePath.TrimEnd('/');
+        var path = uri.AbsolutePath.TrimEnd('/');
         string? raw = null;
         Match m;
-        if (host == "pastebin.com" && (m = Regex.Match(parts, "^/(?:raw/)?([A-Za-z0-9]+)$")).Success)
+        if (host == "pastebin.com" && (m = Regex.Match(path, "^/(?:raw/)?([A-Za-z0-9]+)$")).Success)
             raw = "https://pastebin.com/raw/" + m.Groups[1].Value;
-        else if (host == "gist.github.com" && !parts.Contains("/raw"))
-            raw = "https://gist.github.com" + parts + "/raw";
-        else if (host == "github.com" && (m = Regex.Match(parts, @"^/([^/]+)/([^/]+)/blob/(.+)$")).Success)
+        else if (host == "gist.github.com" && !path.Contains("/raw"))
+            raw = "https://gist.github.com" + path + "/raw";
+        else if (host == "github.com" && (m = Regex.Match(path, @"^/([^/]+)/([^/]+)/blob/(.+)$")).Success)
             raw = $"https://raw.githubusercontent.com/{m.Groups[1].Value}/{m.Groups[2].Value}/{m.Groups[3].Value}";
         // rentry serves the raw address under both hostnames, so the host stays as given.
-        else if ((host == "rentry.co" || host == "rentry.org") && !parts.EndsWith("/raw"))
-            raw = "https://" + host + parts + "/raw";
+        else if ((host == "rentry.co" || host == "rentry.org") && !path.EndsWith("/raw"))
+            raw = "https://" + host + path + "/raw";
         else if ((host == "hastebin.com" || host == "hastebin.skyra.pw" || host == "toptal.com"))
         {
             // Hastebin and its mirrors serve the text at a raw address; on toptal.com
             // the raw address lives under its developers path.
-            if ((m = Regex.Match(parts, @"/(?:raw/)?([A-Za-z0-9]+)(?:\.\w+)?$")).Success)
+            if ((m = Regex.Match(path, @"/(?:raw/)?([A-Za-z0-9]+)(?:\.\w+)?$")).Success)
                 raw = host == "toptal.com"
                     ? "https://www.toptal.com/developers/hastebin/raw/" + m.Groups[1].Value
                     : "https://" + host + "/raw/" + m.Groups[1].Value;
         }
-        else if (host == "pastes.dev" && (m = Regex.Match(parts, "^/([A-Za-z0-9]+)$")).Success)
+        else if (host == "pastes.dev" && (m = Regex.Match(path, "^/([A-Za-z0-9]+)$")).Success)
             raw = "https://api.pastes.dev/" + m.Groups[1].Value;
-        else if (host == "dpaste.org" && !parts.EndsWith("/raw"))
-            raw = "https://dpaste.org" + parts + "/raw";
-        else if (host == "dpaste.com" && !parts.EndsWith(".txt"))
-            raw = "https://dpaste.com" + parts + ".txt";
+        else if (host == "dpaste.org" && !path.EndsWith("/raw"))
+            raw = "https://dpaste.org" + path + "/raw";
+        else if (host == "dpaste.com" && !path.EndsWith(".txt"))
+            raw = "https://dpaste.com" + path + ".txt";
         // Unknown hosts, and known hosts whose path matched no pattern, are fetched as given, with
         // their query string still attached.
         return new Uri(raw ?? link);

@@ -166,15 +166,15 @@ public static class CrashReport
         if (critical >= 0)
         {
             // The text after the last '<Critical>' marker is the message itself.
-            var say = tail[critical][(tail[critical].IndexOf("<Critical>", StringComparison.Ordinal) + "<Critical>".Length)..].Trim();
+            var message = tail[critical][(tail[critical].IndexOf("<Critical>", StringComparison.Ordinal) + "<Critical>".Length)..].Trim();
             // A Critical line at the end of the tail has no next line, so an empty string stands
             // in.
             var next = critical + 1 < tail.Count ? tail[critical + 1].Trim() : "";
             // A STOP line or the exit-code line repeats the stop rather than adding detail, so it
             // is left out.
             if (next.Length > 0 && !next.StartsWith("STOP:") && !next.Contains("exited with code"))
-                say += " (" + next + ")";
-            return Localization.T("The engine stopped on an internal check: ") + say;
+                message += " (" + next + ")";
+            return Localization.T("The engine stopped on an internal check: ") + message;
         }
 
         // The last fault line is used. With none, matching "" fails and every fault branch below

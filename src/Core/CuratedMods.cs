@@ -92,7 +92,7 @@ public static partial class CuratedMods
         !Loose.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase) &&
         !string.Equals(Path.GetFileName(path), Marker, StringComparison.OrdinalIgnoreCase);
 
-    internal static IEnumerable<(string On, string Name)> GameFiles(string folder)
+    internal static IEnumerable<(string FullPath, string Name)> GameFiles(string folder)
     {
         string root = ContentRoot(folder);
         return new DirectoryInfo(root).EnumerateFiles("*", SearchOption.AllDirectories)
@@ -105,9 +105,9 @@ public static partial class CuratedMods
     public static string ContentHash(string folder) // what a download is checked against
     {
         var lines = new List<string>();
-        foreach ((string on, string name) in GameFiles(folder))
+        foreach ((string fullPath, string name) in GameFiles(folder))
         {
-            using FileStream fs = File.OpenRead(on);
+            using FileStream fs = File.OpenRead(fullPath);
             // Each line is "path<TAB>hash<LF>", e.g. "dvdroot_ps4/a.bin" followed by its 64
             // lowercase hex digits.
             lines.Add(name + "\t" + Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant() + "\n");

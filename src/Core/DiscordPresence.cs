@@ -43,8 +43,8 @@ public static class DiscordPresence
         {
             // A blank or whitespace-only setting falls back to the built-in text, and placeholders
             // are filled in either way.
-            var left = s.Str(key).Trim();
-            return Fill(left.Length > 0 ? left : fallback);
+            var own = s.Str(key).Trim();
+            return Fill(own.Length > 0 ? own : fallback);
         }
 
         var picture = s.Str("discord_picture") == "url" && IsLink(s.Str("discord_image_url"))

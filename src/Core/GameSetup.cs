@@ -248,8 +248,8 @@ public static class GameSetup
         var game = r.GameDir;
 
         // The update (when laid over this folder) wins: it is what is checked.
-        var engineDir = r.UpdateDir is not null && File.Exists(Path.Combine(r.UpdateDir, "eboot.bin")) ? r.UpdateDir! : game;
-        var eboot = new FileInfo(Path.Combine(engineDir, "eboot.bin"));
+        var ebootDir = r.UpdateDir is not null && File.Exists(Path.Combine(r.UpdateDir, "eboot.bin")) ? r.UpdateDir! : game;
+        var eboot = new FileInfo(Path.Combine(ebootDir, "eboot.bin"));
         // Stays false after any warning or error, so the all-good line below is withheld.
         var executable = false;
         try

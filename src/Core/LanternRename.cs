@@ -67,7 +67,7 @@ public static partial class LanternRename
 
             var steps = new List<(string Text, Action Work)>();
             var quietSteps = new List<Action>();
-            bool shown = false;
+            bool worthShowing = false;
 
             foreach (var old in Updater.OldExeNames)
             {
@@ -90,11 +90,11 @@ public static partial class LanternRename
 
                     // Only a full-size copy, or one that shortcuts point at, is worth a window;
                     // a small one is just a forwarder stub and goes quietly
-                    shown |= new FileInfo(path).Length > ForwarderMaxBytes || shortcuts.Count > 0;
+                    worthShowing |= new FileInfo(path).Length > ForwarderMaxBytes || shortcuts.Count > 0;
                 }
             }
 
-            if (shown)
+            if (worthShowing)
                 Show(steps);
             else if (quietSteps.Count > 0)
                 _ = Task.Run(() => { foreach (var work in quietSteps) try { work(); } catch { } });

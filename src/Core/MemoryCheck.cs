@@ -68,11 +68,11 @@ public static class MemoryCheck
         var ramMiB = (long)status.TotalPhys >> 20;
         var fileMiB = (long)status.TotalPageFile >> 20;
         // Commit already in use: the commit limit minus what is still available.
-        var availableMiB = fileMiB - ((long)status.AvailPageFile >> 20);
+        var inUseMiB = fileMiB - ((long)status.AvailPageFile >> 20);
         // 16384 MiB RAM with a 20480 MiB commit limit adds 4096, even if the registry lists less.
         var maximumMiB = Math.Max(onDisk, fileMiB - ramMiB);   // the fixed sizes, or what the commit limit adds to RAM
         // With 8192 MiB in use: 16384 + 4096 - 8192 = 12288, under 13248, so the warning shows.
-        var promisedMiB = ramMiB + maximumMiB - availableMiB;
+        var promisedMiB = ramMiB + maximumMiB - inUseMiB;
         var neededMiB = NeededMiB(ini);
         if (promisedMiB >= neededMiB) return null;
         var offer = maximumMiB < 256 ? Localization.T("the page file is off")

@@ -139,13 +139,13 @@ public static class NightwatchVpn
 
     public static string FormatSignUpLimit(int seconds)
     {
-        var base_ = seconds < 3_600
+        var format = seconds < 3_600
             ? Localization.T("Sign-up limit reached, try again in about {0} minutes.")
             : Localization.T("Sign-up limit reached, try again in about {0} hours.");
         // Under an hour the wait is shown in minutes, otherwise in hours, always rounded up and at
         // least 1. 90 s shows as 2 minutes, 3,601 s as 2 hours, and 0 as 1 minute.
         var value = Math.Max(1, Math.Ceiling(seconds / (seconds < 3_600 ? 60d : 3_600d)));
-        return string.Format(base_, value) + " "
+        return string.Format(format, value) + " "
             + Localization.T("Ask in the Nightwatch Discord if this keeps happening.");
     }
 
@@ -223,14 +223,14 @@ public static class NightwatchVpn
                 Expires = reply.GetProperty("expires").GetInt64(),
                 RenewAfter = reply.GetProperty("renew_after").GetInt64(),
             };
-            var key = reply.GetProperty("tls_crypt_v2_client_key").GetString() ?? "";
+            var tlsKey = reply.GetProperty("tls_crypt_v2_client_key").GetString() ?? "";
             // An incomplete reply is refused whole rather than stored with a blank field.
-            if (!InstallIdShape.IsMatch(install.InstallId) || key.Length == 0 || install.Cert.Length == 0
+            if (!InstallIdShape.IsMatch(install.InstallId) || tlsKey.Length == 0 || install.Cert.Length == 0
                 || install.CaBundle.Length == 0 || install.Profile.Length == 0)
                 throw new VpnException(VpnFailure.BadReply);
             // Both keys are stored only in protected form.
             install.KeyProtected = Protect(keyPem);
-            install.TlsProtected = Protect(key);
+            install.TlsProtected = Protect(tlsKey);
             return install;
         }
         catch (Exception e) when (e is KeyNotFoundException or InvalidOperationException or FormatException)
@@ -494,11 +494,11 @@ public static class NightwatchVpn
         // Goes ahead whether or not the lock was obtained within the wait.
         try
         {
-            var gui = Backend();
-            if (gui != null)
+            var backend = Backend();
+            if (backend != null)
             {
                 if (WineHost.IsWine) LinuxVpn.RunAsync("down", 12).GetAwaiter().GetResult();
-                else Gui(gui, "--command", "disconnect", ConfigName);
+                else Gui(backend, "--command", "disconnect", ConfigName);
                 // Polls every 250 ms for up to 6 s until no tunnel address remains. It returns
                 // false if one is still present.
                 var deadline = DateTime.UtcNow.AddSeconds(6);

@@ -355,8 +355,8 @@ public static class PartyDiscovery
                     if (n <= 0 || from is not System.Net.IPEndPoint ep) continue;
                     // MapToIPv4 keeps the string in the same form as the own-IP set and the Book's
                     // keys.
-                    string ips = ep.Address.MapToIPv4().ToString();
-                    if (_anySource || NetworkRoute.SourceAllowed(NetworkRoute.Parse(ips), _adapters())) _book.Feed(buf.AsSpan(0, n), ips, NowMs);
+                    string ip = ep.Address.MapToIPv4().ToString();
+                    if (_anySource || NetworkRoute.SourceAllowed(NetworkRoute.Parse(ip), _adapters())) _book.Feed(buf.AsSpan(0, n), ip, NowMs);
                 }
             }
         }

@@ -186,7 +186,7 @@ public static class SaveImport
         if (where != Where.Single)
         {
             var party = PartyTarget(s);
-            var backup = Path.Combine(GameEnvironment.UserDir(s), "savedata_party");
+            var partySaveData = Path.Combine(GameEnvironment.UserDir(s), "savedata_party");
             // The whole savedata_party folder is copied aside, not only this game's part, and only
             // when the party target already has userdata files.
             if (HasSaves(party))
@@ -195,7 +195,7 @@ public static class SaveImport
                 var dest = Path.Combine(GameEnvironment.UserDir(s), "save_backups",
                     "savedata_party", DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-replaced-by-import");
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                SaveBackups.Copy(backup, dest);
+                SaveBackups.Copy(partySaveData, dest);
             }
             CopyInto(party, from);
         }

@@ -126,7 +126,7 @@ public static class VpnLobby
             d[3] is not (TypeReply or TypeReply2 or TypeReply3 or TypeReply4)) return null;
         // Types 9, 12 and 15 add six bytes per row, 12 and 15 add a mods label, and only 15 adds
         // the rule bytes.
-        bool com = d[3] == TypeReply4, v2 = d[3] is TypeReply2 or TypeReply3 or TypeReply4, withMods = d[3] is TypeReply3 or TypeReply4;
+        bool withRules = d[3] == TypeReply4, v2 = d[3] is TypeReply2 or TypeReply3 or TypeReply4, withMods = d[3] is TypeReply3 or TypeReply4;
         // The row count is one byte, so a page holds at most 255 rows.
         int total = d[4] << 8 | d[5], offset = d[6] << 8 | d[7], n = d[8];
         int i = 9;
@@ -181,16 +181,16 @@ public static class VpnLobby
                 mods = Encoding.ASCII.GetString(d.Slice(i, ml));
                 i += ml;
             }
-            // The rule byte and its padding byte: unknown bits, or values without the rules bit, are
+            // The rule byte and its insight byte: unknown bits, or values without the rules bit, are
             // a hard parse error.
             Dictionary<string, string>? rules = null;
-            if (com)
+            if (withRules)
             {
                 if (i + 2 > d.Length) return null;
-                int rf = d[i], pad = d[i + 1];
+                int rf = d[i], insight = d[i + 1];
                 i += 2;
-                if ((rf & 0x60) != 0 || pad > 2 || (rf & RulesKnown) == 0 && (rf | pad) != 0) return null;
-                if ((rf & RulesKnown) != 0) rules = PartyDiscovery.RulesEnv(rf, pad);
+                if ((rf & 0x60) != 0 || insight > 2 || (rf & RulesKnown) == 0 && (rf | insight) != 0) return null;
+                if ((rf & RulesKnown) != 0) rules = PartyDiscovery.RulesEnv(rf, insight);
             }
             list.Add(new()
             {

@@ -47,7 +47,7 @@ public static class WorldCode
         (53, "moon_presence_two", 'i', 0), (54, "cainhurst_king", 'i', 0),
     ];
 
-    private static readonly string[] Round2Bools =
+    private static readonly string[] BoolExtras =
     [
         "witch_mix", "shadows_mix", "emissary_mix", "failures_mix", "chalice_bosses", "hard_rom", "hard_amygdala",
         "hard_ebrietas", "difficult_enemies", "second_stage", "away_from_home", "free_poses", "starter_armor",
@@ -258,9 +258,9 @@ public static class WorldCode
         long L(string k) => (long)o[k];
         // Chances travel as steps of 5, so values off that grid cannot be encoded. For
         // enemy_chance, 0–100 is steps 0–20, which fits its 5 bits.
-        bool unsaviourableChance = L("enemy_chance") is < 0 or > 100 || L("enemy_chance") % 5 != 0
+        bool chanceOffGrid = L("enemy_chance") is < 0 or > 100 || L("enemy_chance") % 5 != 0
             || ((ValueTuple<long, long>[])o["area_chance"]).Any(p => p.Item2 < 0 || p.Item2 > 100 || p.Item2 % 5 != 0);
-        if (unsaviourableChance)
+        if (chanceOffGrid)
             throw new BadCode();
         // Scaling 2 and a nonzero fixed_effect must come together; either one without the other is
         // rejected.
@@ -270,7 +270,7 @@ public static class WorldCode
         if (L("starter_melee") is < 1 or > 5 || L("starter_guns") is < 1 or > 3 || L("big_models") is < 0 or > 24
             || L("boss_enemy_chance") is < 0 or > 100 || L("boss_enemy_chance") % 5 != 0 || L("boss_enemy_max") is < 1 or > 5
             || L("boss_enemy_hp") is not (8 or 10 or 12 or 14 or 16)
-            || Round2Bools.Any(f => L(f) is not (0 or 1)) || L("bell_maidens") is < 0 or > 2)
+            || BoolExtras.Any(f => L(f) is not (0 or 1)) || L("bell_maidens") is < 0 or > 2)
             throw new BadCode();
     }
 
