@@ -86,8 +86,7 @@ public static class ChaliceGlyphDb
     /// </summary>
     private static bool GlyphOk(string g)
     {
-        int n = g.Length;
-        return n is >= 8 and <= 9 && g.All(c => (c is >= 'a' and <= 'z') || (c is >= '0' and <= '9'));
+        return g.Length is >= 8 and <= 9 && g.All(c => (c is >= 'a' and <= 'z') || (c is >= '0' and <= '9'));
     }
 
     /// <summary>

@@ -997,9 +997,7 @@ public static partial class CuratedMods
             : null;
         bool patchesDiffer = patches != null && local.PatchesHash is { } mine &&
                              !string.Equals(patches, mine, StringComparison.OrdinalIgnoreCase);
-        JoinChoice advice = ModsAdvice(ModsPart(hostLabel), local, offered);
-        advice = advice with { PatchesDiffer = patchesDiffer };
-        return advice;
+        return ModsAdvice(ModsPart(hostLabel), local, offered) with { PatchesDiffer = patchesDiffer };
     }
 
     public static string ModsPart(string? hostLabel) =>

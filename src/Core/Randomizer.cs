@@ -437,9 +437,7 @@ public static class Randomizer
     /// settings that differ from the page's defaults.</summary>
     public static string Summary(Options o, bool hidden = false)
     {
-        List<string> parts = [o.Chance == 100 ? T("enemies") : F($"{o.Chance} % of enemies")];
-        // items is the same list as parts, not a copy.
-        var items = parts;
+        List<string> items = [o.Chance == 100 ? T("enemies") : F($"{o.Chance} % of enemies")];
         if (o.Bosses) items.Add(T("boss arenas"));
         if (o.Treasure) items.Add(T("treasure"));
         if (o.Shops) items.Add(T("shops"));
