@@ -1,8 +1,8 @@
 namespace BloodborneLauncher.Core;
 
 /// <summary>
-/// How a join will be completed, as shown to the player before confirming
-/// (`ARCH-005-400`): by a <paramref name="Code"/> entered afterwards, or — where
+/// How a join will be completed, as shown to the player before confirming:
+/// by a <paramref name="Code"/> entered afterwards, or — where
 /// the tokens already agree and the package is signed — straight in, trusted or
 /// merely validated.
 /// </summary>
@@ -11,7 +11,7 @@ namespace BloodborneLauncher.Core;
 /// <param name="Code">The join code to share, for <see cref="JoinKind.Pairing"/>.</param>
 /// <param name="Check">The code-phrase to confirm it by, for <see cref="JoinKind.Pairing"/>.</param>
 /// <param name="PatchesDiffer">Whether the swaps differ, for <see cref="JoinKind.Pairing"/>.</param>
-/// <param name="Base">The launcher version both sides carry (`ARCH-005-32`), where known.</param>
+/// <param name="Base">The launcher version both sides carry, where known.</param>
 /// <param name="Missing">The declared optional swaps that are not enabled, for the player to consider.</param>
 public readonly record struct JoinChoice(
     JoinKind Kind, string? Version = null, string? Code = null,

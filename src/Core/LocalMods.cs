@@ -10,7 +10,7 @@ namespace BloodborneLauncher.Core;
 /// <param name="ModsHash">The <see cref="ModShelf.CombinedHash"/>, or <see langword="null"/>.</param>
 /// <param name="PatchesHash">The <see cref="FixPatches.InstalledHash"/>, or <see langword="null"/>.</param>
 /// <param name="World">The <see cref="ModShelf.WorldName"/> contributed, or <see langword="null"/>.</param>
-/// <param name="CanBuildWorlds">Whether the shared world generator is installed (`ARCH-004-4`).</param>
+/// <param name="CanBuildWorlds">Whether the shared world generator is installed.</param>
 /// <param name="WorldGenerator">The installed world-generator version, for the comparable answer.</param>
 /// <param name="WorldBase">The common <see cref="ModShelf.WorldName">world name</see>, so what is enabled against it can be read.</param>
 /// <param name="BaseTokens">The game-defining <see cref="ModShelf.BaseTokens">tokens</see> the shelf carries, combined.</param>
