@@ -154,9 +154,9 @@ public sealed class GraphicsPage : LauncherPage
         IniCombo(SymbolRegular.Blur24, T("Motion blur quality"), T("Smoother motion blur; motion blur must be on"), Choices.MotionBlurQuality, "graphics_motion_blur_quality");
         IniCombo(SymbolRegular.Camera24, T("Follow camera"), T("Original keeps the game's camera distance, angle and follow speed at 60 FPS and above"), Choices.CameraTuning, "camera_tuning");
         // The first 10 entries of Choices.Effects are the patches, and the rest are lighting
-        // passes (see Skip(10) below). Reordering Choices.Effects moves toggles between the two
+        // passes (see the Skip below). Reordering Choices.Effects moves toggles between the two
         // groups.
-        foreach (var e in Choices.Effects.Take(10))
+        foreach (var e in Choices.Effects.Take(Choices.FirstLightingEffect))
         {
             var toggle = IniToggle(EffectIcon(e.Key), e.Title, e.Hint,
                 e.Key, changed: e.Key == "effect_motion_blur" ? UpdateUpscaler : null, on: e.Default);
@@ -170,7 +170,7 @@ public sealed class GraphicsPage : LauncherPage
 
         Group(T("Lighting"));
         Body.Children.Add(Text(T("Optional lighting passes; all off by default. They need an upscaler on"), "Faint"));
-        foreach (var e in Choices.Effects.Skip(10))
+        foreach (var e in Choices.Effects.Skip(Choices.FirstLightingEffect))
         {
             IniToggle(SymbolRegular.Lightbulb24, e.Title, e.Hint, e.Key, on: e.Default);
             // The quality combo and the smooth normals toggle follow the GTAO toggle directly, so

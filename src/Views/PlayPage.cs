@@ -263,7 +263,7 @@ public sealed class PlayPage : LauncherPage
             RefreshBackups();
         };
         Add(Card(SymbolRegular.ShieldDismiss24, Localization.T("Save backups"),
-            Localization.F($"Before every start and every {SaveBackups.PlayEvery.TotalMinutes:0} minutes while playing, when this profile's saves changed. The newest {10} and {6} from play are kept"),
+            Localization.F($"Before every start and every {SaveBackups.PlayEvery.TotalMinutes:0} minutes while playing, when this profile's saves changed. The newest {SaveBackups.Keep} and {SaveBackups.PlayKeep} from play are kept"),
             Row(_restoreButton,
                 // The editor's window takes the main window as its owner itself.
                 SmallButton(Localization.T("Save editor"), SymbolRegular.Edit24, (_, _) => new SaveEditorWindow(S).Show()),

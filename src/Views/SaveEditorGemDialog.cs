@@ -188,12 +188,12 @@ internal sealed class SaveEditorGemDialog : Window
         var have = _choices.SelectedItem != null;
         var selected = _current.SelectedIndex >= 0;
         _replace.IsEnabled = have && selected;
-        _add.IsEnabled = have && _effects.Count < 3;
+        _add.IsEnabled = have && _effects.Count < ItemRow.MaxGemEffects;
         // Removal stops at one effect, so the dialog never ends up with an empty list, which OK
         // would reject.
         _remove.IsEnabled = selected && _effects.Count > 1;
         _up.IsEnabled = _current.SelectedIndex > 0;
-        _ok.IsEnabled = _effects.Count is > 0 and <= 3;
+        _ok.IsEnabled = _effects.Count is > 0 and <= ItemRow.MaxGemEffects;
     }
 
     private void Replace()
@@ -207,7 +207,7 @@ internal sealed class SaveEditorGemDialog : Window
 
     private void Append()
     {
-        if (_choices.SelectedItem is not GemEffect effect || _effects.Count >= 3)
+        if (_choices.SelectedItem is not GemEffect effect || _effects.Count >= ItemRow.MaxGemEffects)
             return;
         _effects.Add(effect);
         Show(_effects.Count - 1);

@@ -74,7 +74,7 @@ public sealed class SaveEditorWindow : Window
     /// <summary>
     /// Both kind indexes start at PartyKind, so a fresh window opens on party saves.
     /// </summary>
-    int _worldKindIndex = 1;
+    int _worldKindIndex = PartyKind;
     Core.SaveEditor.Snapshot _snapshot;
     Core.SaveEditor.Slot _selected;
     List<ItemRow> _items = [];
@@ -86,7 +86,7 @@ public sealed class SaveEditorWindow : Window
     bool _busy;
     bool _loading;
     bool _dirty;
-    int _kindIndex = 1;
+    int _kindIndex = PartyKind;
 
     public const int CharacterTab = 0;
     public const int InventoryTab = 1;
@@ -930,7 +930,7 @@ public sealed class SaveEditorWindow : Window
         foreach (var field in _fields.Values.Where(f => f.Changed))
         {
             lines.Add(field.Label + ": " + field.Original + " → " + field.Value);
-            counts[0]++;
+            counts[CharacterTab]++;
         }
         // Pending rows are skipped because their lines come from _added and _gemCopies below.
         foreach (var row in _items.Where(r => !r.IsPending && r.Changed))
@@ -938,7 +938,7 @@ public sealed class SaveEditorWindow : Window
             int before = lines.Count;
             lines.AddRange(row.Describe());
             // A changed row that describes itself with no lines still counts once.
-            counts[1] += Math.Max(1, lines.Count - before);
+            counts[InventoryTab] += Math.Max(1, lines.Count - before);
         }
         foreach (var added in _added)
         {
@@ -948,22 +948,22 @@ public sealed class SaveEditorWindow : Window
             // Quantity is shown only for goods (category 4) with a count above 1. Only category 2
             // gems get shape and effect detail.
             lines.Add(Core.Localization.T("Add item") + ": " + added.Name + (added.Category == 4 && added.Count > 1 ? " × " + added.Count : "") + detail);
-            counts[1] += 1;
+            counts[InventoryTab] += 1;
         }
         foreach (var copy in _gemCopies)
         {
             lines.Add(Core.Localization.T("Copy") + ": " + copy.Title);
-            counts[1] += 1;
+            counts[InventoryTab] += 1;
         }
         foreach (var flag in _flags.Where(f => f.Changed))
         {
             lines.Add(flag.Label + ": " + (flag.On ? Core.Localization.T("set") : Core.Localization.T("cleared")));
-            counts[2] += 1;
+            counts[ProgressTab] += 1;
         }
         if (MoonChanged)
         {
             lines.Add(Core.Localization.T("Moon phase") + ": " + MoonPhases[_snapshot.Moon.Value] + " → " + MoonPhases[_moon.SelectedIndex]);
-            counts[2] += 1;
+            counts[ProgressTab] += 1;
         }
         return (lines, counts);
     }

@@ -231,7 +231,7 @@ public sealed partial class SeamlessPage
         if (VpnLobby.TestTarget() is { } test) return (test, null);
         if (VpnLobby.TunnelIp(_adapters) is not { } tunnel) return null;
         // The second item is the tunnel's own address. It is null for a test target.
-        return (new IPEndPoint(IPAddress.Parse("10.8.0.1"), 9310), tunnel);
+        return (new IPEndPoint(IPAddress.Parse(VpnLobby.Address), VpnLobby.Port), tunnel);
     }
 
     /// <summary>Redraws the Nightwatch VPN lobby list when anything it shows has changed.</summary>

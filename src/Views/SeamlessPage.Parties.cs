@@ -56,7 +56,7 @@ public sealed partial class SeamlessPage
         if (!listen || _listener is not null) return;
         // A new book each start, so parties heard earlier are forgotten.
         _book = new PartyDiscovery.Book(null);
-        _listener = new PartyDiscovery.Listener(_book, () => _adapters, 9308, false);
+        _listener = new PartyDiscovery.Listener(_book, () => _adapters, PartyDiscovery.Port, false);
         // The grace period counts from here.
         _listenSinceMs = PartyDiscovery.NowMs;
         // Forces the first redraw with the new listener.

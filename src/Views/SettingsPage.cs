@@ -475,10 +475,10 @@ public sealed class SettingsPage : LauncherPage
         try { current = Clipboard.ContainsText() ? Clipboard.GetText() : ""; }
         catch (System.Runtime.InteropServices.ExternalException) { current = ""; }
         var rows = Prompt.Ask(Localization.T("Import settings"),
-            Localization.F($"Paste the code someone shared (it starts with {"BBPC1:"})."),
+            Localization.F($"Paste the code someone shared (it starts with {SharedSettings.CodePrefix})."),
             new Prompt.Field(Localization.T("Code"),
-                current.Contains("BBPC1:", StringComparison.OrdinalIgnoreCase) ? current.Trim() : "",
-                "BBPC1:…", multiline: true));
+                current.Contains(SharedSettings.CodePrefix, StringComparison.OrdinalIgnoreCase) ? current.Trim() : "",
+                SharedSettings.CodePrefix + "…", multiline: true));
         // A cancelled prompt returns null and a blank entry is ignored; neither reaches the
         // parser.
         if (rows == null || rows[0].Trim().Length == 0) return;

@@ -343,7 +343,7 @@ public sealed class SetupGuide : Window
                     Lines(SetupStep.Version);
                     // The update advice appears only for a supported title that is not already at
                     // 01.09, counting an update laid over it.
-                    if (report!.Effective != "01.09" && GameCheck.SupportedTitles.Contains(report.Title))
+                    if (report!.Effective != GameCheck.SupportedVersion && GameCheck.SupportedTitles.Contains(report.Title))
                     {
                         _extra.Children.Add(Caption(
                             Localization.T("Two ways to add the update:") + "\n" +
