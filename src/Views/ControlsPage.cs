@@ -235,15 +235,15 @@ public sealed class ControlsPage : LauncherPage
         // CommitPad stores.
         foreach (var button in PadMap.Buttons.Where(b => b.Sdl.Length > 0))
         {
-            var test = new Button
+            var quick = new Button
             {
                 Content = button.Label,
                 Padding = new Thickness(8, 3, 8, 3),
                 Margin = new Thickness(0, 0, 4, 4),
                 FontSize = 12,
             };
-            test.Click += (_, _) => CommitPad(button.Sdl);
-            _padChoices.Children.Add(test);
+            quick.Click += (_, _) => CommitPad(button.Sdl);
+            _padChoices.Children.Add(quick);
         }
         // Reads the pad while a controller button is being chosen.
         _padTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };

@@ -73,9 +73,9 @@ public partial class EldritchArt : UserControl
     void Run()
     {
         var run = _shown && _awake && _built;
-        foreach (var light in _ambient)
-            if (run) light.Resume(this);
-            else light.Pause(this);
+        foreach (var storyboard in _ambient)
+            if (run) storyboard.Resume(this);
+            else storyboard.Pause(this);
     }
 
     /// <summary>A full-window blur over the backdrop only; the moon and the fog stay as they are. Zero radius clears it.</summary>

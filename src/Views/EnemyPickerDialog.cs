@@ -83,7 +83,7 @@ internal sealed class EnemyPickerDialog : Window
         })).ToList();
         foreach (var (_, box) in _entries)
         {
-            box.Click += OnlyOnes_Click;
+            box.Click += Box_Click;
             chips.Children.Add(box);
         }
         _empty = LauncherPage.Text(T.T("No enemy matches."), "Muted");
@@ -103,7 +103,7 @@ internal sealed class EnemyPickerDialog : Window
         var clear = new Wpf.Ui.Controls.Button { Content = T.T("Untick all"), Margin = new Thickness(0, 0, 8, 0) };
         // The count is taken again once the boxes are cleared.
         clear.Click += ClearBoxes_Click;
-        clear.Click += AllBoxes_Click;
+        clear.Click += Recount_Click;
         foreach (var button in new[] { use, cancel, clear })
         {
             DockPanel.SetDock(button, Dock.Right);
@@ -175,12 +175,12 @@ internal sealed class EnemyPickerDialog : Window
         WindowTheme.Apply(this, "DialogBackgroundBrush", "TextFillColorPrimaryBrush", "CardStrokeColorDefaultBrush");
 
     // ── handlers ──────────────────────────────────────────────────────
-    private void AllBoxes_Click(object sender, RoutedEventArgs e)
+    private void Recount_Click(object sender, RoutedEventArgs e)
     {
         UpdateCount();
     }
 
-    private void OnlyOnes_Click(object sender, RoutedEventArgs e)
+    private void Box_Click(object sender, RoutedEventArgs e)
     {
         UpdateCount();
 

@@ -35,13 +35,13 @@ public sealed class GraphicsPage : LauncherPage
         Group(T("Upscaler"));
         // fsr411 is offered only when fsr4vk's upscaler DLL is present and the GPU vendor is not
         // AMD.
-        var dlssOk = Fsr4VkFound() && !Amd();
+        var fsr411Ok = Fsr4VkFound() && !Amd();
         // Older INI files may still hold "fsr3" or "fsr4", and "fsr411" is left out of the list
         // below when the fsr4vk files are missing or the GPU is AMD. Any of these becomes "fsr",
         // and this must run before the combo is built so the stored value is one the list offers.
-        if ((Ini.Get("upscaler") is "fsr3" or "fsr4") || (!dlssOk && Ini.Get("upscaler") == "fsr411")) Ini.Set("upscaler", "fsr");
+        if ((Ini.Get("upscaler") is "fsr3" or "fsr4") || (!fsr411Ok && Ini.Get("upscaler") == "fsr411")) Ini.Set("upscaler", "fsr");
         IniCombo(SymbolRegular.WandSparkles24, T("Method"), null,
-            dlssOk ? Choices.Upscalers : Choices.Upscalers.Where(c => c.Value != "fsr411").ToArray(), "upscaler",
+            fsr411Ok ? Choices.Upscalers : Choices.Upscalers.Where(c => c.Value != "fsr411").ToArray(), "upscaler",
             changed: UpdateUpscaler);
         var children = Body.Children;
         // Each row helper appends its SettingRow to Body.Children, so [^1] is the row just added

@@ -651,9 +651,9 @@ public sealed class ModsPage : LauncherPage
         help.SetResourceReference(TextElement.ForegroundProperty, "TextFillColorTertiaryBrush");
         ToolTipService.SetInitialShowDelay(help, 150);
         var head = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
-        var label2 = Text(Localization.T("Load order"), "Faint");
-        label2.VerticalAlignment = VerticalAlignment.Center;
-        head.Children.Add(label2);
+        var orderLabel = Text(Localization.T("Load order"), "Faint");
+        orderLabel.VerticalAlignment = VerticalAlignment.Center;
+        head.Children.Add(orderLabel);
         head.Children.Add(help);
         var order = new Grid { MinWidth = OrderWidth, HorizontalAlignment = HorizontalAlignment.Right, Margin = new(0, 0, 62, 0), Children = { head } };
         var grid = new Grid { Margin = new(0, 6, 0, 2) };
@@ -720,9 +720,9 @@ public sealed class ModsPage : LauncherPage
             var order = new TextBlock { Text = (at + 1).ToString(System.Globalization.CultureInfo.CurrentCulture), Width = OrderWidth,
                 TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             string hint = string.Join("\n", new[] { ManifestText(mod), ClashText(mod) }.Where(t => t.Length > 0));
-            var row1 = Row(grip, order, toggle);
+            var controls = Row(grip, order, toggle);
             var card = Card(SymbolRegular.Archive24, mod.Name, hint.Length > 0 ? hint : null,
-                row1, out _);
+                controls, out _);
             if (!mod.Enabled)
                 card.Opacity = 0.5;
             if (edit)

@@ -30,7 +30,7 @@ public sealed class PlayPage : LauncherPage
     readonly TextBlock _gameHint;
     readonly TextBlock _dlcHint;
     readonly TextBlock _userHint;
-    readonly TextBlock _statGame, _statUpscaler, _statResolution, _statFps, _statVia;
+    readonly TextBlock _statGame, _statUpscaler, _statResolution, _statFps, _statTrophies;
     readonly SymbolIcon _gameIcon;
     readonly Button _play;
     readonly Button _resetUser;
@@ -66,7 +66,7 @@ public sealed class PlayPage : LauncherPage
         stats.Children.Add(Stat(Localization.T("Upscaler"), out _statUpscaler));
         stats.Children.Add(Stat(Localization.T("Output"), out _statResolution));
         stats.Children.Add(Stat(Localization.T("Frame rate"), out _statFps));
-        stats.Children.Add(Stat(Localization.T("Trophies"), out _statVia));
+        stats.Children.Add(Stat(Localization.T("Trophies"), out _statTrophies));
 
         var playRow = new Grid();
         playRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -461,7 +461,7 @@ public sealed class PlayPage : LauncherPage
         _statResolution.Text = $"{w} × {h}";
         _statFps.Text = Label(Choices.FpsModes, GameEnvironment.Fps(S));
         // Completion is a fraction shown as a whole percent: 0.426 becomes "43%".
-        _statVia.Text = $"{Ws.Trophies.Count} / {TrophyTracker.All.Length} · {Ws.Trophies.Completion * 100:0}%";
+        _statTrophies.Text = $"{Ws.Trophies.Count} / {TrophyTracker.All.Length} · {Ws.Trophies.Completion * 100:0}%";
     }
     static string Label(IReadOnlyList<Choice> choices, string value) =>
         choices.FirstOrDefault(c => c.Value == value)?.Label.Split(" (")[0] ?? value;

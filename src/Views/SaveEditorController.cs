@@ -19,16 +19,16 @@ namespace BloodborneLauncher.Views;
 // Command the moment it is created, for the buttons in a row that repeats hundreds of times.
 internal sealed class RowCommand : ICommand
 {
-    readonly Action als;
-    readonly Func<bool>? alu;
-    public RowCommand(Action run, Func<bool>? can = null) { als = run; alu = can; }
+    readonly Action _run;
+    readonly Func<bool>? _canRun;
+    public RowCommand(Action run, Func<bool>? can = null) { _run = run; _canRun = can; }
 
     public event EventHandler? CanExecuteChanged;
     /// <summary>
     /// With no predicate the command can always run.
     /// </summary>
-    public bool CanExecute(object? parameter) => alu?.Invoke() ?? true;
-    public void Execute(object? parameter) => als();
+    public bool CanExecute(object? parameter) => _canRun?.Invoke() ?? true;
+    public void Execute(object? parameter) => _run();
     /// <summary>
     /// Nothing requeries on its own. The owner must call this whenever anything the predicate reads
     /// changes, or the bound button keeps its old enabled state.

@@ -1072,15 +1072,15 @@ public sealed partial class SeamlessPage : LauncherPage
         // A missing nmcli or plugin gets the plugin install lines; any other refusal gets the one
         // manual command.
         var needsPlugin = host is LinuxVpnResult.NoNmcli or LinuxVpnResult.NoPlugin;
-        var plugin = needsPlugin ? LinuxVpn.SteamOsCommands(verb) : LinuxVpn.ManualCommand(verb);
-        var formatted = needsPlugin
+        var commands = needsPlugin ? LinuxVpn.SteamOsCommands(verb) : LinuxVpn.ManualCommand(verb);
+        var explanation = needsPlugin
             ? Localization.T("The Nightwatch VPN on Linux needs NetworkManager's OpenVPN plugin. On a Steam Deck switch to Desktop Mode, open Konsole and run these lines once (the first lines unlock the read-only system; a SteamOS update can remove the plugin again). On other distributions install the plugin your distribution calls network-manager-openvpn or NetworkManager-openvpn, then run the last line only. When it says ok, come back here: the launcher notices.")
             : host == LinuxVpnResult.Denied
                 ? Localization.T("NetworkManager did not allow the launcher to do this from inside Proton. Open a terminal in your own desktop session (on a Steam Deck: Desktop Mode, Konsole) and run this line. When it says ok, come back here: the launcher notices.")
                 : Localization.T("The launcher could not do this step from inside Proton. Open a terminal (on a Steam Deck: Desktop Mode, Konsole) and run this line once. When it says ok, come back here: the launcher notices.");
         // Only "Copy the commands" (choice 1) copies; closing does nothing.
-        if (Prompt.Choose(Localization.T("Nightwatch VPN on Linux"), formatted + "\n\n" + plugin,
-                Localization.T("Close"), Localization.T("Copy the commands")) == 1) ClipboardText.Set(plugin);
+        if (Prompt.Choose(Localization.T("Nightwatch VPN on Linux"), explanation + "\n\n" + commands,
+                Localization.T("Close"), Localization.T("Copy the commands")) == 1) ClipboardText.Set(commands);
     }
 
     /// <summary>After asking, runs the OpenVPN installer shipped in the package; under Wine sets up
@@ -1283,7 +1283,7 @@ public sealed partial class SeamlessPage : LauncherPage
         var shown = NightwatchVpn.Shipped is not null || _previewPublic is not null
             ? Visibility.Visible : Visibility.Collapsed;
         // The note wins over the progress words; with neither, the note line is empty.
-        var npSuffix = _vpnNote.Length > 0 ? _vpnNote
+        var note = _vpnNote.Length > 0 ? _vpnNote
             : _vpn.Phase == VpnPhase.Disconnecting ? Localization.T("Disconnecting…")
             : busy ? Localization.T("Connecting…")
             : "";
@@ -1303,7 +1303,7 @@ public sealed partial class SeamlessPage : LauncherPage
             ui.Uninstall.Visibility = installed ? Visibility.Visible : Visibility.Collapsed;
             ui.Uninstall.IsEnabled = !busy && !_changingHost && (!up || NightwatchVpn.OwnedHere);
             ui.Ring.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
-            SetHint(ui.Note, npSuffix);
+            SetHint(ui.Note, note);
         }
         // A private host never shows the host's VPN bar.
         if (S.Str("party_mode") == "host" && !IsPublic) _hostVpnBar.Visibility = Visibility.Collapsed;
