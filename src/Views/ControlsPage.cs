@@ -546,12 +546,11 @@ public sealed class ControlsPage : LauncherPage
                 ToolTip = Localization.T("Remove"),
             };
             remove.SetResourceReference(FrameworkElement.StyleProperty, "BareButton");
-            var name_ = name;
             remove.Click += (_, e) =>
             {
                 e.Handled = true; // the chip, not the cell, handles this click
                 // Every entry equal to the chip's name, ignoring case, is dropped.
-                Store(control, [.. Bindings.Get(Ini, control).Where(b => !b.Equals(name_, StringComparison.OrdinalIgnoreCase))]);
+                Store(control, [.. Bindings.Get(Ini, control).Where(b => !b.Equals(name, StringComparison.OrdinalIgnoreCase))]);
             };
             var chip = new Border { Child = Row(kind, label, remove) };
             chip.SetResourceReference(FrameworkElement.StyleProperty, "Chip");
@@ -842,9 +841,9 @@ public sealed class ControlsPage : LauncherPage
     /// will see. Holding Shift and clicking, or Ctrl and turning the wheel, is a
     /// combination.
     private static string WithHeldModifiers(string name) => InputMap.WithModifiers(name,
-        ((ModifierKeys)Keyboard.Modifiers).HasFlag(ModifierKeys.Control),
-        ((ModifierKeys)Keyboard.Modifiers).HasFlag(ModifierKeys.Shift),
-        ((ModifierKeys)Keyboard.Modifiers).HasFlag(ModifierKeys.Alt));
+        Keyboard.Modifiers.HasFlag(ModifierKeys.Control),
+        Keyboard.Modifiers.HasFlag(ModifierKeys.Shift),
+        Keyboard.Modifiers.HasFlag(ModifierKeys.Alt));
 
     // --- Profiles. -------------------------------------------------------------
 

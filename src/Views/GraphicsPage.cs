@@ -43,34 +43,28 @@ public sealed class GraphicsPage : LauncherPage
         IniCombo(SymbolRegular.WandSparkles24, T("Method"), null,
             fsr411Ok ? Choices.Upscalers : Choices.Upscalers.Where(c => c.Value != "fsr411").ToArray(), "upscaler",
             changed: UpdateUpscaler);
-        var children = Body.Children;
         // Each row helper appends its SettingRow to Body.Children, so [^1] is the row just added
         // and its Tag is its hint TextBlock. Read it straight after the call, before any other row
         // is added.
-        _upscalerHint = (TextBlock)((SettingRow)children[^1]).Tag!;
+        _upscalerHint = (TextBlock)((SettingRow)Body.Children[^1]).Tag!;
         IniCombo(SymbolRegular.Channel24, T("Quality preset"), T("How far below the output resolution the game renders"), Choices.Presets,
             "preset", changed: UpdateUpscaler);
-        children = Body.Children;
-        _presetCard = (SettingRow)children[^1];
+        _presetCard = (SettingRow)Body.Children[^1];
         SliderRow(SymbolRegular.SlideText24, T("Render scale (Custom preset)"),
             T("Output size divided by this is the render size: 1.00 renders at the output, 1.30 a little below, 3.00 like Ultra Performance. FSR 4 and DLSS use the nearest preset's model"),
             1, 3, 0.05, () => ParseDouble(Ini.Get("render_scale", "1.30"), 1.3), v => Ini.Set("render_scale", Fmt(v)), "x0.00", null, 56);
-        children = Body.Children;
-        _renderScaleCard = (SettingRow)children[^1];
+        _renderScaleCard = (SettingRow)Body.Children[^1];
         IniToggle(SymbolRegular.Wand24, T("Sharpening (RCAS)"),
             T("Works with every option above, TAA included: turn it up if the picture looks soft"), "sharpen");
-        children = Body.Children;
-        _sharpenCard = (SettingRow)children[^1];
+        _sharpenCard = (SettingRow)Body.Children[^1];
         SliderRow(SymbolRegular.SlideText24, T("Sharpening strength"),
             T("Up to 1: the upscaler's own sharpening. Above 1: an extra pass"), 0, 2, 0.05,
             () => ParseDouble(Ini.Get("sharpness"), 0.5), v => Ini.Set("sharpness", Fmt(v)), "0.00");
-        children = Body.Children;
-        _sharpnessCard = (SettingRow)children[^1];
+        _sharpnessCard = (SettingRow)Body.Children[^1];
         SliderRow(SymbolRegular.Sparkle24, T("Texture mip bias"),
             T("Added to the texture detail the upscaler asks for: below 0 sharper textures (more shimmer), above 0 softer. 0 is the upscaler's own"), -2, 1, 0.05,
             () => ParseDouble(Ini.Get("mip_bias", "0"), 0), v => Ini.Set("mip_bias", Fmt(v)), "+0.00;-0.00;0.00", null, 56);
-        children = Body.Children;
-        _mipBiasCard = (SettingRow)children[^1];
+        _mipBiasCard = (SettingRow)Body.Children[^1];
         IniToggle(SymbolRegular.ArrowMove24, T("Object motion vectors"), T("Less ghosting on characters; costs about 10% FPS"), "object_motion");
         // The DLSS options, in an expander below the upscaler choice.
         var dlss = Advanced(T("DLSS options"));
@@ -100,27 +94,22 @@ public sealed class GraphicsPage : LauncherPage
         IniCombo(SymbolRegular.FastForward24, T("Method"),
             T("Extra frames between the game's own: smoother motion, a little more input lag. Needs an upscaler. Off by default"),
             Choices.FrameGeneration, "frame_gen", changed: UpdateUpscaler);
-        children = Body.Children;
-        _frameGenHint = (TextBlock)((SettingRow)children[^1]).Tag!;
+        _frameGenHint = (TextBlock)((SettingRow)Body.Children[^1]).Tag!;
         IniCombo(SymbolRegular.ArrowStepIn24, T("DLSS generated frames"),
             T("Frames shown per frame the game renders. More than 2x needs an RTX 50 GPU; the engine keeps to what the GPU allows"),
             Choices.FrameGenFrames, "frame_gen_frames");
-        children = Body.Children;
-        _frameGenFramesCard = (SettingRow)children[^1];
+        _frameGenFramesCard = (SettingRow)Body.Children[^1];
         IniToggle(SymbolRegular.Clock24, T("DLSS dynamic frame generation"),
             T("RTX 50: the driver picks 2x, 3x or 4x moment by moment to reach your refresh rate, up to the generated frames above. Fewer generated frames when the game is fast: less lag, fewer artifacts. Also in game, with a target FPS"),
             "frame_gen_dynamic");
-        children = Body.Children;
-        _frameGenDynamicCard = (SettingRow)children[^1];
+        _frameGenDynamicCard = (SettingRow)Body.Children[^1];
         IniCombo(SymbolRegular.Flash24, T("NVIDIA Reflex"),
             T("Keeps the GPU's queue short for lower input lag. Always on while DLSS Frame Generation runs"), Choices.Reflex, "reflex");
-        children = Body.Children;
-        _reflexCard = (SettingRow)children[^1];
+        _reflexCard = (SettingRow)Body.Children[^1];
         IniToggle(SymbolRegular.GaugeRound24, T("Frame generation: even pacing (Uncapped)"),
             T("With the Uncapped frame rate: the game at the refresh rate divided by the frames shown per game frame, so every generated frame reaches the screen. The fixed rates (30 to 144) are left as they are"),
             "frame_gen_cap");
-        children = Body.Children;
-        _frameGenCapCard = (SettingRow)children[^1];
+        _frameGenCapCard = (SettingRow)Body.Children[^1];
 
         Group(T("Picture"));
         var picture = new StackPanel();
@@ -194,8 +183,7 @@ public sealed class GraphicsPage : LauncherPage
             width: 280, changed: UpdateGlowSize);
         SliderRow(SymbolRegular.Lightbulb24, T("Lamp fog glow size"), T("Used by the inverse-square falloff"), 0.03, 0.2, 0.01,
             () => ParseDouble(Ini.Get("graphics_point_fog_glow_size", Fmt(0.08)), 0.08), v => Ini.Set("graphics_point_fog_glow_size", Fmt(v)), "0.00");
-        children = Body.Children;
-        _glowSizeCard = (SettingRow)children[^1];
+        _glowSizeCard = (SettingRow)Body.Children[^1];
         // Sets the glow size row's starting enabled state. After this, it changes only through the
         // falloff combo and OnShown.
         UpdateGlowSize();

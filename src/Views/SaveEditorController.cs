@@ -99,8 +99,7 @@ internal sealed class ItemRow : RowBase
     async void FetchIcon()
     {
         var path = Item.Icon;
-        var bitmap = await Task.Run(() => LoadIcon(path));
-        _icon = bitmap;
+        _icon = await Task.Run(() => LoadIcon(path));
         if (_icon is not null) Raise(nameof(Icon));
     }
 

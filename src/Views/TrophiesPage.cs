@@ -91,7 +91,7 @@ public sealed class TrophiesPage : LauncherPage
         head.Children.Add(title);
         var filter = new System.Windows.Controls.ComboBox { Width = 150 };
         foreach (var (label, value) in new[] { (T("All"), "all"), (T("Earned"), "earned"), (T("Locked"), "locked") })
-        { var item = new System.Windows.Controls.ComboBoxItem { Content = label, Tag = value }; filter.Items.Add(item); }
+            filter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = label, Tag = value });
         ComboSearch.Attach(filter);
         // Set before SelectionChanged is hooked, so selecting "all" during construction does not
         // run Refresh before the rest of the page exists.
