@@ -362,7 +362,7 @@ public sealed class PlayPage : LauncherPage
             dlc = "";
         }
 
-        // The counter was raised before the await at 328, so any Refresh that started later has
+        // The counter was raised before the await above, so any Refresh that started later has
         // raised it again. A slow read of an old folder then drops its answer here instead of
         // overwriting the newer one.
         if (refresh != _refreshes) return;          // the folder changed while it was being read
