@@ -30,7 +30,7 @@ public sealed class PlayPage : LauncherPage
     readonly TextBlock _gameHint;
     readonly TextBlock _dlcHint;
     readonly TextBlock _userHint;
-    readonly TextBlock _statGame, _statUpscaler, _statResolution, _statFps, _statVia;
+    readonly TextBlock _statGame, _statUpscaler, _statResolution, _statFps, _statTrophies;
     readonly SymbolIcon _gameIcon;
     readonly Button _play;
     readonly Button _resetUser;
@@ -66,7 +66,7 @@ public sealed class PlayPage : LauncherPage
         stats.Children.Add(Stat(Localization.T("Upscaler"), out _statUpscaler));
         stats.Children.Add(Stat(Localization.T("Output"), out _statResolution));
         stats.Children.Add(Stat(Localization.T("Frame rate"), out _statFps));
-        stats.Children.Add(Stat(Localization.T("Trophies"), out _statVia));
+        stats.Children.Add(Stat(Localization.T("Trophies"), out _statTrophies));
 
         var playRow = new Grid();
         playRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -263,7 +263,7 @@ public sealed class PlayPage : LauncherPage
             RefreshBackups();
         };
         Add(Card(SymbolRegular.ShieldDismiss24, Localization.T("Save backups"),
-            Localization.F($"Before every start and every {SaveBackups.PlayEvery.TotalMinutes:0} minutes while playing, when this profile's saves changed. The newest {10} and {6} from play are kept"),
+            Localization.F($"Before every start and every {SaveBackups.PlayEvery.TotalMinutes:0} minutes while playing, when this profile's saves changed. The newest {SaveBackups.Keep} and {SaveBackups.PlayKeep} from play are kept"),
             Row(_restoreButton,
                 // The editor's window takes the main window as its owner itself.
                 SmallButton(Localization.T("Save editor"), SymbolRegular.Edit24, (_, _) => new SaveEditorWindow(S).Show()),
@@ -362,7 +362,7 @@ public sealed class PlayPage : LauncherPage
             dlc = "";
         }
 
-        // The counter was raised before the await at 328, so any Refresh that started later has
+        // The counter was raised before the await above, so any Refresh that started later has
         // raised it again. A slow read of an old folder then drops its answer here instead of
         // overwriting the newer one.
         if (refresh != _refreshes) return;          // the folder changed while it was being read
@@ -461,7 +461,7 @@ public sealed class PlayPage : LauncherPage
         _statResolution.Text = $"{w} × {h}";
         _statFps.Text = Label(Choices.FpsModes, GameEnvironment.Fps(S));
         // Completion is a fraction shown as a whole percent: 0.426 becomes "43%".
-        _statVia.Text = $"{Ws.Trophies.Count} / {TrophyTracker.All.Length} · {Ws.Trophies.Completion * 100:0}%";
+        _statTrophies.Text = $"{Ws.Trophies.Count} / {TrophyTracker.All.Length} · {Ws.Trophies.Completion * 100:0}%";
     }
     static string Label(IReadOnlyList<Choice> choices, string value) =>
         choices.FirstOrDefault(c => c.Value == value)?.Label.Split(" (")[0] ?? value;
